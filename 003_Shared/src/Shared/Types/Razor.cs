@@ -1,0 +1,10 @@
+using System;
+
+namespace LPRService.Shared
+{
+    public interface IRazor
+    {
+        void CompileEngineTemplate(string name, Type t);
+        string Render<T>(string name, Type type, T model);
+    }
+}

@@ -1,0 +1,92 @@
+using DbProvider;
+using LPRService.Shared;
+using NLog;
+using RazorService;
+using System;
+using System.ComponentModel.DataAnnotations;
+using System.Linq.Expressions;
+
+namespace LPRService.Database
+{
+	public class InteropPlate : DatabaseTable<InteropPlate>
+	{
+		public InteropPlate() : base() { }
+		public InteropPlate(System.Data.IDataReader rdr) : base(rdr) { }
+		public InteropPlate(System.Data.IDataReader rdr, Expression<Func<InteropPlate, object>> expr) : base(rdr, expr) { }
+
+		[Key]
+		[DbColumn(AutoIncrement = true, Constraint = "NOT NULL")]
+		public Int64 InteropPlateId { get; set; }
+
+		[DbColumn]
+		public Int32 ServiceId { get; set; }
+
+		[DbColumn(Deprecated = true)]
+		public UInt64 Frame { get; set; }
+
+		[DbColumn]
+		public Double Time { get; set; }
+
+		[DbColumn]
+		public string Text { get; set; }
+
+		[DbColumn]
+		public string NormText { get; set; }
+
+		[DbColumn]
+		public Int64 Left { get; set; }
+
+		[DbColumn]
+		public Int64 Right { get; set; }
+
+		[DbColumn]
+		public Int64 Top { get; set; }
+
+		[DbColumn]
+		public Int64 Bottom { get; set; }
+
+		[DbColumn]
+		public Int64 Confidence { get; set; }
+
+		[DbColumn]
+		public Int32 EngineType { get; set; }
+
+		[DbColumn]
+		public UInt32 FrameWidth { get; set; }
+
+		[DbColumn]
+		public UInt32 FrameHeight { get; set; }
+
+		[DbColumn]
+		public UInt32 ChannelId { get; set; }
+
+		[DbColumn]
+		public Int32 Known { get; set; }
+
+		[DbColumn]
+		public Int64 Time2 { get; set; }
+
+		[DbColumn(Constraint = "UNIQUE")]
+		public Guid PlateGroupUid { get; set; }
+
+		public DateTime DateTime { get { return DateTime.FromOADate(Time).ToLocalTime(); } }
+		public DateTime UTCTime { get { return DateTime.FromOADate(Time).ToUniversalTime(); } }
+
+		public Int32 Direction { get; set; }
+		public UInt32 Duration { get; set; }
+		public string Country { get; set; }
+		public Byte[] DecodedPngFrame { get; set; }
+
+		public string DecodedFrameBase64()
+		{
+			if (null == DecodedPngFrame) return null;
+			return Convert.ToBase64String(DecodedPngFrame);
+		}
+
+		public RefInteropPlate[] References { get; set; }
+
+		#region DatabaseTable overrides
+		public override Expression<Func<object>> KeyExpression { get => () => InteropPlateId; }
+		#endregion
+	}
+}

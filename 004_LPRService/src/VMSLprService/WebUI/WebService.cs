@@ -1,0 +1,78 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using System.Web.Http;
+using System.Web.Http.Controllers;
+using System.Web.Http.Dispatcher;
+using System.Web.Http.SelfHost;
+using Ralsavel.Internal.LibCommon;
+using LPRService.Interfaces;
+using NLog;
+
+namespace LPRService
+{
+    public class WebService
+    {
+        private static readonly Logger log = LogManager.GetCurrentClassLogger();
+
+        private readonly ILPRServiceImpl            _svc_impl;
+        private readonly AuthenticationHandler      _auth_handler;
+        private readonly HttpSelfHostServer         _server;
+
+        public
+        WebService(ILPRServiceImpl svc, ushort port)
+        {
+            log.Trace(LF.Func);
+            _svc_impl               = svc;
+
+            // Specify the URI to listen on.
+            var config = new HttpSelfHostConfiguration($"http://0.0.0.0:{port}")
+            {
+                MaxReceivedMessageSize = 100 * 1024 * 1024  // 100Mb
+            };
+
+            // Setup API/MVC route mapping.
+            config.Routes.MapHttpRoute("API", "{controller}/{action}/{option}",                                                                      new { controller = "Html", action = "Index", option = RouteParameter.Optional});
+            config.Routes.MapHttpRoute("Error404", "{*url}",                                                                                         new {controller = "Error", action = "Handle404"});
+            
+            // Setup Controller dispatcher.
+            config.Services.Replace(typeof(IHttpControllerSelector),   new ControllerSelector(_svc_impl, config));
+            config.Services.Replace(typeof(IHttpActionSelector),       new ActionSelector());
+            config.Services.Replace(typeof(IHttpControllerActivator),  new WebApi.BasicResolver(_svc_impl));
+
+
+            // Setup authentication handler.
+            var ac = Static<AppConfig>.V();
+
+            _auth_handler = new AuthenticationHandler(new Dictionary<string, string> { { ac.HttpUser, ac.HttpPassword } });
+            config.MessageHandlers.Add(_auth_handler);
+
+            // Setup filters.
+            config.Filters.Add(new AuthorizeAttribute());
+            config.Filters.Add(new ControllerExceptionFilter(_svc_impl));
+
+            // Open the HTTP Self-Hosted Server
+            _server = new HttpSelfHostServer(config);
+
+            log.Info($"Starting http service on 0.0.0.0:{port}");
+
+            var close = _server.OpenAsync();
+            Task.WaitAll(close);
+
+            if (close.IsFaulted)    
+                throw new System.Exception("Connection failure", close.Exception);
+        }
+
+        public void
+        Update(string old, string username, string password)
+        {
+            _auth_handler.Update(old, username, password);
+        }
+
+        public void
+        Stop()
+        {
+            var close = _server.CloseAsync();
+            Task.WaitAll(close);
+        }
+    }
+}

@@ -1,0 +1,48 @@
+using System;
+using System.Collections.Generic;
+using Csc.Infrastructure.Annotations;
+using Csc.Infrastructure.Setup;
+using Install.Tests.Compatibility;
+
+namespace Install.Tests
+{
+    [UsedImplicitly]
+    public class LPRPackageCompatibilityTests : ITestList
+    {
+        public LPRPackageCompatibilityTests()
+        {
+            Tests = new List<ITest>
+            {
+                new Test
+                {
+                    Title = "LPRPackageCompatibilityTest",
+                    Action = LPRPackageCompatibilityTest
+                }
+            };
+        }
+
+        public IList<ITest> Tests { get; private set; }
+
+        #region TestHelper methods
+
+        private void LPRPackageCompatibilityTest(Test test)
+        {
+
+            CPUCheck instance = new CPUCheck();
+            // Test CPU Model
+            if (instance.PerformTest())
+            {
+                test.Message = "OK";
+                test.Passed = true;
+                return;
+            }
+         
+            test.Message = "Sorry, it appears that system CPU does not match minimum system requirements, please refer to user manual for additional information.";
+            test.Passed = false;
+            return;
+
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,40 @@
+using System.Data;
+using System.Linq;
+using Ralsavel.Internal.LibCommon;
+
+namespace DbProvider
+{
+    public class SqliteQueryFormatProvider : DefaultQueryFormatProvider
+    {
+        public override string CheckTableExists(string dbname, string tablename)
+        {
+            return CheckTableExistsImpl(dbname, tablename);
+        }
+
+        private static string CheckTableExistsImpl(string dbname, string tablename)
+        {
+            return _g.W(
+                @"SELECT CASE WHEN EXISTS (
+    SELECT name FROM sqlite_master WHERE type='table' AND name='{0}'
+) then 1 else 0 end;", tablename);
+        }
+
+        public override string ColumnCreatePartialText(DbColumn[] columns)
+        {
+            return " " + string.Join("\n,", columns.Select(ci =>
+                                                               {
+                                                                   bool has_key_attr = ci.PropInfo.HasKeyAttr();
+                                                                   string KEY_COLUMNS = has_key_attr
+                                                                                            ? " PRIMARY KEY"
+                                                                                            : "";
+                                                                   if (has_key_attr &&
+                                                                       (ci.PropInfo.PropertyType == typeof (int) ||
+                                                                        ci.PropInfo.PropertyType == typeof (int?)))
+                                                                   {
+                                                                       KEY_COLUMNS += " AUTOINCREMENT";
+                                                                   }
+                                                                   return _g.W("{0,-48}{1}{2}", "\"" + ci.Config.Name + "\"", ci.ColumnAccessLiteral(this), KEY_COLUMNS);
+                                                               }));
+        }
+    }
+}
