@@ -161,6 +161,8 @@ namespace DbProvider
 
         public UpgradeArray Value { get  { return new UpgradeArray(new System.Collections.ObjectModel.ReadOnlyDictionary<int, Action<UpgradeContext>[]>(_items.ToDictionary(k => k.Version, v => v.Actions))); } }
 
+        public static implicit operator UpgradeArray(UpgradeArrayLiteral l) => l.Value;
+
         private readonly List<UpgradeArrayLiteral> _items = new List<UpgradeArrayLiteral>();
 
         public void Add(int version, params Action<UpgradeContext>[] actions)

@@ -22,12 +22,12 @@ namespace DbProvider
 
     public static class AttrExtensions
     {
-        public static bool HasAttr<T>(PropertyInfo prop) where T : Attribute
+        public static bool HasAttr<T>(this PropertyInfo prop) where T : Attribute
         {
             return prop.GetPropAttr<T>() != null;
         }
 
-        public static bool HasKeyAttr(PropertyInfo prop)
+        public static bool HasKeyAttr(this PropertyInfo prop)
         {
             return HasAttr<KeyAttribute>(prop);
         }

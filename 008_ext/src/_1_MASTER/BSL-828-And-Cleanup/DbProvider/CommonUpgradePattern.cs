@@ -12,6 +12,12 @@ namespace DbProvider {
         protected abstract int GetDbVersion(PSql p);
         protected abstract void SetDbVersion(PSql p, int v);
 
+        public void Upgrade(UpgradeContext uc)
+        {
+            VerifyDatabase(uc);
+            UpgradeDatabase(uc);
+        }
+
         void UpgradeDatabase(UpgradeContext uc)
         {
             var cf = uc.Connection.Config;

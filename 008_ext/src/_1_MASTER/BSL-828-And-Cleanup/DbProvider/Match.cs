@@ -26,7 +26,7 @@ namespace DbProvider
             var hasNull = false;
             if (_left.Contains(null) || _right.Contains(null)) {
                 // this will detect both IS NULL and IS NOT NULL cases
-                if (_left.Length != 1 || _right.Length != 1)
+                if (_left.Count != 1 || _right.Count != 1)
                     throw new System.InvalidOperationException("Only single lvalue and rvalue allowed with expression containing NULL literal");
                 hasNull = true;
             }

@@ -1,7 +1,7 @@
 using System;
 using System.Data;
 using System.Linq.Expressions;
-using Expr = Ralsavel.Internal.LibCommon.Expr;
+using Expr = DbProvider.Expr;
 using Ralsavel.Internal.LibCommon;
 
 namespace DbProvider
