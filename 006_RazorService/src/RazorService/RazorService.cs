@@ -17,6 +17,14 @@ namespace LPRService
 
         private static readonly Logger log = LogManager.GetCurrentClassLogger();
 
+        public RazorService(IResourceProvider resource_provider, IEnumerable<ViewInfo> views)
+        {
+            _resource_provider = resource_provider;
+            _views = views;
+            _razor_engine = RazorEngineService.Create(new TemplateServiceConfiguration { TemplateManager = new DelegateTemplateManager(ResolveTemplate) });
+            CompileEngineTemplates();
+        }
+
         /// <summary>
         /// Never expire this object
         /// </summary>
