@@ -11,7 +11,7 @@ using System.Threading;
 
 namespace DbProvider
 {
-    public class PSql
+    public partial class PSql
     {
         private static readonly Logger log = LogManager.GetCurrentClassLogger();
 
@@ -28,7 +28,7 @@ namespace DbProvider
             Init(p, clear);
         }
 
-        public string CommandText => GetCommandText();
+        public string CommandText { get { return RawCommandText ?? GetCommandText(); } set { RawCommandText = value; } }
 
         protected IDbCommand Command { get; private set; }
 

@@ -15,6 +15,7 @@ using System.Threading;
 using System.ServiceModel;
 using System.IO;
 using Ralsavel.Internal.LibCommon;
+using DbProvider;
 using LPRService.Interfaces;
 using LPRService.Interop;
 using LPRService.Shared;
@@ -200,7 +201,8 @@ namespace LPRService
             {
                 dbc.QueryEx(p =>
                 {
-                    p.Update<DB.ServerUpdate>().ExecNonQuery();
+                    p.Delete<DB.InstanceConfig>().Where(x => x.InstanceUid == uid).ExecNonQuery();
+                    p.Insert(new DB.InstanceConfig { InstanceUid = uid, Timestamp = UnixTime.UnixTimestamp_Milliseconds(DateTime.UtcNow), ImportActive = import_active }).ExecNonQuery();
                 });
             });
         }
@@ -398,7 +400,7 @@ namespace LPRService
                 });
             });
 
-            var tags_str = eetc.Tags ?? new string[] { };
+            var tags_str = (eetc.Tags ?? new string[] { }).ToArray();
             var str_tags_str = tags_str.Length > 0 ? string.Join(", ",tags_str) : "";
             log.Debug(LF.Func_($"Channel: {plate.ChannelId}, plate: {text}, tags: {str_tags_str}"));
 

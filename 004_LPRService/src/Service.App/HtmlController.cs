@@ -449,7 +449,7 @@ namespace LPRService
                 Static<LocalDispatcher>.V().Dispatch(app_cf.GetDbConfig(), dbc => {
                     ip = dbc.QueryEx(cmd => {
                         cmd.CommandText = string.Format(GET_DETAILS_SQL, ApplicationStorage.RESULTS_VIEW_NAME, guid);
-                        return cmd.Select<InteropPlate>().ReadAny();
+                        return cmd.Select<InteropPlate>().ReadFirstOrDefault();
                     });
                     if (ip == null)
                         return;

@@ -56,5 +56,9 @@ namespace LPRService
 
             System.Collections.ObjectModel.ReadOnlyCollection<ServerMonitor> GetMonitors();
         }
+
+        public interface ILPRServiceImpl : ILPRService, ILPRImpl
+        {
+        }
     }
 }

@@ -61,6 +61,15 @@ namespace LPRService.Database
         [DbColumn]
         public long Time2 { get; set; }
 
+        [DbColumn]
+        public int ServiceId { get; set; }
+
+        [DbColumn]
+        public string LicenceId { get; set; }
+
+        public string AdditionalData { get; set; }
+        public string AdditionalData1 { get; set; }
+
         public DateTime DateTime
         {
             get { return DateTime.FromOADate(Time).ToLocalTime(); }

@@ -119,5 +119,31 @@ namespace LPRService.Database
 
             return i;
         }
+
+        /// <summary>Runs on the tags database; while that cannot be reached, on the local tag cache.</summary>
+        public static T UseExternalOrCacheConnection<T>(Func<DbConnection, T> f)
+        {
+            var cfg = Static<AppConfig>.V();
+            try
+            {
+                return Static<LocalDispatcher>.V().Dispatch(cfg.GetTagDbConfig(), f);
+            }
+            catch (Exception e) when (e is System.Data.Common.DbException || e is InvalidOperationException)
+            {
+                log.Warn(e, "Tags database unavailable, using the tag cache");
+                return Static<LocalDispatcher>.V().Dispatch(cfg.GetTagCacheConfig(), f);
+            }
+        }
+
+        public static void UseExternalOrCacheConnection(Action<DbConnection> a)
+        {
+            UseExternalOrCacheConnection(dbc => { a(dbc); return true; });
+        }
+    }
+
+    /// <summary>Serialises the changes of the tag list (trigger revisions).</summary>
+    public static class TriggerMutex
+    {
+        public static readonly object Sync = new object();
     }
 }

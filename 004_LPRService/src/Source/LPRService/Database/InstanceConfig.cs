@@ -1,6 +1,5 @@
 using DbProvider;
 using NLog;
-using RazorService;
 using System;
 using System.ComponentModel.DataAnnotations;
 using System.Linq.Expressions;

@@ -1,8 +1,8 @@
 using DbProvider;
 using LPRService.Shared;
 using NLog;
-using RazorService;
 using System;
+using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Linq.Expressions;
 
@@ -83,7 +83,26 @@ namespace LPRService.Database
 			return Convert.ToBase64String(DecodedPngFrame);
 		}
 
-		public RefInteropPlate[] References { get; set; }
+		public List<RefInteropPlate> References { get; set; } = new List<RefInteropPlate>();
+
+		// From the engine's plate JSON, kept in DB.Plate
+		public Guid Uid { get; set; }
+		public string Uuid { get; set; }
+		public string Thumbnail { get; set; }
+		public Int64 X => Left;
+		public Int64 Y => Top;
+		public Int64 W => Right - Left;
+		public Int64 H => Bottom - Top;
+
+		// Columns of the results view (ApplicationStorage.RESULTS_VIEW_NAME)
+		public Guid? Id { get; set; }
+		public Int32 Active { get; set; }
+		public Int32? CollapseId { get; set; }
+		public bool Inactive { get; set; }
+		public Int32 TemplateId { get; set; }
+		public string TemplateName { get; set; }
+		public string AdditionalData { get; set; }
+		public string AdditionalData1 { get; set; }
 
 		#region DatabaseTable overrides
 		public override Expression<Func<object>> KeyExpression { get => () => InteropPlateId; }

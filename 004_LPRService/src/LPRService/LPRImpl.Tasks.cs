@@ -1,0 +1,107 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using DbProvider;
+using Ralsavel.Internal.LibCommon;
+using LPRService.Interop;
+using Newtonsoft.Json;
+using DB = LPRService.Database;
+
+namespace LPRService
+{
+    // The recognition's background work: tag import and cache, reconnection, search answers and frames.
+    partial class LPRImpl
+    {
+        // Re-import the external tags every this many reconnect ticks (15 s each)
+        const int IMPORT_EVERY_TICKS = 240;
+
+        void ImportOrUpdateTags()
+        {
+            log.Trace(LF.Func);
+
+            if (Static<AppConfig>.V().TagImportConfigured)
+                ThreadPool.QueueUserWorkItem(EngineStart);
+
+            ThreadPool.QueueUserWorkItem(_ => RefreshTagsCache());
+        }
+
+        void RefreshTagsCache()
+        {
+            try
+            {
+                var cf = Static<AppConfig>.V();
+                var tags = Static<LocalDispatcher>.V().Dispatch(cf.GetTagDbConfig(),
+                    dbc => dbc.QueryEx(p => p.Select<DB.TagConfig>().ReadAny()));
+                var sha = HashTagCollection(tags);
+                if (sha == _old_sha)
+                    return;
+
+                WriteTagsCache(tags);
+                _old_sha = sha;
+            }
+            catch (Exception e)
+            {
+                log.Warn(e, "Tag cache not refreshed");
+            }
+        }
+
+        void MaybeReconnect(object state)
+        {
+            log.Trace(LF.Func);
+
+            if (_ewh.WaitOne(0))
+            {
+                List<DB.TagConfig> tags;
+                lock (_sync)
+                    tags = _imported_tags;
+                DB.TagConfig.UpdateTagsDb(tags, true);
+                RefreshTagsCache();
+            }
+
+            foreach (var monitor in GetMonitors().Where(m => !m.Connected))
+                monitor.Connect();
+
+            if (++_cheap_counter % IMPORT_EVERY_TICKS == 0)
+                ImportOrUpdateTags();
+        }
+
+        void HandleSearch(ServerMonitor m, double from, double to, string config, IntPtr response)
+        {
+            log.Trace(LF.Func);
+
+            var sc = new SearchConfig(config ?? "{}");
+            var plates = Static<LocalDispatcher>.V().Dispatch(Static<AppConfig>.V().GetDbConfig(),
+                dbc => dbc.QueryEx(p => p.Select<DB.Plate>().Where(x => x.Time >= from).And(x => x.Time <= to).ReadAny()));
+
+            foreach (var plate in plates.Where(x =>
+                         (sc.Plate.Length == 0 || sc.Plate.Contains(x.NormText))
+                         && (sc.Camera.Length == 0 || sc.Camera.Contains(x.ChannelId))
+                         && (sc.Tag.Length == 0 || sc.Tag.Any(t => (x.TagsString ?? "").Split(',').Select(s => s.Trim()).Contains(t)))))
+            {
+                m.PushSearchResult(response, plate.ChannelId, JsonConvert.SerializeObject(plate));
+            }
+        }
+
+        string SaveFrame(IntPtr engine, DB.InteropPlate plate)
+        {
+            var folder = _tree.GenerateFramePath(plate.DateTime);
+            if (folder == null)
+                return "";
+
+            var frame = ServerMonitor.GetFrame(engine, plate.Frame);
+            if (frame.Length == 0)
+                return "";
+
+            var path = Path.Combine(folder, $"{plate.PlateGroupUid}.jpg");
+            File.WriteAllBytes(path, frame);
+            return plate.Thumbnail = path;
+        }
+
+        string JoinAndAddTags(IEnumerable<string> tags)
+        {
+            return string.Join(", ", tags.Distinct());
+        }
+    }
+}
