@@ -186,7 +186,7 @@ namespace DbProvider
         private static long GetOffset(long page)
         {
             var o = (page - 1) * _per_page;
-            return o > 0 ? o - 1 : o;
+            return o;
         }
 
         public List<T> SelectResolvedSubset_V2<T>(long page, PSql<T> p) where T : DatabaseTable<T>

@@ -114,7 +114,7 @@ namespace DbProvider
 
         public static PSql<T> OrderByDesc<T>(this PSql<T> p, string column = null) where T : DatabaseTable<T>
         {
-            return ((PSql)p).OrderByDesc(column ?? DatabaseTable<T>.TableName + "\".\"" + DatabaseTable<T>.SubsetOrderColumn).To<T>();
+            return ((PSql)p).OrderByDesc(column ?? DatabaseTable<T>.SubsetOrderColumn).To<T>();
         }
 
         public static PSql<T> OrderByDesc<T>(this PSql<T> p, Expression<Func<T, object>> expr) where T : DatabaseTable<T>
@@ -168,7 +168,7 @@ namespace DbProvider
         static int GetOffset(int page)
         {
             var offset = (page - 1) * _per_page;
-            return offset <= 0 ? offset : offset - 1;
+            return offset;
         }
 
         public static PSql Page(this PSql p, int page)

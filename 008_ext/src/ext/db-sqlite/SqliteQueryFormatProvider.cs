@@ -36,5 +36,13 @@ namespace DbProvider
                                                                    return _g.W("{0,-48}{1}{2}", "\"" + ci.Config.Name + "\"", ci.ColumnAccessLiteral(this), KEY_COLUMNS);
                                                                }));
         }
+
+        // the SQLite3 ODBC driver reports BIGINT columns as a type Mono's ODBC reader rejects, and reads INTEGER as 32 bits
+        public override string ResolveTypeName(DbColumn ci)
+        {
+            if (ci.Config.DataType == DbFieldType.BigInteger)
+                return ci.Config.Key ? "INTEGER" : "DECIMAL";
+            return base.ResolveTypeName(ci);
+        }
     }
 }

@@ -68,8 +68,8 @@ namespace DbProvider
             if ((prop = expr2.Member as PropertyInfo) == null)
                 return;
 
-            // must be anchored to the parameter
-            if (!(expr2.Expression is ParameterExpression))
+            // must be anchored to the parameter (or to the table itself, as in KeyExpression: () => XxxId)
+            if (!(expr2.Expression is ParameterExpression) && !(expr2.Expression is ConstantExpression))
                 return;
 
             // property marked with DbColumnAttribute

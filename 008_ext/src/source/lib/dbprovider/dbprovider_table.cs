@@ -173,9 +173,9 @@ namespace DbProvider
                 return (UInt32)rdr.GetInt32(pos);
 
             if (type == typeof(Int64))
-                return rdr.GetInt64(pos);
+                return Convert.ToInt64(rdr.GetValue(pos));
             if (type == typeof(UInt64))
-                return (UInt64)rdr.GetInt64(pos);
+                return (UInt64)Convert.ToInt64(rdr.GetValue(pos));
 
             if (type == typeof(string))
                 return rdr.GetString(pos);
