@@ -73,10 +73,10 @@ namespace DbProvider
         private IDbCommand GetConfiguredCommand(IDbTransaction txn)
         {
             var cmd = GetPlainCommand();
-            if (Config.Driver == "sqlite")
-                return cmd;
             if (txn != null)
                 cmd.Transaction = txn;
+            if (Config.Driver == "sqlite")
+                return cmd;
 
             cmd.ExecNonQuery($"USE {Config.Database};");
 
