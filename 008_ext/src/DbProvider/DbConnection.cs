@@ -37,6 +37,8 @@ namespace DbProvider
             _config = cf;
             Connection = CreateConnection(cf);
             Connection.Open();
+            if (cf?.Driver == "mariadb-odbc")
+                GetConfiguredCommand(null); // the session's ANSI_QUOTES, for the plain commands (CREATE TABLE...) too
         }
 
         public void Dispose()

@@ -36,7 +36,7 @@ namespace DbProvider
             foreach (var it in columns)
             {
                 string cons = it.ColumnConstraintLiteral(this);
-                sb.Add(_g.W("{0,-48} {1}", "'" + it.Config.Name + "'", cons));
+                sb.Add(_g.W("{0,-48} {1}", "\"" + it.Config.Name + "\"", cons));
             }
             return
                 " " +
