@@ -121,6 +121,7 @@ namespace DbProvider
             return a.Name == b.Name
                 && a.Cache == b.Cache
                 && a.Driver == b.Driver
+                && a.Database == b.Database
                 && a.ConnectionString == b.ConnectionString;
         }
     }
