@@ -23,7 +23,7 @@ namespace LPRService
 			return DateTime.DaysInMonth(year, month);
 		}
 
-		public string Path => _g.W("{0}\\{1}\\{2}\\{3}", ParentMonth.ParentYear.ParentRoot.Path, ParentMonth.ParentYear.Year.ToString(CultureInfo.InvariantCulture), ParentMonth.Month.ToString(CultureInfo.InvariantCulture), Day.ToString(CultureInfo.InvariantCulture));
+		public string Path => System.IO.Path.Combine(ParentMonth.ParentYear.ParentRoot.Path, ParentMonth.ParentYear.Year.ToString(CultureInfo.InvariantCulture), ParentMonth.Month.ToString(CultureInfo.InvariantCulture), Day.ToString(CultureInfo.InvariantCulture));
 
 		public IList<HourNode> Hours
 		{

@@ -15,7 +15,7 @@ namespace LPRService
 
 		private readonly IExceptionLog _exceptionLog;
 
-		public string Path => _g.W("{0}\\{1}\\{2}\\{3}\\{4}", ParentDay.ParentMonth.ParentYear.ParentRoot.Path, ParentDay.ParentMonth.ParentYear.Year.ToString(CultureInfo.InvariantCulture), ParentDay.ParentMonth.Month.ToString(CultureInfo.InvariantCulture), ParentDay.Day.ToString(CultureInfo.InvariantCulture), Hour.ToString(CultureInfo.InvariantCulture));
+		public string Path => System.IO.Path.Combine(ParentDay.ParentMonth.ParentYear.ParentRoot.Path, ParentDay.ParentMonth.ParentYear.Year.ToString(CultureInfo.InvariantCulture), ParentDay.ParentMonth.Month.ToString(CultureInfo.InvariantCulture), ParentDay.Day.ToString(CultureInfo.InvariantCulture), Hour.ToString(CultureInfo.InvariantCulture));
 
 		public HourNode(DayNode parent, int hour, IExceptionLog exceptionLog)
 		{

@@ -20,7 +20,7 @@ namespace LPRService
 
 		private IList<DayNode> _daysReadOnly;
 
-		public string Path => _g.W("{0}\\{1}\\{2}", this.ParentYear.ParentRoot.Path, ParentYear.Year.ToString(CultureInfo.InvariantCulture), Month.ToString(CultureInfo.InvariantCulture));
+		public string Path => System.IO.Path.Combine(this.ParentYear.ParentRoot.Path, ParentYear.Year.ToString(CultureInfo.InvariantCulture), Month.ToString(CultureInfo.InvariantCulture));
 
 		public IList<DayNode> Days
 		{

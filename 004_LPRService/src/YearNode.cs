@@ -20,7 +20,7 @@ namespace LPRService
 		private List<MonthNode> _months;
 		private IList<MonthNode> _monthsReadOnly;
 		
-		public string Path => _g.W("{0}\\{1}", ParentRoot.Path, Year.ToString(CultureInfo.InvariantCulture));
+		public string Path => System.IO.Path.Combine(ParentRoot.Path, Year.ToString(CultureInfo.InvariantCulture));
 
 		public IList<MonthNode> Months
 		{

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading;
 using DbProvider;
 using Ralsavel.Internal.LibCommon;
@@ -75,8 +78,9 @@ namespace LPRService
             var plates = Static<LocalDispatcher>.V().Dispatch(Static<AppConfig>.V().GetDbConfig(),
                 dbc => dbc.QueryEx(p => p.Select<DB.Plate>().Where(x => x.Time >= from).And(x => x.Time <= to).ReadAny()));
 
-            foreach (var plate in plates.Where(x =>
-                         (sc.Plate.Length == 0 || sc.Plate.Contains(x.NormText))
+            var norm_plates = sc.Plate.Select(ServerMonitor.NormalizePlate).ToList();
+            foreach (var plate in plates.Where(x => x.RefSerial == 0
+                         && (norm_plates.Count == 0 || norm_plates.Contains(x.NormText))
                          && (sc.Camera.Length == 0 || sc.Camera.Contains(x.ChannelId))
                          && (sc.Tag.Length == 0 || sc.Tag.Any(t => (x.TagsString ?? "").Split(',').Select(s => s.Trim()).Contains(t)))))
             {
@@ -90,12 +94,29 @@ namespace LPRService
             if (folder == null)
                 return "";
 
+            int w = (int)plate.FrameWidth, h = (int)plate.FrameHeight;
             var frame = ServerMonitor.GetFrame(engine, plate.Frame);
-            if (frame.Length == 0)
+            if (w == 0 || h == 0 || frame.Length < w * h * 3 / 2)
                 return "";
 
+            // RGB rows from the engine into the bitmap's BGR rows
+            var rgb = ServerMonitor.Yuv2Rgb(frame, (ulong)w, (ulong)h);
+            for (int i = 0; i < rgb.Length; i += 3)
+            {
+                var r = rgb[i];
+                rgb[i] = rgb[i + 2];
+                rgb[i + 2] = r;
+            }
+
             var path = Path.Combine(folder, $"{plate.PlateGroupUid}.jpg");
-            File.WriteAllBytes(path, frame);
+            using (var bmp = new Bitmap(w, h, PixelFormat.Format24bppRgb))
+            {
+                var data = bmp.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, bmp.PixelFormat);
+                for (int y = 0; y < h; y++)
+                    Marshal.Copy(rgb, y * w * 3, data.Scan0 + y * data.Stride, w * 3);
+                bmp.UnlockBits(data);
+                bmp.Save(path, ImageFormat.Jpeg);
+            }
             return plate.Thumbnail = path;
         }
 

@@ -255,7 +255,7 @@ namespace LPRService
                         unused_servers.Add(monitor);
                     }
 
-                    if (sv_cf.Reload)
+                    else if (configured_servers.Any(cs => cs.Uid == sv_cf.Uid && cs.Reload))
                     {
                         cf.RsetReloadState(sv_cf);
                         unused_servers.Add(monitor);
@@ -379,7 +379,11 @@ namespace LPRService
                 Thumbnail = thumbnail,
             };
 
-            DB.TagConfig.UseExternalOrCacheConnection(tag_dbc =>
+            var norm_plate = ServerMonitor.NormalizePlate(text);
+            eetc.Tags = DB.TagConfig.UseExternalOrCacheConnection(tag_dbc => tag_dbc.QueryEx(psql =>
+                psql.Select<DB.TagConfig>().Where(t => t.NormPlate == norm_plate).ReadAny())).Select(t => t.Tag).ToList();
+
+            dispatcher.Dispatch(cf.GetDbConfig(), tag_dbc =>
             {
                 tag_dbc.QueryEx(psql =>
                 {
@@ -442,6 +446,9 @@ namespace LPRService
                     }
                 });
             });
+
+            ServerMonitor.TriggerExternalEvent(engine, eetc);
+            _svc.DispatchToModules(new SimplePlate { Text = text, NormalizedText = norm_text, ChanelId = plate.ChannelId, Engine = engine, Time = plate.DateTime });
         }
 
         private void HandlePlateEnd(IntPtr engine, string json_text)

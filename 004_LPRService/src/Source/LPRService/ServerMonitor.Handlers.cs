@@ -65,5 +65,13 @@ namespace LPRService.Interop
 			}
 			UpdateSearchCriteria_(monitor);
 		}
+
+		// A frame of the engine (I420) as 24-bit RGB
+		public static byte[] Yuv2Rgb(byte[] yuv, ulong width, ulong height)
+		{
+			var rgb = new byte[width * height * 3];
+			_g.InvokeBuffer(yuv, (p_yuv, len_yuv) => _g.InvokeBuffer(rgb, (p_rgb, len_rgb) => Yuv2Rgb_(p_yuv, p_rgb, width, height)));
+			return rgb;
+		}
 	}
 }

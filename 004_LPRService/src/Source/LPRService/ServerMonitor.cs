@@ -359,6 +359,8 @@ namespace LPRService.Interop
 			_handlers_channels.Use(eg =>
 			{
 				log.Info((LF.Fmt)LF.Func_(_cf.Status));
+				foreach (var handler in eg)
+					handler(this, _channels.ToList());
 			});
 		}
 		#endregion
@@ -374,7 +376,7 @@ namespace LPRService.Interop
 				{
 					Uid = _cf.Uid,
 					Connected = false,
-					Status = _last_connection_error == 0 ? "Disconnected" : _g.W("Disconnected - {0}", ResolveHttpApiError(_last_connection_error)),
+					Status = value == 0 ? "Disconnected" : _g.W("Disconnected - {0}", ResolveHttpApiError(value)),
 				});
 
 				if (0 == _connection_error)

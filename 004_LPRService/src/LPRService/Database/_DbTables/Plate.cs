@@ -40,9 +40,25 @@ namespace LPRService.Database
             p.Insert(plate).ExecNonQuery();
         }
 
+        /// <summary>A reference (another reading of the group's plate) as a Plate row numbered after the group's rows.</summary>
         public static void InsertQuery(PSql p, RefInteropPlate reference)
         {
-            p.Insert(reference).ExecNonQuery();
+            var group_uid = reference.InteropPlate_PlateGroupUid;
+            InsertQuery(p, new Plate
+            {
+                Text = reference.Text,
+                NormText = reference.NormText,
+                Time = reference.Time,
+                Time2 = reference.Time2,
+                X = reference.Left,
+                Y = reference.Top,
+                W = reference.Right - reference.Left,
+                H = reference.Bottom - reference.Top,
+                RefSerial = p.Select<Plate>().Where(x => x.PlateGroupUid == group_uid).ReadAny().Count,
+                PlateGroupUid = group_uid,
+                ServiceId = reference.ServiceId,
+                LicenceId = reference.LicenceId,
+            });
         }
     }
 }
