@@ -45,11 +45,9 @@ namespace LPRService
                 return 0;
             }
 
-            var stop = new System.Threading.ManualResetEvent(false);
-            Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
             svc.Start();
-            Console.WriteLine($"LPR service listening on port {Static<AppConfig>.V().Port}; Ctrl+C stops it");
-            stop.WaitOne();
+            Console.WriteLine($"LPR service listening on port {Static<AppConfig>.V().Port}; Ctrl+C (SIGINT) or SIGTERM stops it");
+            Mono.Unix.UnixSignal.WaitAny(new[] { new Mono.Unix.UnixSignal(Mono.Unix.Native.Signum.SIGINT), new Mono.Unix.UnixSignal(Mono.Unix.Native.Signum.SIGTERM) });
             svc.Stop();
             return 0;
         }

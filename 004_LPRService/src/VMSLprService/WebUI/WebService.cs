@@ -27,7 +27,9 @@ namespace LPRService
             // Specify the URI to listen on.
             var config = new HttpSelfHostConfiguration($"http://0.0.0.0:{port}")
             {
-                MaxReceivedMessageSize = 100 * 1024 * 1024  // 100Mb
+                MaxReceivedMessageSize = 100 * 1024 * 1024,  // 100Mb
+                // Mono's listener holds a pool thread for each pending receive: the default (100 per CPU) starves the pool
+                MaxConcurrentRequests = 2
             };
 
             // Setup API/MVC route mapping.
