@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Threading;
-using Csc.Infrastructure.Annotations;
-using Csc.Infrastructure.Common;
-using Csc.Infrastructure.Setup;
+using Garvanex.Infrastructure.Annotations;
+using Garvanex.Infrastructure.Common;
+using Garvanex.Infrastructure.Setup;
 using InstallHelpers;
 using Install.Tests.Compatibility;
 using System.Windows;

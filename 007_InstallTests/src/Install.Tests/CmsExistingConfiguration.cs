@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Data.SQLite;
-using Csc.Infrastructure.Setup;
+using Garvanex.Infrastructure.Setup;
 
 namespace Install.Tests
 {

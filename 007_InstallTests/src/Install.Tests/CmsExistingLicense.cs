@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using Csc.Infrastructure.Setup;
+using Garvanex.Infrastructure.Setup;
 using IO = System.IO;
 using InstallHelpers;
 

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
-using Csc.Infrastructure.Annotations;
-using Csc.Infrastructure.Common;
-using Csc.Infrastructure.Setup;
+using Garvanex.Infrastructure.Annotations;
+using Garvanex.Infrastructure.Common;
+using Garvanex.Infrastructure.Setup;
 using Install.Tests.Compatibility;
 
 namespace Install.Tests

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
-using Csc.Infrastructure.Annotations;
-using Csc.Infrastructure.Setup;
+using Garvanex.Infrastructure.Annotations;
+using Garvanex.Infrastructure.Setup;
 
 
 namespace Install.Tests

@@ -1,4 +1,4 @@
-using Csc.Infrastructure.Setup;
+using Garvanex.Infrastructure.Setup;
 using InstallHelpers;
 using Microsoft.Win32;
 namespace Install.Tests

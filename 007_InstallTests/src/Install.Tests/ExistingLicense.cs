@@ -1,4 +1,4 @@
-using Csc.Infrastructure.Setup;
+using Garvanex.Infrastructure.Setup;
 
 
 namespace Install.Tests

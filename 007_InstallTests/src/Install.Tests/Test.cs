@@ -1,5 +1,5 @@
 using System;
-using Csc.Infrastructure.Setup;
+using Garvanex.Infrastructure.Setup;
 
 
 namespace Install.Tests
