@@ -85,13 +85,13 @@ namespace Install.Bootstrapper
         {
             if (handler == null)
                 return;
-            Bindings.Helpers.Send(_synchronizationContext, () => handler(this, e));
+            Garvanex.Infrastructure.Bindings.Helpers.Send(_synchronizationContext, () => handler(this, e));
         }
         void Post<TEventArgs>(EventHandler<TEventArgs> handler, TEventArgs e)
         {
             if (handler == null)
                 return;
-            Bindings.Helpers.Post(_synchronizationContext, () => handler(this, e));
+            Garvanex.Infrastructure.Bindings.Helpers.Post(_synchronizationContext, () => handler(this, e));
         }
     }
 }

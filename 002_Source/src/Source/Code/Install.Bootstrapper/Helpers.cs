@@ -3,7 +3,7 @@ using Garvanex.Infrastructure;
 using Garvanex.Infrastructure.Bindings;
 using Microsoft.Deployment.WindowsInstaller;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
-using Microsoft.Tools.WindowsInstallerXml.Bootstrapper.Engine;
+using static Microsoft.Tools.WindowsInstallerXml.Bootstrapper.Engine;
 using Install.Bootstrapper.SetupWizard;
 
 namespace Install.Bootstrapper

@@ -1,8 +1,8 @@
 namespace Install.LPRPackage
 {
-    using Csc.Infrastructure.Setup;
-    using Csc.Infrastructure.Utililities;
-    using Csc.Views.Wizards;
+    using Garvanex.Infrastructure.Setup;
+    using Garvanex.Infrastructure.Utililities;
+    using Garvanex.Views.Wizards;
     using Install.Bootstrapper;
     using Install.Bootstrapper.SetupWizard;
     using Install.Tests;
