@@ -194,8 +194,9 @@ namespace Garvanex.Views.Wizards
 		{
 			int previous = _index;
 			_index = index;
-			OnPropertyChanged(nameof(DisplayStep));
 			CurrentStep?.EnterDelegate?.Invoke(previous);
+			if (_index != index) return;
+			OnPropertyChanged(nameof(DisplayStep));
 			UpdateState();
 		}
 
