@@ -100,8 +100,9 @@ namespace Install.Bootstrapper.SetupWizard
 
         private TextBox Box(string text, int height)
         {
-            var box = new TextBox { Text = (text ?? "").ToUi(), Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Size = new Size(560, height) };
+            var box = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Size = new Size(560, height) };
             _content.Controls.Add(box);
+            box.Text = (text ?? "").ToUi();
             return box;
         }
 
