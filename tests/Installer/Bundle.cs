@@ -50,6 +50,8 @@ namespace Program.Tests.Installer
 		public void Dispose()
 		{
 			if (Exit.Wait(60000)) AppDomain.Unload(_domain);
+			foreach (var name in new[] { "BURN_STATE_FILE", "MONO_REGISTRY_PATH", "WINDOWS_VERSION", "WINDOWS_PRODUCT" })
+				Environment.SetEnvironmentVariable(name, null);
 		}
 
 		static string StartXvfb()

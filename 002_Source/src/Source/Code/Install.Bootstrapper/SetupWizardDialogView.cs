@@ -23,7 +23,6 @@ namespace Install.Bootstrapper.SetupWizard
         private readonly Button _cancel = new Button { Name = "cancel", Text = "Cancel", Location = new Point(510, 360) };
         private SetupWizardViewModel _viewModel;
         private object _shownStep;
-        private int _shownIndex;
         private Action _refresh;
 
         public SetupWizardDialogView()
@@ -67,10 +66,9 @@ namespace Install.Bootstrapper.SetupWizard
             Form form = FindForm();
             if (form != null) form.Text = _viewModel.Caption.ToUi();
             var step = _viewModel.CurrentStep;
-            if (!ReferenceEquals(_shownStep, step) || _shownIndex != _viewModel.CurrentStepIndex)
+            if (!ReferenceEquals(_shownStep, step))
             {
                 _shownStep = step;
-                _shownIndex = _viewModel.CurrentStepIndex;
                 _content.Controls.Clear();
                 _refresh = null;
                 if (step != null) ShowStep((SetupWizardStepViewKind)step.ViewKind);
