@@ -21,11 +21,10 @@ namespace Program.Tests.Installer
 		readonly AppDomain _domain;
 		public readonly Driver Ui;
 		public readonly Task<int> Exit;
-		public readonly string Folder, Log, State;
+		public readonly string Log, State;
 
 		public Bundle(string folder, string windows, string registryEdition, string registryType, string registryVersion, params string[] args)
 		{
-			Folder = folder;
 			Log = Path.Combine(folder, "bundle.log");
 			State = Path.Combine(folder, "bundle.state");
 			Environment.SetEnvironmentVariable("DISPLAY", Display.Value);
@@ -54,16 +53,18 @@ namespace Program.Tests.Installer
 				Environment.SetEnvironmentVariable(name, null);
 		}
 
+		/// <summary>Starts Xvfb on a free display; a shell ends it when this process ends.</summary>
 		static string StartXvfb()
 		{
-			for (int n = 150 + Process.GetCurrentProcess().Id % 300; ; n++)
+			int pid = Process.GetCurrentProcess().Id;
+			for (int n = 150 + pid % 300; ; n++)
 			{
-				if (File.Exists($"/tmp/.X11-unix/X{n}")) continue;
-				var xvfb = Process.Start(new ProcessStartInfo("Xvfb", $":{n} -screen 0 1024x768x24 -nolisten tcp") { UseShellExecute = false, RedirectStandardError = true });
-				Thread.Sleep(700);
-				if (xvfb.HasExited) continue;
-				AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { xvfb.Kill(); } catch { } };
-				return ":" + n;
+				string socket = $"/tmp/.X11-unix/X{n}";
+				if (File.Exists(socket) || File.Exists($"/tmp/.X{n}-lock")) continue;
+				Process.Start(new ProcessStartInfo("sh", $"-c \"Xvfb :{n} -screen 0 1024x768x24 -nolisten tcp 2>/dev/null & x=$!; " +
+					$"while kill -0 {pid} 2>/dev/null; do sleep 1; done; kill $x\"") { UseShellExecute = false });
+				for (int i = 0; i < 50 && !File.Exists(socket); i++) Thread.Sleep(100);
+				if (File.Exists(socket)) return ":" + n;
 			}
 		}
 	}
