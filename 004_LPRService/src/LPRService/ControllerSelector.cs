@@ -50,7 +50,7 @@ namespace LPRService
                         r["action"]     = "Maintenance";
                     }
 
-                    return c;
+                    return base.SelectController(request);
                 }
 
                 if (override_inplace)

@@ -274,7 +274,7 @@ namespace LPRService
             cf.ShowFrameMode = app_cf.LicenseInfo.IsUnlim;
 
             var mvm = CreateViewModel(cf);
-            mvm.Layout = "Layout_Alt.cshtml";
+            mvm.Layout = "LPRService.Views.Layout_Alt.cshtml";
             return CreateHtmlResponse(CreateHtmlResponse(Views.EditChannelForm.Name, mvm).Content.ReadAsStringAsync().Result, MimeType.Html);
         }
 
@@ -341,9 +341,10 @@ namespace LPRService
                     dbc.QueryEx(cmd => cmd.Select<TagConfig>().ReadAny(rdr => {
                         string row_str = new TagConfig(rdr).ToCsv();
                         byte[] row_data = System.Text.Encoding.UTF8.GetBytes(row_str);
-                        output_stream.WriteAsync(row_data, 0, row_data.Length);
+                        output_stream.Write(row_data, 0, row_data.Length);
                     }));
                 });
+                output_stream.Close();
             });
             response.Content.Headers.ContentType = new MediaTypeHeaderValue(ControllerBase.MimeTypeToString(MimeType.Csv));
             response.Content.Headers.ContentDisposition = new ContentDispositionHeaderValue("attachment") { FileName = "Export.csv" };
@@ -403,7 +404,7 @@ namespace LPRService
                 }
 
                 entries = dbc.QueryEx(sql_cmd => {
-                    sql_cmd.CommandText = sql_str + $" ORDER BY time_stamp DESC LIMIT {page*PAGESIZE},{PAGESIZE}";
+                    sql_cmd.CommandText = sql_str + $" ORDER BY time_stamp DESC LIMIT {(page-1)*PAGESIZE},{PAGESIZE}";
                     return sql_cmd.Select<InteropPlate>().ReadAnyConditional(x => !x.Inactive);
                 });
 
@@ -431,7 +432,8 @@ namespace LPRService
             return CreateHtmlResponse(Views.Results.Name, new ResultsData {
                     Plates = entries,
                     ChannelName = channel_cf.Name,
-                    ChannelId = channel_cf.Id
+                    ChannelId = channel_cf.Id,
+                    Query = Request.RequestUri.ParseQueryString()
             });
         }
 
@@ -496,7 +498,7 @@ namespace LPRService
 
             ServerMonitor.SetActivation(li.ActivationCode);
             RefreshLicense();
-            return CreateRedirectResponse("/html/License");
+            return CreateRedirectResponse("/html/Index");
         }
 
         [HttpGet]

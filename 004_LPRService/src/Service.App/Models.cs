@@ -15,6 +15,8 @@ namespace LPRService.Models
         public List<InteropPlate> Plates { get; set; }
         public string ChannelName { get; set; }
         public ulong ChannelId { get; set; }
+        /// <summary>The page's query (channel, server, filters, page), for the filter form and the page links</summary>
+        public System.Collections.Specialized.NameValueCollection Query { get; set; }
     }
 
     public class EmbeddedHtml
