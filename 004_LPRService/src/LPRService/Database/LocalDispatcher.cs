@@ -53,6 +53,19 @@ public class LocalDispatcher : DatabaseDispatcher
         else if (cf.Name == cfg.GetTagDbConfig().Name || cf.Name == cfg.GetTagCacheConfig().Name)
             upgrades = new TestImpl.TagsDbUpgrades();
 
-        upgrades?.Upgrade(new UpgradeContext(VendorSpecificQueryFactory.Create(cf.Driver), dbc, null));
+        if (upgrades == null)
+            return;
+
+        var txn = dbc.GetTransaction();
+        try
+        {
+            upgrades.Upgrade(new UpgradeContext(VendorSpecificQueryFactory.Create(cf.Driver), dbc, txn));
+            txn.Commit();
+        }
+        catch
+        {
+            txn.Rollback();
+            throw;
+        }
     }
 }
