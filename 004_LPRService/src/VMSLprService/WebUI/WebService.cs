@@ -53,15 +53,28 @@ namespace LPRService
             config.Filters.Add(new ControllerExceptionFilter(_svc_impl));
 
             // Open the HTTP Self-Hosted Server
+            // (Mono's channel listener now and then loses its first accept, a NullReferenceException: close, open again)
+            for (int attempt = 1; ; attempt++)
+            {
             _server = new HttpSelfHostServer(config);
 
             log.Info($"Starting http service on 0.0.0.0:{port}");
 
             var close = _server.OpenAsync();
-            Task.WaitAll(close);
+            try
+            {
+                Task.WaitAll(close);
 
             if (close.IsFaulted)    
                 throw new System.Exception("Connection failure", close.Exception);
+                break;
+            }
+            catch (System.AggregateException e) when (attempt < 5 && e.InnerException is System.NullReferenceException)
+            {
+                log.Warn(e.InnerException, "Opening the http service failed, once more");
+                _server.CloseAsync().ContinueWith(t => t.Exception).Wait();
+            }
+            }
         }
 
         public void
