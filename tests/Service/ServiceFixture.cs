@@ -25,6 +25,7 @@ namespace Program.Tests.Service
             "Contoso Systems", "Ralsavel License Plate Recognition", "Config.json");
         public AppConfig Config => Static<AppConfig>.V();
         public ushort Port { get; }
+        public readonly DateTime Started = DateTime.UtcNow;
 
         private readonly string _backup;
         private readonly FileStream _lock = new FileStream(Path.Combine(Path.GetTempPath(), "lpr-service-tests.lock"),

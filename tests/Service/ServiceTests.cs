@@ -29,7 +29,9 @@ namespace Program.Tests.Service
         {
             Assert.True(File.Exists(_f.ConfigPath));
             Assert.Equal(_f.Port, (int)JObject.Parse(File.ReadAllText(_f.ConfigPath))["Port"]);
-            Assert.NotEmpty(Directory.GetFiles(Path.Combine(ProductInfo.VendorDataPath, "logs")));
+            var log = Directory.GetFiles(Path.Combine(ProductInfo.VendorDataPath, "logs")).OrderBy(x => x).Last();
+            Assert.True(File.GetLastWriteTimeUtc(log) >= _f.Started.AddSeconds(-1));
+            Assert.Contains("No license", File.ReadAllText(log));
 
             var dispatcher = Static<LocalDispatcher>.V();
             Assert.Equal(8, dispatcher.Dispatch(_f.Config.GetDbConfig(), dbc => dbc.QueryEx(ServiceConfigQuery.GetDatabaseVersion)));
