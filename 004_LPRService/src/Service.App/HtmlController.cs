@@ -446,7 +446,7 @@ namespace LPRService
                 var guid = option ?? Guid.Empty;
 
                 var app_cf = Static<AppConfig>.V();
-                const string GET_DETAILS_SQL = "SELECT * FROM `{0}` WHERE `Id`={1}";
+                const string GET_DETAILS_SQL = "SELECT * FROM `{0}` WHERE `Id`='{1}'";
 
                 Static<LocalDispatcher>.V().Dispatch(app_cf.GetDbConfig(), dbc => {
                     ip = dbc.QueryEx(cmd => {
@@ -463,7 +463,7 @@ namespace LPRService
                         ip.TemplateName = "n/a";
 
                     ip.References = dbc.QueryEx(cmd => {
-                        string sql = $"SELECT * FROM `{ApplicationStorage.REFERENCES_TABLE_NAME}` WHERE `PlateId` = {guid} ORDER BY Id ASC";
+                        string sql = $"SELECT * FROM `{ApplicationStorage.REFERENCES_TABLE_NAME}` WHERE `PlateId` = '{guid}' ORDER BY Id ASC";
                         cmd.CommandText = sql;
 
                         return cmd.Select<RefInteropPlate>().ReadAny();

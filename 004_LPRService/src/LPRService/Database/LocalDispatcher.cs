@@ -42,6 +42,12 @@ public class LocalDispatcher : DatabaseDispatcher
         return new DbConnection<OdbcConnection>(this, cf, false, cs => new OdbcConnection($"Driver=SQLite3;Database={file}"));
     }
 
+    // The SQLite3 ODBC driver binds no GUID parameters: a Guid goes in as its text
+    public override System.Data.IDbDataParameter CreateParameter(PSql psql, object value)
+    {
+        return base.CreateParameter(psql, value is Guid && psql.Connection.Config.Driver == "sqlite" ? value.ToString() : value);
+    }
+
     protected override void FirstConnectionForConfig(DbConnection dbc, DbConfig cf)
     {
         log.Trace(LF.Func);

@@ -184,7 +184,7 @@ namespace DbProvider
                 return rdr.GetBoolean(pos);
 
             if (type == typeof(Guid))
-                return rdr.GetGuid(pos);
+                return rdr.GetValue(pos) is string text ? Guid.Parse(text) : rdr.GetGuid(pos); // SQLite keeps a Guid as text
 
             if (type == typeof(Single))
                 return (Single)rdr.GetFloat(pos);
