@@ -7,7 +7,7 @@ public class Proxy : MarshalByRefObject
 {
     Assembly GetAssembly(string path)
     {
-        return Assembly.Load(path);
+        return Assembly.LoadFrom(path);
     }
 
     public override object InitializeLifetimeService()

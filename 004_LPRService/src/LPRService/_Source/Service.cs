@@ -18,7 +18,7 @@ namespace LPRService
     /// The LPR service: loads the settings, opens the databases, the web UI and the recognition (LPRImpl).
     /// Runs as a console program by default, or as the service "LPRService" with --service (mono-service).
     /// </summary>
-    public class LPRService : ServiceBase, ILPRServiceImpl
+    public partial class LPRService : ServiceBase, ILPRServiceImpl
     {
         private static readonly Logger log = LogManager.GetCurrentClassLogger();
 
@@ -101,9 +101,10 @@ namespace LPRService
             lock (_sync)
             {
                 if (_razor == null)
-                    _razor = new RazorService(new EmbeddedResourceProvider(), Views.Compiled);
+                    _razor = new RazorService(this, Views.Compiled);
             }
 
+            StartModules();
             StartWebService();
             StartLPR();
         }
@@ -113,6 +114,7 @@ namespace LPRService
             log.Info($"{ProductInfo.ProductName} stopping");
             StopLPR();
             StopWebService();
+            StopModules();
             Static<LocalDispatcher>.V().Dispose();
             LogManager.Flush();
         }
@@ -148,11 +150,6 @@ namespace LPRService
             StartLPR();
         }
 
-        public void DispatchToModules(SimplePlate sp)
-        {
-            log.Trace(LF.Func);
-        }
-
         public void StartWebService()
         {
             lock (_sync)
@@ -169,13 +166,6 @@ namespace LPRService
         }
 
         public string GetInitState() => _init_state;
-
-        public string GetModuleIndexEmbedded(string mn) => "";
-
-        public void ForwardPostDataToModule(string mn, string key, string data)
-        {
-            log.Trace(LF.Func);
-        }
 
         public RazorService GetRazorService() => _razor;
 
