@@ -14,7 +14,8 @@ namespace Program.Tests.Service
     /// <summary>
     /// Starts the LPR service once, in-process (AppConfig is a process-wide singleton), on a free port, with its
     /// databases and frame archive in a temporary folder; the Config.json it writes replaces the machine's for the run
-    /// and the machine's is put back afterwards. Shared by every test class of the collection "Service".
+    /// and the machine's is put back afterwards. Shared by every test class of the collection "Service". Config.json is
+    /// machine-wide, so a lock file keeps test runs of other work trees out until this one is done.
     /// </summary>
     public class ServiceFixture : IDisposable
     {
@@ -26,9 +27,13 @@ namespace Program.Tests.Service
         public ushort Port { get; }
 
         private readonly string _backup;
+        private readonly FileStream _lock = new FileStream(Path.Combine(Path.GetTempPath(), "lpr-service-tests.lock"),
+            FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
 
         public ServiceFixture()
         {
+            while (!TryLock())
+                System.Threading.Thread.Sleep(250);
             Directory.CreateDirectory(Folder);
             if (File.Exists(ConfigPath))
             {
@@ -62,6 +67,19 @@ namespace Program.Tests.Service
             }
         }
 
+        private bool TryLock()
+        {
+            try
+            {
+                _lock.Lock(0, 1);
+                return true;
+            }
+            catch (IOException)
+            {
+                return false;
+            }
+        }
+
         public string Text(HttpResponseMessage response) => response.Content.ReadAsStringAsync().Result;
 
         public void Dispose()
@@ -71,6 +89,7 @@ namespace Program.Tests.Service
             if (_backup != null)
                 File.Move(_backup, ConfigPath);
             Directory.Delete(Folder, true);
+            _lock.Dispose();
         }
     }
 
