@@ -62,6 +62,12 @@ namespace Program.Tests.Modules
         }
 
         [Fact]
+        public void AnEventAModuleTriggersGoesToTheEngine()
+        {
+            _f.Service.ForwardPostDataToModule("ProbeModule", "event", "AB123");
+        }
+
+        [Fact]
         public void AModuleNotLoadedIsAnError()
         {
             Assert.Throws<KeyNotFoundException>(() => _f.Service.ForwardPostDataToModule("NoSuchModule", "key", "data"));

@@ -2,10 +2,12 @@ using System;
 using System.IO;
 using LPRService.Shared;
 
-/// <summary>A module of the tests: notes each call it gets, a line each, in the file PostData("file", path) names</summary>
+/// <summary>A module of the tests: notes each call it gets, a line each, in the file PostData("file", path) names;
+/// PostData("event", text) triggers an event through its owner</summary>
 public class ProbeModule : MarshalByRefObject, IModule
 {
     private string _file;
+    private IModuleOwner _owner;
 
     public override object InitializeLifetimeService() => null;
 
@@ -15,7 +17,7 @@ public class ProbeModule : MarshalByRefObject, IModule
             File.AppendAllText(_file, line + "\n");
     }
 
-    public void Start(IModuleOwner owner) { }
+    public void Start(IModuleOwner owner) => _owner = owner;
 
     public void Stop() => Note("Stop");
 
@@ -27,6 +29,8 @@ public class ProbeModule : MarshalByRefObject, IModule
 
     public void PostData(string key, string data)
     {
+        if (key == "event")
+            _owner.TriggerEvent(IntPtr.Zero, new ExternalEventTriggerConfig { Text = data, Tags = new[] { "tag" } });
         if (key == "file")
             _file = data;
         Note($"PostData {key} {data}");

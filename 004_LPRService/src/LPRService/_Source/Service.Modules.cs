@@ -105,7 +105,9 @@ namespace LPRService
             GetModule(mn).PostData(key, data);
         }
 
-        public void TriggerEvent(IntPtr engine, ExternalEventTriggerConfig eetc) => Interop.ServerMonitor.TriggerExternalEvent(engine, eetc);
+        /// <summary>The event (a proxy of the module's AppDomain, which Json.NET's compiled getters cannot read) goes to the engine as a local copy</summary>
+        public void TriggerEvent(IntPtr engine, ExternalEventTriggerConfig eetc) => Interop.ServerMonitor.TriggerExternalEvent(engine,
+            new ExternalEventTriggerConfig { Text = eetc.Text, NormText = eetc.NormText, Time = eetc.Time, Tags = eetc.Tags, Thumbnail = eetc.Thumbnail });
 
         public IRazor GetRazorInterface() => _razor;
 
