@@ -50,6 +50,8 @@ namespace LPRService
                 Thread.CurrentPrincipal = principal;
                 request.GetRequestContext().Principal = principal;
             }
+            else
+                request.GetRequestContext().Principal = null; // not the principal a pool thread kept from an earlier request
 
             var response = await base.SendAsync(request, token);
             if (response.StatusCode == HttpStatusCode.Unauthorized)
