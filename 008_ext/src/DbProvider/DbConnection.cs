@@ -37,6 +37,8 @@ namespace DbProvider
             _config = cf;
             Connection = CreateConnection(cf);
             Connection.Open();
+            if (cf?.Driver == "mariadb-odbc")
+                GetConfiguredCommand(null); // the session's ANSI_QUOTES, for the plain commands (CREATE TABLE...) too
         }
 
         public void Dispose()
@@ -73,10 +75,10 @@ namespace DbProvider
         private IDbCommand GetConfiguredCommand(IDbTransaction txn)
         {
             var cmd = GetPlainCommand();
-            if (Config.Driver == "sqlite")
-                return cmd;
             if (txn != null)
                 cmd.Transaction = txn;
+            if (Config.Driver == "sqlite")
+                return cmd;
 
             cmd.ExecNonQuery($"USE {Config.Database};");
 
@@ -186,7 +188,7 @@ namespace DbProvider
         private static long GetOffset(long page)
         {
             var o = (page - 1) * _per_page;
-            return o > 0 ? o - 1 : o;
+            return o;
         }
 
         public List<T> SelectResolvedSubset_V2<T>(long page, PSql<T> p) where T : DatabaseTable<T>
