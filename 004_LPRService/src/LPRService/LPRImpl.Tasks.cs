@@ -21,10 +21,31 @@ namespace LPRService
         {
             log.Trace(LF.Func);
 
-            if (Static<AppConfig>.V().TagImportConfigured)
-                ThreadPool.QueueUserWorkItem(EngineStart);
+            ThreadPool.QueueUserWorkItem(_ =>
+            {
+                try
+                {
+                    UpdateInstanceConfig();
+                    // LPRImport hands the external tags over IPC (WaitForTask)
+                    if (Static<AppConfig>.V().TagImportConfigured)
+                    {
+                        EngineStart(null);
+                        if (_ewh.WaitOne(TimeSpan.FromMinutes(1)))
+                        {
+                            List<DB.TagConfig> tags;
+                            lock (_sync)
+                                tags = _imported_tags;
+                            DB.TagConfig.UpdateTagsDb(tags, true);
+                        }
+                    }
+                }
+                catch (Exception e)
+                {
+                    log.Warn(e, "Tag import failed");
+                }
 
-            ThreadPool.QueueUserWorkItem(_ => RefreshTagsCache());
+                RefreshTagsCache();
+            });
         }
 
         void RefreshTagsCache()
@@ -50,15 +71,6 @@ namespace LPRService
         void MaybeReconnect(object state)
         {
             log.Trace(LF.Func);
-
-            if (_ewh.WaitOne(0))
-            {
-                List<DB.TagConfig> tags;
-                lock (_sync)
-                    tags = _imported_tags;
-                DB.TagConfig.UpdateTagsDb(tags, true);
-                RefreshTagsCache();
-            }
 
             foreach (var monitor in GetMonitors().Where(m => !m.Connected))
                 monitor.Connect();

@@ -343,7 +343,7 @@ namespace LPRService
                 RedirectStandardError = false,
                 RedirectStandardInput = false,
                 RedirectStandardOutput = false,
-                FileName = "LPRImport",
+                FileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LPRImport.exe"),
                 Arguments = _ipc_port.ToString(),
             };
 

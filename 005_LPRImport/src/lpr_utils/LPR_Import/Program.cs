@@ -72,6 +72,9 @@ namespace LPRImport
             catch (Exception e) { Ext.LogWith(LF.Ex_(e), Stub); import_failed = true; }
             finally { db_dispatcher.DisposeByConfig(import_db_conf); }
 
+            if (import_failed)
+                Environment.Exit(1);
+
             using (var ipc = new IPC_Client<LPRService.Interfaces.IWhatever>(service_port, "/lpr2_import"))
             {
                 ipc.ExecuteCommand(i => i.WaitForTask(imported));
