@@ -97,6 +97,8 @@ namespace DbProvider
 
         public virtual IDbDataParameter CreateParameter(PSql psql, object value)
         {
+            if (value is Guid guid && psql.Connection?.Config?.Driver == "mariadb-odbc") // a BINARY(16) column there
+                return new OdbcParameter("?", OdbcType.Binary) { Value = guid.ToByteArray() };
             return new OdbcParameter("?", value) { OdbcType = DecectOdbcType(value) };
         }
 

@@ -184,7 +184,7 @@ namespace DbProvider
                 return rdr.GetBoolean(pos);
 
             if (type == typeof(Guid))
-                return rdr.GetGuid(pos);
+                return rdr.GetValue(pos) is byte[] guid ? new Guid(guid) : rdr.GetGuid(pos);
 
             if (type == typeof(Single))
                 return (Single)rdr.GetFloat(pos);
