@@ -52,7 +52,11 @@ namespace Program.Tests.Import
             Sql("DROP TABLE IF EXISTS tags", "CREATE TABLE tags(plate TEXT, tag TEXT, c1 TEXT, c2 TEXT)");
         }
 
-        public void Dispose() => Settings("");
+        public void Dispose()
+        {
+            Settings("");
+            Static<LocalDispatcher>.V().Dispatch(_f.Config.GetTagDbConfig(), dbc => dbc.QueryEx(p => p.Delete<TagConfig>().ExecNonQuery()));
+        }
 
         void Sql(params string[] statements)
         {
@@ -176,6 +180,20 @@ namespace Program.Tests.Import
                 cf.TagsDatabaseConnectionString = sqlite_tags;
                 cf.TagsDatabaseUser = cf.TagsDatabasePassword = "";
             }
+        }
+
+        [Fact]
+        public void TheTagsPageAndTheExportShowTheImportedTags()
+        {
+            Sql("INSERT INTO tags VALUES ('gh 89', 'white', 'c, one', 'two')");
+            Settings("SELECT plate, tag, c1, c2 FROM tags");
+            using (StartImport())
+                WaitForCache("GH 89|white");
+
+            var page = _f.Text(_f.Get("/html/Tags"));
+            Assert.Contains("Read-only", page);
+            Assert.Contains("<td>GH 89</td><td>white</td><td>c, one</td><td>two</td>", page);
+            Assert.Equal("GH 89,white,\"c, one\",two\n", _f.Text(_f.Get("/html/ExportTags")));
         }
     }
 }
