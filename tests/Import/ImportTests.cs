@@ -194,6 +194,20 @@ namespace Program.Tests.Import
             Assert.Contains("Read-only", page);
             Assert.Contains("<td>GH 89</td><td>white</td><td>c, one</td><td>two</td>", page);
             Assert.Equal("GH 89,white,\"c, one\",two\n", _f.Text(_f.Get("/html/ExportTags")));
+
+            // the tags database out of reach: the export reads the tag cache
+            var tags_db = _f.Config.TagsDatabaseConnectionString;
+            _f.Config.TagsDatabaseDriver = "mariadb-odbc";
+            _f.Config.TagsDatabaseConnectionString = "DSN=lpr_test_no_such_dsn";
+            try
+            {
+                Assert.Equal("GH 89,white,\"c, one\",two\n", _f.Text(_f.Get("/html/ExportTags")));
+            }
+            finally
+            {
+                _f.Config.TagsDatabaseDriver = "sqlite";
+                _f.Config.TagsDatabaseConnectionString = tags_db;
+            }
         }
     }
 }
