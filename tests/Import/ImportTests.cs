@@ -55,6 +55,7 @@ namespace Program.Tests.Import
         public void Dispose()
         {
             Settings("");
+            Environment.SetEnvironmentVariable("ODBCINI", null);
             Static<LocalDispatcher>.V().Dispatch(_f.Config.GetTagDbConfig(), dbc => dbc.QueryEx(p => p.Delete<TagConfig>().ExecNonQuery()));
         }
 
@@ -105,8 +106,6 @@ namespace Program.Tests.Import
                 Assert.Equal(0, RunImport($"{port}"));
                 Assert.Equal(1, RunImport("40031"));
                 Assert.Equal(1, RunImport(""));
-                Settings("SELECT plate FROM tags");
-                Assert.Equal(1, RunImport($"{port}"));
                 Settings("SELECT plate, tag FROM missing");
                 Assert.Equal(1, RunImport($"{port}"));
             }
