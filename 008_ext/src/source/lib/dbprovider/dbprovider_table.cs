@@ -184,7 +184,7 @@ namespace DbProvider
                 return rdr.GetBoolean(pos);
 
             if (type == typeof(Guid))
-                return rdr.GetValue(pos) is string text ? Guid.Parse(text) : rdr.GetGuid(pos); // SQLite keeps a Guid as text
+                return rdr.GetValue(pos) is string text ? Guid.Parse(text) : rdr.GetValue(pos) is byte[] guid ? new Guid(guid) : rdr.GetGuid(pos); // SQLite keeps a Guid as text, MariaDB as BINARY(16)
 
             if (type == typeof(Single))
                 return (Single)rdr.GetFloat(pos);
