@@ -18,7 +18,7 @@ namespace LPRService
     /// The LPR service: loads the settings, opens the databases, the web UI and the recognition (LPRImpl).
     /// Runs as a console program by default, or as the service "LPRService" with --service (mono-service).
     /// </summary>
-    public class LPRService : ServiceBase, ILPRServiceImpl
+    public partial class LPRService : ServiceBase, ILPRServiceImpl
     {
         private static readonly Logger log = LogManager.GetCurrentClassLogger();
 
@@ -99,9 +99,10 @@ namespace LPRService
             lock (_sync)
             {
                 if (_razor == null)
-                    _razor = new RazorService(new EmbeddedResourceProvider(), Views.Compiled);
+                    _razor = new RazorService(this, Views.Compiled);
             }
 
+            StartModules();
             StartWebService();
             StartLPR();
         }
@@ -111,6 +112,7 @@ namespace LPRService
             log.Info($"{ProductInfo.ProductName} stopping");
             StopLPR();
             StopWebService();
+            StopModules();
             Static<LocalDispatcher>.V().Dispose();
             LogManager.Flush();
         }
@@ -146,11 +148,6 @@ namespace LPRService
             StartLPR();
         }
 
-        public void DispatchToModules(SimplePlate sp)
-        {
-            log.Trace(LF.Func);
-        }
-
         public void StartWebService()
         {
             lock (_sync)
@@ -167,13 +164,6 @@ namespace LPRService
         }
 
         public string GetInitState() => _init_state;
-
-        public string GetModuleIndexEmbedded(string mn) => "";
-
-        public void ForwardPostDataToModule(string mn, string key, string data)
-        {
-            log.Trace(LF.Func);
-        }
 
         public RazorService GetRazorService() => _razor;
 
