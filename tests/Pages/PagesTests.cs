@@ -45,7 +45,9 @@ namespace Program.Tests.Pages
 
         void Until(Func<bool> condition)
         {
-            for (int i = 0; i < 100 && !condition(); i++)
+            // the settings are saved with a delay, and may be read while written
+            Func<bool> holds = () => { try { return condition(); } catch (Exception) { return false; } };
+            for (int i = 0; i < 100 && !holds(); i++)
                 Thread.Sleep(100);
             Assert.True(condition(), File.ReadAllText(_f.ConfigPath));
         }
