@@ -242,20 +242,16 @@ namespace BurnEngine
 
 		public int FormatString(string wzIn, StringBuilder wzOut, ref int pcchOut)
 		{
-			string text = Format(wzIn);
-			if (pcchOut <= text.Length)
-			{
-				pcchOut = text.Length + 1;
-				return E_MOREDATA;
-			}
-			wzOut.Clear().Append(text);
-			pcchOut = text.Length;
-			return 0;
+			return PutString(Format(wzIn), wzOut, ref pcchOut);
 		}
 
 		public int EscapeString(string wzIn, StringBuilder wzOut, ref int pcchOut)
 		{
-			string text = Regex.Replace(wzIn ?? "", @"[\[\]{}]", m => "[\\" + m.Value + "]");
+			return PutString(Regex.Replace(wzIn ?? "", @"[\[\]{}]", m => "[\\" + m.Value + "]"), wzOut, ref pcchOut);
+		}
+
+		static int PutString(string text, StringBuilder wzOut, ref int pcchOut)
+		{
 			if (pcchOut <= text.Length)
 			{
 				pcchOut = text.Length + 1;
