@@ -68,8 +68,11 @@ namespace Program.Tests.Pipeline
             System.Threading.Thread.Sleep(500); // the delayed save and reload of these changes is over before the next test
             ((IDisposable)_impl).Dispose();
             TagConfig.UpdateTagsDb(new TagConfig[0], true);
-            Db(p => { p.Delete<Plate>().ExecNonQuery(); p.Delete<InteropPlate>().ExecNonQuery(); p.Delete<RefInteropPlate>().ExecNonQuery(); return 0; });
+            DeletePlates();
         }
+
+        void DeletePlates() =>
+            Db(p => { p.Delete<RefInteropPlate>().ExecNonQuery(); p.Delete<InteropPlate>().ExecNonQuery(); p.Delete<Plate>().ExecNonQuery(); return 0; });
 
         static string Fire(ServerMonitor m, int kind, string json, double from = 0, double to = 0)
         {
@@ -197,22 +200,42 @@ namespace Program.Tests.Pipeline
             Assert.Contains($"<td>2</td><td>Cam 2</td><td>{uid}</td><td>inactive</td>", page);
         }
 
-        [Fact]
-        public void AStoredPlateIsOnTheResultsPageOfItsChannelAndOnItsDetailsPage()
+        // the recognition database on SQLite (the fixture's) and on the test MariaDB, where Guid columns are BINARY(16); its own
+        // database there, as the tags tests keep lpr_test and both make a TagConfig table
+        [Theory]
+        [InlineData(null)]
+        [InlineData("DSN=lpr_test_mariadb;Database=lpr_test_recognition")]
+        public void AStoredPlateIsOnTheResultsPageOfItsChannelAndOnItsDetailsPage(string mariadb)
         {
-            var m = AddServer("R", "127.0.0.1", 4, 5);
-            var group = Guid.NewGuid();
-            Fire(m, 0, PlateJson(group, "E555EE", "E555EE", 4, DateTime.Now));
+            var sqlite = _f.Config.DatabaseConnectionString;
+            if (mariadb != null)
+            {
+                _f.Config.DatabaseDriver = "mariadb-odbc";
+                _f.Config.DatabaseConnectionString = mariadb;
+                _f.Config.DatabaseUser = _f.Config.DatabasePassword = "lpr";
+            }
+            try
+            {
+                var m = AddServer("R", "127.0.0.1", 4, 5);
+                var group = Guid.NewGuid();
+                Fire(m, 0, PlateJson(group, "E555EE", "E555EE", 4, DateTime.Now));
 
-            var uid = Server("R").Uid;
-            var results = _f.Text(_f.Get($"/html/Results?channel=4&server={uid}"));
-            Assert.Contains($"<a href=\"/html/Details/{group}\">E555EE</a>", results);
-            Assert.DoesNotContain("E555EE", _f.Text(_f.Get($"/html/Results?channel=5&server={uid}")));
+                var uid = Server("R").Uid;
+                var results = _f.Text(_f.Get($"/html/Results?channel=4&server={uid}"));
+                Assert.Contains($"<a href=\"/html/Details/{group}\">E555EE</a>", results);
+                Assert.DoesNotContain("E555EE", _f.Text(_f.Get($"/html/Results?channel=5&server={uid}")));
 
-            var details = _f.Text(_f.Get($"/html/Details/{group}"));
-            Assert.Contains("<h1>Plate E555EE</h1>", details);
-            Assert.Contains("10, 20 - 110, 50 in 64 x 48", details);
-            Assert.Contains("<td>E555EE</td><td>0</td>", details);
+                var details = _f.Text(_f.Get($"/html/Details/{group}"));
+                Assert.Contains("<h1>Plate E555EE</h1>", details);
+                Assert.Contains("10, 20 - 110, 50 in 64 x 48", details);
+                Assert.Contains("<td>E555EE</td><td>0</td>", details);
+            }
+            finally
+            {
+                DeletePlates();
+                _f.Config.DatabaseDriver = "sqlite";
+                _f.Config.DatabaseConnectionString = sqlite;
+            }
         }
 
         [Fact]

@@ -446,12 +446,13 @@ namespace LPRService
                 var guid = option ?? Guid.Empty;
 
                 var app_cf = Static<AppConfig>.V();
-                const string GET_DETAILS_SQL = "SELECT * FROM `{0}` WHERE `Id`='{1}'";
+                const string GET_DETAILS_SQL = "SELECT * FROM `{0}` WHERE `Id`={1}";
 
                 Static<LocalDispatcher>.V().Dispatch(app_cf.GetDbConfig(), dbc => {
                     ip = dbc.QueryEx(cmd => {
-                        cmd.CommandText = string.Format(GET_DETAILS_SQL, ApplicationStorage.RESULTS_VIEW_NAME, guid);
-                        return cmd.Select<InteropPlate>().ReadFirstOrDefault();
+                        var select = cmd.Select<InteropPlate>();
+                        cmd.CommandText = string.Format(GET_DETAILS_SQL, ApplicationStorage.RESULTS_VIEW_NAME, select.BindParameter(guid));
+                        return select.ReadFirstOrDefault();
                     });
                     if (ip == null)
                         return;
@@ -463,10 +464,11 @@ namespace LPRService
                         ip.TemplateName = "n/a";
 
                     ip.References = dbc.QueryEx(cmd => {
-                        string sql = $"SELECT * FROM `{ApplicationStorage.REFERENCES_TABLE_NAME}` WHERE `PlateId` = '{guid}' ORDER BY Id ASC";
+                        var select = cmd.Select<RefInteropPlate>();
+                        string sql = $"SELECT * FROM `{ApplicationStorage.REFERENCES_TABLE_NAME}` WHERE `PlateId` = {select.BindParameter(guid)} ORDER BY Id ASC";
                         cmd.CommandText = sql;
 
-                        return cmd.Select<RefInteropPlate>().ReadAny();
+                        return select.ReadAny();
                     });
 
                     foreach (var referenceInteropPlate in ip.References)
