@@ -40,8 +40,8 @@ namespace Install.Bootstrapper
 
         private void _bootstrapper_PlanComplete(object sender, PlanCompleteEventArgs e)
         {
-            _waitHandle.Set();
             Status = e.Status;
+            _waitHandle.Set();
         }
 
         public void Apply()
@@ -55,8 +55,8 @@ namespace Install.Bootstrapper
 
         private void _bootstrapper_ApplyComplete(object sender, ApplyCompleteEventArgs e)
         {
-            _waitHandle.Set();
             Status = e.Status;
+            _waitHandle.Set();
         }
     }
 }

@@ -1302,7 +1302,7 @@ namespace Install.Bootstrapper
 			}
 			if (InstalledPackageInfo == null && package.IsInstalled)
 			{
-				InstalledPackageInfo = new PackageInfo { MsiVersion = package.InstalledVersion, Edition = PackageInfo.Edition, Platform = PackageInfo.Platform };
+				InstalledPackageInfo = new PackageInfo { MsiVersion = package.InstalledVersion, Edition = PackageInfo.Edition, PackageType = PackageInfo.PackageType, Platform = PackageInfo.Platform };
 
 			}
 			else if (InstalledPackageInfo == null && package.State == PackageState.Present)
