@@ -15,7 +15,7 @@ namespace Program.Tests.Db
             {
                 var c1 = dd.Dispatch(a, dbc => dbc);
                 Assert.Same(c1, dd.Dispatch(a, dbc => dbc));
-                Assert.Same(c1, dd.Dispatch(new DbConfig { Name = "a", Driver = "sqlite", Database = a.Database }, dbc => dbc));
+                Assert.Same(c1, dd.Dispatch(new DbConfig { Name = "a", Driver = "sqlite", Database = a.Database, Password = null }, dbc => dbc));
                 var c2 = dd.Dispatch(b, dbc => dbc);
                 Assert.NotSame(c1, c2);
                 Assert.Equal(2, dd.FirstConnections);

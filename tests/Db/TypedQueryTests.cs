@@ -60,6 +60,18 @@ namespace Program.Tests.Db
                     });
                     Assert.Equal(Enumerable.Range(1, 5).Reverse(), Known(dbc.SelectSubset<DbtPlate>(2)));
 
+                    uc.CreateTable<DbtTag>(true);
+                    dbc.QueryEx(p =>
+                    {
+                        foreach (var plate in new[] { "P3", "P4", "P5" })
+                            p.Insert(new DbtTag { Plate = plate, Tag = plate == "P3" ? "vip" : "x" }).ExecNonQuery();
+                        // both tables have a Tag column: the join's conditions name theirs by table
+                        Assert.Equal(new[] { 3, 4 }, Known(p.Select<DbtPlate>().InnerJoin<DbtTag, DbtPlate>((t, x) => t.Plate == x.Text)
+                            .Where((t, x) => t.Tag == "vip").Or((t, x) => x.Tag == "even").To<DbtPlate>().ReadAny()));
+                        Assert.Equal(new[] { 7 }, Known(p.Select<DbtPlate>().Where(x => x.Text.lower() == "p7").ReadAny()));
+                        Assert.Equal(new[] { 22, 24 }, Known(p.Select<DbtPlate>().Where(x => x.Tag.upper() == "EVEN").AndWhere(x => x.Known > 20).ReadAny()));
+                    });
+
                     dbc.QueryEx(p =>
                     {
                         Assert.Equal("No results", Assert.Throws<InvalidOperationException>(() => p.Select<DbtPlate>().Where(x => x.Known > 25).ReadSingle()).Message);

@@ -28,6 +28,10 @@ namespace Program.Tests.Db
         public string Text { get; set; }
         [DbColumn]
         public Guid PlateGroupUid { get; set; }
+        [DbColumn]
+        public bool Flag { get; set; }
+        [DbColumn(NotNull = true)]
+        public byte[] Image { get; set; }
         public override Expression<Func<object>> KeyExpression => () => DbtVendorId;
     }
 
@@ -51,6 +55,13 @@ namespace Program.Tests.Db
                         Assert.False(uc.CheckTableExists<DbtVendor>());
                         uc.CreateTable<DbtVendor>(true);
                         Assert.True(uc.CheckTableExists<DbtVendor>());
+                        // a Bool column and an image past 64 KiB read back whole
+                        var image = driver == "sqlite" ? "zeroblob(70000)" : driver == "postgres" ? "decode(repeat('00', 70000), 'hex')" : "REPEAT(CHAR(0), 70000)";
+                        dbc.Query(cmd => cmd.ExecNonQuery($"INSERT INTO \"DbtVendor\" (\"DbtVendorId\", \"ServiceId\", \"ChannelId\", \"Time\", \"Time2\", \"PlateGroupUid\", \"Flag\", \"Image\") VALUES (1, 1, 2, 0, 0, {(driver == "mariadb-odbc" ? "REPEAT(CHAR(0), 16)" : $"'{Guid.Empty}'")}, {(driver == "postgres" ? "TRUE" : "1")}, {image})"));
+                        DbtVendor row = null;
+                        dbc.Query(cmd => { cmd.CommandText = "SELECT * FROM \"DbtVendor\""; using (var rdr = cmd.ExecuteReader()) { rdr.Read(); row = new DbtVendor(rdr); } });
+                        Assert.True(row.Flag);
+                        Assert.Equal(70000, row.Image.Length);
                     }
                     finally { drop(); }
                 });
@@ -61,7 +72,7 @@ namespace Program.Tests.Db
         {
             var sql = VendorSpecificQueryFactory.Create("mssql").TableCreateCommand(DatabaseTable<DbtVendor>.TableName, DatabaseTable<DbtVendor>.GetColumns());
             Assert.Equal("CREATE TABLE \"DbtVendor\" ( \"DbtVendorId\" BIGINT NOT NULL IDENTITY(0,1) CONSTRAINT PK_DbtVendorId PRIMARY KEY ,\"ServiceId\" INTEGER"
-                + " ,\"ChannelId\" INTEGER ,\"Time\" DOUBLE PRECISION ,\"Time2\" BIGINT ,\"Text\" TEXT ,\"PlateGroupUid\" UNIQUEIDENTIFIER );", Regex.Replace(sql, @"\s+", " "));
+                + " ,\"ChannelId\" INTEGER ,\"Time\" DOUBLE PRECISION ,\"Time2\" BIGINT ,\"Text\" TEXT ,\"PlateGroupUid\" UNIQUEIDENTIFIER ,\"Flag\" BIT ,\"Image\" VARBINARY(MAX) );", Regex.Replace(sql, @"\s+", " "));
         }
     }
 }

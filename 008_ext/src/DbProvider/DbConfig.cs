@@ -32,7 +32,7 @@ namespace DbProvider
                     return _override;
 
                 return String.Join(";", _map
-                    .Where(x => _ExcludedFields.Contains(x.Key) == false && !string.IsNullOrWhiteSpace(x.Value.ToString()))
+                    .Where(x => _ExcludedFields.Contains(x.Key) == false && !string.IsNullOrWhiteSpace(x.Value?.ToString()))
                     .Select(x => $"{KeyName(x.Key)}={x.Value}"));
             }
         }

@@ -464,13 +464,13 @@ namespace DbProvider
         public static PSql<T, V> Or<T, V>(this PSql<T, V> psql, Expression<Func<T, V, object>> expr)
             where T : DatabaseTable, new() where V : DatabaseTable
         {
-            AndOrImpl(psql, expr, Sql.Or);
+            AndOrImpl(psql, expr, Sql.Or, "=", ExprProcessor.ColumnFormat.FullName);
             return psql;
         }
         public static PSql<T, V> Or<T, V>(this PSql<T, V> psql, String op, Expression<Func<T, V, object>> expr)
             where T : DatabaseTable, new() where V : DatabaseTable
         {
-            AndOrImpl(psql, expr, Sql.Or, op);
+            AndOrImpl(psql, expr, Sql.Or, op, ExprProcessor.ColumnFormat.FullName);
             return psql;
         }
         #endregion "Conditionals"

@@ -100,10 +100,11 @@ namespace DbProvider
                 case DbFieldType.SmallSerial: return "SMALLINT";
                 case DbFieldType.Serial: return "INTEGER";
                 case DbFieldType.BigSerial: return "BIGINT"; 
+                case DbFieldType.Bool: return "BOOLEAN";
                 case DbFieldType.Text: return "TEXT";
                 case DbFieldType.Uuid: return "BINARY(16)"; //MARIADB does not have native Uuid implementation
                 case DbFieldType.Timestamp: return "TIMESTAMP";
-                case DbFieldType.ByteChunk: return "BYTEA";
+                case DbFieldType.ByteChunk: return "LONGBLOB";
                 case DbFieldType.Float: return "REAL";
                 case DbFieldType.Double: return "DOUBLE PRECISION";
                 default: throw new ArgumentOutOfRangeException();

@@ -59,10 +59,11 @@ namespace DbProvider
                 case DbFieldType.SmallSerial: return "SMALLINT";
                 case DbFieldType.Serial: return "INTEGER";
                 case DbFieldType.BigSerial: return "BIGINT"; 
+                case DbFieldType.Bool: return "BIT";
                 case DbFieldType.Text: return "TEXT";
                 case DbFieldType.Uuid: return "UNIQUEIDENTIFIER";
                 case DbFieldType.Timestamp: return "TIMESTAMP";
-                case DbFieldType.ByteChunk: return "BYTEA";
+                case DbFieldType.ByteChunk: return "VARBINARY(MAX)";
                 case DbFieldType.Float: return "REAL";
                 case DbFieldType.Double: return "DOUBLE PRECISION";
                 default: throw new ArgumentOutOfRangeException();

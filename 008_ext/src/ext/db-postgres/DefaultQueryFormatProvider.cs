@@ -76,6 +76,7 @@ namespace DbProvider
                 case DbFieldType.SmallSerial: return "SMALLINT";
                 case DbFieldType.Serial: return "INTEGER";
                 case DbFieldType.BigSerial: return "BIGINT"; 
+                case DbFieldType.Bool: return "BOOLEAN";
                 case DbFieldType.Text: return "TEXT";
                 case DbFieldType.Uuid: return "UUID";
                 case DbFieldType.Timestamp: return "TIMESTAMP";

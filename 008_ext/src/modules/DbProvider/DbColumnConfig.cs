@@ -6,7 +6,7 @@ namespace DbProvider
     {
         public string Table { get; set; }
         public string Name  { get; set; }
-        // type cast appended to the column reference
+        // type cast appended to the column reference, or a function around it: "UPPER({0})"
         public string Cast  { get; set; }
 
         public bool Key { get; set; }
@@ -14,8 +14,9 @@ namespace DbProvider
         public DbFieldType DataType { get; set; }
 
         public DbColumnConfig() { Name = Cast = Table = string.Empty; }
-        public string ColName   { get { return string.IsNullOrEmpty(Name) ? null : _g.W("\"{0}\"{1}", Name, Cast);                  } }
-        public string FullName  { get { return string.IsNullOrEmpty(Name) ? null : _g.W("\"{0}\".\"{1}\"{2}", Table, Name, Cast);   } }
+        public string ColName   { get { return string.IsNullOrEmpty(Name) ? null : WithCast(_g.W("\"{0}\"", Name));                  } }
+        public string FullName  { get { return string.IsNullOrEmpty(Name) ? null : WithCast(_g.W("\"{0}\".\"{1}\"", Table, Name));   } }
+        string WithCast(string column) { return Cast.Contains("{0}") ? _g.W(Cast, column) : column + Cast; }
         public string TempName  { get { return _g.W("\"{0}\".\"{1}\"", Table, Name);                      } }
     }
 }

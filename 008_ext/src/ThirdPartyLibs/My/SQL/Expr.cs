@@ -54,6 +54,8 @@ namespace DbProvider
                     cast = "::text";
                 else if (mce.Method.Name == "inc")
                     cast = " + 1";
+                else if (mce.Method.Name == "upper" || mce.Method.Name == "lower")
+                    cast = mce.Method.Name.ToUpperInvariant() + "({0})";
                 else if(mce.Method.Name == "val")
                     return; // values processed separately
                 e = MaybeUnwrapConvert(mce.Arguments[0]);

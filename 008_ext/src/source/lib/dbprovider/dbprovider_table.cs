@@ -181,7 +181,7 @@ namespace DbProvider
                 return rdr.GetString(pos);
 
             if (type == typeof(bool))
-                return rdr.GetBoolean(pos);
+                return Convert.ToInt32(rdr.GetValue(pos)) != 0; // SQLite hands over a bool, MariaDB a TINYINT, PostgreSQL's driver the text "1" or "0"
 
             if (type == typeof(Guid))
                 return rdr.GetValue(pos) is string text ? Guid.Parse(text) : rdr.GetValue(pos) is byte[] guid ? new Guid(guid) : rdr.GetGuid(pos); // SQLite keeps a Guid as text, MariaDB as BINARY(16)
@@ -208,9 +208,9 @@ namespace DbProvider
 
             if (type == typeof(byte[]))
             {
-                byte[] buf = new byte[65535];    
+                byte[] buf = new byte[rdr.GetBytes(pos, 0, null, 0, 0)];
 
-                long bytes = rdr.GetBytes(pos, 0, buf, 0, 65535);
+                long bytes = rdr.GetBytes(pos, 0, buf, 0, buf.Length);
 
                 Array.Resize(ref buf, (int)bytes);
 
