@@ -29,7 +29,8 @@ namespace Program.Tests.Pipeline
         // change reaches the monitors only when a test calls ReviewConfig.
         class Owner : ILPRServiceImpl
         {
-            public void ReviewConfig() { }
+            public int Reviews;
+            public void ReviewConfig() => Reviews++;
             public void UpdateInstanceConfig() { }
             public System.Collections.ObjectModel.ReadOnlyCollection<ServerMonitor> GetMonitors() => null;
             public readonly List<SimplePlate> Plates = new List<SimplePlate>();
@@ -144,6 +145,14 @@ namespace Program.Tests.Pipeline
             _f.Config.RemoveServer(Server("A"));
             _impl.ReviewConfig();
             Assert.Equal(new[] { "B" }, _impl.GetMonitors().Select(m => m.GetServerConfig().Title));
+
+            // a save asked for while an added server's save and reload is pending still reloads
+            System.Threading.Thread.Sleep(500);
+            _owner.Reviews = 0;
+            _f.Config.AddServer(new ServerConfig { Title = "C", Host = "127.0.0.4" });
+            _f.Config.DelayedSave();
+            System.Threading.Thread.Sleep(1000);
+            Assert.Equal(1, _owner.Reviews);
         }
 
         [Fact]
@@ -164,7 +173,10 @@ namespace Program.Tests.Pipeline
             Assert.Equal(new object[] { "A123BC", "41238C", 3u, 10L, 20L, 100L, 30L }, new object[] { plate.Text, plate.NormText, plate.ChannelId, plate.X, plate.Y, plate.W, plate.H });
             Assert.Equal(new[] { "stolen", "wanted" }, plate.TagsString.Split(new[] { ", " }, StringSplitOptions.None).OrderBy(t => t));
             Assert.Equal(96L, plates[1].W);
-            Assert.Single(Db(p => p.Select<InteropPlate>().Where(x => x.PlateGroupUid == group).ReadAny()));
+            // the engine's time is UTC: the same instant in the plate's local and universal times and in its Time2
+            var ip = Assert.Single(Db(p => p.Select<InteropPlate>().Where(x => x.PlateGroupUid == group).ReadAny()));
+            Assert.Equal(new[] { time, time }, new[] { ip.DateTime.ToUniversalTime(), ip.UTCTime });
+            Assert.Equal(new DateTimeOffset(time, TimeSpan.Zero).ToUnixTimeMilliseconds(), plate.Time2);
             Assert.Single(Db(p => p.Select<RefInteropPlate>().Where(x => x.InteropPlate_PlateGroupUid == group).ReadAny()));
 
             // the frame: a JPEG of the plate's frame size in the archive's hour folder

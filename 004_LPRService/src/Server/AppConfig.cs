@@ -852,6 +852,8 @@ namespace LPRService
 
             lock (_sync)
             {
+                _save_only = _save_only ?? false; // a change saved here reloads too; a DelayedSave after it keeps that
+
                 if (_t != null)
                 {
                     _t.Change(250, Timeout.Infinite);

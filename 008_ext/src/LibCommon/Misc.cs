@@ -76,7 +76,7 @@ namespace Ralsavel.Internal.LibCommon
 
         public static long UnixTimestamp_Milliseconds(DateTime t)
         {
-            return (long)(t.ToUniversalTime() - Epoch).TotalMilliseconds;
+            return (long)((t.Kind == DateTimeKind.Local ? t.ToUniversalTime() : t) - Epoch).TotalMilliseconds; // unspecified: UTC, as the engine's times
         }
     }
 }

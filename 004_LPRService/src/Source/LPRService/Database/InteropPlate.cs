@@ -70,7 +70,7 @@ namespace LPRService.Database
 		public Guid PlateGroupUid { get; set; }
 
 		public DateTime DateTime { get { return DateTime.FromOADate(Time).ToLocalTime(); } }
-		public DateTime UTCTime { get { return DateTime.FromOADate(Time).ToUniversalTime(); } }
+		public DateTime UTCTime { get { return DateTime.SpecifyKind(DateTime.FromOADate(Time), DateTimeKind.Utc); } }
 
 		public Int32 Direction { get; set; }
 		public UInt32 Duration { get; set; }
