@@ -22,12 +22,12 @@ namespace Install.Tests
                 new Test
                 {
                     Title = "ClientComptibilityTest",
-                    Action = ClientComptibilityTest
+                    Action = ClientCompatibilityTest
                 },
                 new Test
                 {
                     Title = "OSComptibilityTest",
-                    Action = OSComptibilityTest
+                    Action = OSCompatibilityTest
                 }
             };
         }
@@ -36,7 +36,7 @@ namespace Install.Tests
 
         #region TestHelper methods
 
-        private void ClientComptibilityTest(Test test)
+        private void ClientCompatibilityTest(Test test)
         {
             try
             {
@@ -60,7 +60,7 @@ namespace Install.Tests
 
         }
 
-        private void OSComptibilityTest(Test test)
+        private void OSCompatibilityTest(Test test)
         {
 
             try
