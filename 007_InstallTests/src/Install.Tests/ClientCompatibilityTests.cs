@@ -65,9 +65,7 @@ namespace Install.Tests
 
             try
             {
-                ClientOSTest instance = new ClientOSTest();
-
-                if (instance.PerformTest())
+                if (new ClientOSTest().PerformTest())
                 {
                     test.Message = "OK";
                     test.Passed = true;
@@ -80,7 +78,7 @@ namespace Install.Tests
             }
             catch (Exception e)
             {
-                test.Message = $"{e.Message.ToString()}";
+                test.Message = e.Message;
                 test.Passed = true;
             }
         }

@@ -27,9 +27,7 @@ namespace Install.Tests
 
         private void CmsPackageCompatibilityTest(Test test)
         {
-            InstallerOSTest instance = new InstallerOSTest();
-
-            if (instance.PerformTest())
+            if (new InstallerOSTest().PerformTest())
             {
                 test.Message = "OK";
                 test.Passed = true;

@@ -28,9 +28,8 @@ namespace Install.Tests
         private void LPRPackageCompatibilityTest(Test test)
         {
 
-            CPUCheck instance = new CPUCheck();
             // Test CPU Model
-            if (instance.PerformTest())
+            if (new CPUCheck().PerformTest())
             {
                 test.Message = "OK";
                 test.Passed = true;
