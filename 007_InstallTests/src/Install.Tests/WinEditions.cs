@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 
 {
 
-    static object[][]  _array = 
+    static object[][]  _editions = 
    {
          new object[] { 0x00000006, "PRODUCT_BUSINESS", "Business" },
          new object[] { 0x00000010, "PRODUCT_BUSINESS_N", "Business N" },
@@ -125,7 +125,7 @@ using System.Runtime.InteropServices;
 
     public static int Length()
     {
-        return _array.Length;
+        return _editions.Length;
     }
 
     public static string Lookup(int id)
@@ -133,11 +133,11 @@ using System.Runtime.InteropServices;
 
         for (int j = 0; j < WIN_EDITIONS.Length(); j++)
         {
-            if ((int)_array[j][0] == id)
+            if ((int)_editions[j][0] == id)
             {
                 // found in table:  
-                string pid = (string)_array[j][1];
-                string val = (string)_array[j][2];
+                string pid = (string)_editions[j][1];
+                string val = (string)_editions[j][2];
                 return string.Format("{0} {1}", pid, val);
             }
         }
@@ -154,11 +154,11 @@ using System.Runtime.InteropServices;
             throw new Exception("Could not determine OS Version");
         }
 
-        int pHat;
+        int productType;
     
-        GetProductInfo((int)osVersionInfo.dwMajorVersion, (int)osVersionInfo.dwMinorVersion, osVersionInfo.wServicePackMajor, osVersionInfo.wServicePackMinor, out pHat);
+        GetProductInfo((int)osVersionInfo.dwMajorVersion, (int)osVersionInfo.dwMinorVersion, osVersionInfo.wServicePackMajor, osVersionInfo.wServicePackMinor, out productType);
 
-        return WIN_EDITIONS.Lookup(pHat);
+        return WIN_EDITIONS.Lookup(productType);
       }
 
 
