@@ -38,7 +38,7 @@ namespace Install.Tests.Compatibility
         public int nMajorVersion { get; private set; }
         public int nMinorVersion { get; private set; }
         public int nSPVersion { get; private set; }
-        public string  GetWinVer() 
+        public string  GetWinEdition() 
         { 
         	
         	return WIN_EDITIONS.Identify();

@@ -11,7 +11,7 @@ namespace Install.Tests.Compatibility
         {
             OSHelpers os = new OSHelpers();
             TdigitVersion version = new TdigitVersion(os.nMajorVersion, os.nMinorVersion, os.nSPVersion);
-            supportedOS supported = os.GetWinVer().Contains("SERVER") ? (supportedOS)new clientCompatServerOS() : new clientCompatOS();
+            supportedOS supported = os.GetWinEdition().Contains("SERVER") ? new clientCompatServerOS() : new clientCompatOS();
             return supported.Lookup(version);
         }
     }
