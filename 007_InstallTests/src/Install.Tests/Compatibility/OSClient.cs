@@ -120,9 +120,9 @@ namespace Install.Tests.Compatibility
         public bool Lookup(TdigitVersion version)
         {
 
-            foreach (TdigitVersion digit in _supportedList)
+            foreach (TdigitVersion supportedVersion in _supportedList)
             {
-                if (digit.CompareTo(version) == 0)
+                if (supportedVersion.CompareTo(version) == 0)
                     return true;
             }
 
@@ -163,12 +163,12 @@ namespace Install.Tests.Compatibility
 
         }
 
-        public void Add(List<TdigitVersion> obj)
+        public void Add(List<TdigitVersion> versions)
         {
-            if (obj == null)
+            if (versions == null)
                 return;
 
-             _supportedList.AddRange(obj);
+             _supportedList.AddRange(versions);
         }
 
 
