@@ -17,7 +17,7 @@ namespace Install.Tests
         private bool VMSLocalConfigDetected = false;
         private bool VMSConfigDetected = false;
         private bool VMSEventsDetected = false;
-        private string DBFilePath = "";
+        private string DBFolderPath = "";
         private bool VMSLocalConfigIsClean = true;
         public CmsExistingConfiguration()
         {
@@ -29,23 +29,23 @@ namespace Install.Tests
 
         public override void Detect(string path, PackageInfo info)
         {
-            DBFilePath = path;
+            DBFolderPath = path;
 
-            FileInfo file = GetNewestFile(new DirectoryInfo(DBFilePath), "VMSLocalConfig*.db");
+            FileInfo file = GetNewestFile(new DirectoryInfo(DBFolderPath), "VMSLocalConfig*.db");
             if (file != null)
             {
                 VMSLocalConfigDetected = true;
                 VMSLocalConfigIsClean = IsDbClean(file);
             }
 
-            file = GetNewestFile(new DirectoryInfo(DBFilePath), "VMSConfig*.db");
+            file = GetNewestFile(new DirectoryInfo(DBFolderPath), "VMSConfig*.db");
             if (file != null)
             {
                 VMSConfigDetected = true;
                 VMSConfigVersion = GetDbVersion(file);
             }
 
-            file = GetNewestFile(new DirectoryInfo(DBFilePath), "VMSEvents*.db");
+            file = GetNewestFile(new DirectoryInfo(DBFolderPath), "VMSEvents*.db");
             if (file != null)
             {
                 VMSEventsDetected = true;
@@ -62,7 +62,7 @@ namespace Install.Tests
 
                         //Server version is from this range and it is not clean
                         if (isVMSConfigSupportedVersion() && !VMSLocalConfigIsClean)
-                            IsValid = true; ;
+                            IsValid = true;
 
                     }
 
