@@ -5,12 +5,12 @@ namespace LPRService.Shared
     public interface IModule
     {
         string Index();
-        void Start(IModuleOwner smth);
+        void Start(IModuleOwner owner);
         void Stop();
 
         string GetViewTemplate(string name);
 
-        void OnPlateTrigger(SimplePlate sp);
+        void OnPlateTrigger(SimplePlate plate);
 
         void PostData(string key, string data);
     }

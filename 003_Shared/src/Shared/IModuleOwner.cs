@@ -2,7 +2,7 @@ namespace LPRService.Shared
 {
     public interface IModuleOwner
     {
-        void TriggerEvent(System.IntPtr engine, ExternalEventTriggerConfig eetc);
+        void TriggerEvent(System.IntPtr engine, ExternalEventTriggerConfig config);
         IRazor GetRazorInterface();
     }
 }

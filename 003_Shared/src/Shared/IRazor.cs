@@ -4,7 +4,7 @@ namespace LPRService.Shared
 {
     public interface IRazor
     {
-        void CompileEngineTemplate(string name, Type t);
+        void CompileEngineTemplate(string name, Type type);
         string Render<T>(string name, Type type, T model);
     }
 }
