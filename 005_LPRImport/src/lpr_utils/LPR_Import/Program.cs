@@ -8,7 +8,7 @@ namespace LPRImport
 {
     static internal class Program
     {
-        private static void Stub(string unused) { }
+        private static void Discard(string unused) { }
 
         static void Main(string[] args)
         {
@@ -49,13 +49,13 @@ namespace LPRImport
                             {
                                 tc.Plate = reader.GetString(0);
                             }
-                            catch (Exception e) { Ext.LogWith(LF.Ex_(e), Stub); throw; }
+                            catch (Exception e) { Ext.LogWith(LF.Ex_(e), Discard); throw; }
 
                             try
                             {
                                 tc.Tag = reader.GetString(1);
                             }
-                            catch (Exception e) { Ext.LogWith(LF.Ex_(e), Stub); throw; }
+                            catch (Exception e) { Ext.LogWith(LF.Ex_(e), Discard); throw; }
 
                             if (row_length == 4)
                             {
@@ -69,7 +69,7 @@ namespace LPRImport
                     return result;
                 }));
             }
-            catch (Exception e) { Ext.LogWith(LF.Ex_(e), Stub); import_failed = true; }
+            catch (Exception e) { Ext.LogWith(LF.Ex_(e), Discard); import_failed = true; }
             finally { db_dispatcher.DisposeByConfig(import_db_conf); }
 
             if (import_failed)
