@@ -45,7 +45,7 @@ namespace LPRService
 
             if (module_parts[0] == "LPRService")
             {
-                // this is a template embedded by this assembly
+                // this is a template embedded by LPRService
                 return _resource_provider.GetViewTemplate(name);
             }
             else
