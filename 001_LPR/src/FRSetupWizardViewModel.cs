@@ -52,24 +52,24 @@ namespace Install.LPRPackage
             try
             {
                 //Find a result that has 0A78C782-BD4A-452C-BEA6-D259635413FD as BundleUpgradeCode in SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall
-                RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall");
-                var subkeyNames = rk.GetSubKeyNames();
-                foreach (string s in subkeyNames)
+                RegistryKey uninstallKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall");
+                var subkeyNames = uninstallKey.GetSubKeyNames();
+                foreach (string subkeyName in subkeyNames)
                 {
-                    RegistryKey sk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey($@"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\{s}");
+                    RegistryKey subkey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey($@"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\{subkeyName}");
 
-                    var rValueNames = sk.GetValueNames();
-                    foreach (string rValue in rValueNames)
+                    var valueNames = subkey.GetValueNames();
+                    foreach (string valueName in valueNames)
                     {
-                        if (sk.GetValueKind(rValue) == RegistryValueKind.MultiString &&
-                              (rValue == "BundleUpgradeCode" && ((string[])sk.GetValue(rValue)).FirstOrDefault() == "{0A78C782-BD4A-452C-BEA6-D259635413FD}"))
+                        if (subkey.GetValueKind(valueName) == RegistryValueKind.MultiString &&
+                              (valueName == "BundleUpgradeCode" && ((string[])subkey.GetValue(valueName)).FirstOrDefault() == "{0A78C782-BD4A-452C-BEA6-D259635413FD}"))
                         {
                             isFrComponentInstalled = true;
                         }
                     }
-                    sk.Close();
+                    subkey.Close();
                 }
-                rk.Close();
+                uninstallKey.Close();
             }
             catch (Exception)
             {
