@@ -154,9 +154,9 @@ namespace Install.Bootstrapper
             _cancelRequested = true;
         }
 
-        public void Log(string text, LogLevel logLevel = LogLevel.Standard, [System.Runtime.CompilerServices.CallerMemberName] string callerMermberName = null)
+        public void Log(string text, LogLevel logLevel = LogLevel.Standard, [System.Runtime.CompilerServices.CallerMemberName] string callerMemberName = null)
         {
-            string message = (callerMermberName == null) ? text : string.Format("{0}: {1}", callerMermberName, text);
+            string message = (callerMemberName == null) ? text : string.Format("{0}: {1}", callerMemberName, text);
             Engine.Log(logLevel, message);
         }
 
@@ -394,18 +394,18 @@ namespace Install.Bootstrapper
             }
         }
 
-        public IList<ITest> RunTests(Type testLisType)
+        public IList<ITest> RunTests(Type testListType)
         {
             List<ITest> results = new List<ITest>();
             try
             {
                 IList<ITest> tests = null;
-                if (testLisType != null)
+                if (testListType != null)
                 {
-                    ITestList ti = Activator.CreateInstance(testLisType) as ITestList;
-                    if (ti != null)
+                    ITestList testList = Activator.CreateInstance(testListType) as ITestList;
+                    if (testList != null)
                     {
-                        tests = ti.Tests;
+                        tests = testList.Tests;
                     }
                 }
                 if (tests != null)
@@ -428,7 +428,7 @@ namespace Install.Bootstrapper
             catch (Exception e)
             {
                 Log(
-                    string.Format("Error loading tests {0}:  {1} {2} {3}", testLisType, e.HResult, e.Message, e.StackTrace), LogLevel.Error, "RunTests");
+                    string.Format("Error loading tests {0}:  {1} {2} {3}", testListType, e.HResult, e.Message, e.StackTrace), LogLevel.Error, "RunTests");
             }
             return results;
         }
