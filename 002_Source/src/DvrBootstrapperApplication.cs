@@ -274,10 +274,10 @@ namespace Install.Bootstrapper
                 }
                 else
                 {
-                    BootstrapperSynchronousManager sbm = new BootstrapperSynchronousManager(this);
+                    BootstrapperSynchronousManager synchronousManager = new BootstrapperSynchronousManager(this);
                     await Task.Run(() =>
                     {
-                        sbm.Detect();
+                        synchronousManager.Detect();
                     });
                     // ********
                     // FORCE UNINSTALL
@@ -290,13 +290,13 @@ namespace Install.Bootstrapper
                         _viewModel.FlushValues();
                         await Task.Run(() =>
                         {
-                            sbm.Plan(Command.Action);
+                            synchronousManager.Plan(Command.Action);
                         });
-                        if (sbm.Status == UiGlobals.HR_SOK)
+                        if (synchronousManager.Status == UiGlobals.HR_SOK)
                         {
                             await Task.Run(() =>
                             {
-                                sbm.Apply();
+                                synchronousManager.Apply();
                             });
                         }
                     }
@@ -307,13 +307,13 @@ namespace Install.Bootstrapper
                             _viewModel.FlushValues();
                             await Task.Run(() =>
                             {
-                                sbm.Plan(Command.Action);
+                                synchronousManager.Plan(Command.Action);
                             });
-                            if (sbm.Status == UiGlobals.HR_SOK)
+                            if (synchronousManager.Status == UiGlobals.HR_SOK)
                             {
                                 await Task.Run(() =>
                                 {
-                                    sbm.Apply();
+                                    synchronousManager.Apply();
                                 });
                             }
                         }
