@@ -856,8 +856,7 @@ namespace Install.Bootstrapper
         private Dictionary<string, object> ParseArgs()
         {
             var result = new Dictionary<string, object>();
-            Command command = Command;
-            string[] args = command.GetCommandLineArgs();
+            string[] args = Command.GetCommandLineArgs();
             foreach (string arg in args)
             {
                 string variable;
