@@ -911,8 +911,8 @@ namespace Install.Bootstrapper
 		/// </summary>
 		protected virtual int GetInstallLocale()
 		{
-			var flags = (GetPlatform() == Platform.x86 ? RegistryView.Registry32 : (GetPlatform() == Platform.x64 ? RegistryView.Registry64 : RegistryView.Default));
-			var installLocale = Misc.GetRegistryValue(RegistryHive.LocalMachine, @"SOFTWARE\CYTETIX\LuxRiot\Locale", "Install", flags, 0);
+			var registryView = (GetPlatform() == Platform.x86 ? RegistryView.Registry32 : (GetPlatform() == Platform.x64 ? RegistryView.Registry64 : RegistryView.Default));
+			var installLocale = Misc.GetRegistryValue(RegistryHive.LocalMachine, @"SOFTWARE\CYTETIX\LuxRiot\Locale", "Install", registryView, 0);
 			if (installLocale == 0)
 			{
 				installLocale = _bootstrapper.Engine.NumericVariables.Contains("INSTALLLOCALE") ?
@@ -932,8 +932,8 @@ namespace Install.Bootstrapper
 		/// </summary>
 		protected virtual int GetProductLocale()
 		{
-			var flags = (GetPlatform() == Platform.x86 ? RegistryView.Registry32 : (GetPlatform() == Platform.x64 ? RegistryView.Registry64 : RegistryView.Default));
-			var productLocale = Misc.GetRegistryValue(RegistryHive.LocalMachine, @"SOFTWARE\CYTETIX\LuxRiot\Locale", "Default", flags, 0);
+			var registryView = (GetPlatform() == Platform.x86 ? RegistryView.Registry32 : (GetPlatform() == Platform.x64 ? RegistryView.Registry64 : RegistryView.Default));
+			var productLocale = Misc.GetRegistryValue(RegistryHive.LocalMachine, @"SOFTWARE\CYTETIX\LuxRiot\Locale", "Default", registryView, 0);
 			if (productLocale == 0)
 			{
 				productLocale = _bootstrapper.Engine.NumericVariables.Contains("LOCALE") ?
