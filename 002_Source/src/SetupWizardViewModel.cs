@@ -794,17 +794,17 @@ namespace Install.Bootstrapper
 
 		protected virtual string GetTargetFolder()
 		{
-			string platformPF = null;
+			string targetFolder = null;
 			if (_bootstrapper.Engine.StringVariables.Contains("TARGETFOLDER"))
 			{
-				platformPF = _bootstrapper.Engine.StringVariables["TARGETFOLDER"];
-				platformPF = _bootstrapper.Engine.FormatString(platformPF);
+				targetFolder = _bootstrapper.Engine.StringVariables["TARGETFOLDER"];
+				targetFolder = _bootstrapper.Engine.FormatString(targetFolder);
 			}
-			if (string.IsNullOrWhiteSpace(platformPF))
+			if (string.IsNullOrWhiteSpace(targetFolder))
 			{
 				return Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
 			}
-			return platformPF;
+			return targetFolder;
 		}
 
 		protected virtual string GetInstallFolder()
