@@ -282,7 +282,7 @@ namespace Install.Bootstrapper
 		[NotifyPropertyChanged(false)]
 		public int ProgressPercentage { get; private set; }
 		[NotifyPropertyChanged(false)]
-		public int OverallProgressPercenatage { get; private set; }
+		public int OverallProgressPercentage { get; private set; }
 
 		public bool IsLicenseAgreementAccepted
 		{
@@ -1132,9 +1132,9 @@ namespace Install.Bootstrapper
 		void OnInstallProgress(object sender, InstallProgressEventArgs e)
 		{
 			ProgressPercentage = (e.ProgressPercentage >= 0 && e.ProgressPercentage <= 100) ? e.ProgressPercentage : 0;
-			OverallProgressPercenatage = (e.OverallProgressPercentage >= 0 && e.OverallProgressPercentage <= 100) ? e.OverallProgressPercentage : 0;
+			OverallProgressPercentage = (e.OverallProgressPercentage >= 0 && e.OverallProgressPercentage <= 100) ? e.OverallProgressPercentage : 0;
 			UpdateState();
-			_bootstrapper.NotifyProgress(OverallProgressPercenatage);
+			_bootstrapper.NotifyProgress(OverallProgressPercentage);
 		}
 
 		void OnPhaseBegin(object sender, PhaseBeginEventArgs e)

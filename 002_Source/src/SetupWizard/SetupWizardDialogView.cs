@@ -108,7 +108,7 @@ namespace Install.Bootstrapper.SetupWizard
         {
             Line(text);
             var bar = new ProgressBar { Name = "progress", Size = new Size(560, 24) };
-            _refresh += () => bar.Value = Math.Max(0, Math.Min(100, _viewModel.OverallProgressPercenatage));
+            _refresh += () => bar.Value = Math.Max(0, Math.Min(100, _viewModel.OverallProgressPercentage));
             _content.Controls.Add(bar);
         }
 
