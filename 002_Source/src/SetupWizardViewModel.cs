@@ -1217,7 +1217,7 @@ namespace Install.Bootstrapper
 						else if (InstalledPackageInfo.Platform != PackageInfo.Platform)
 						{
 							ErrorCaption = Resources.SetupWizardViewModel_MessageCaption_AnotherVersionDetected;
-							ErrorMessage = (Resources.SetupWizardViewModel_Message_IncomaptiblePlatformInstalled.ToUi());
+							ErrorMessage = (Resources.SetupWizardViewModel_Message_IncompatiblePlatformInstalled.ToUi());
 							ErrorHeader = Resources.SetupWizardViewModel_Message_WelcomeToWizard.ToUi();
 							Status = MsiExitCode.ERROR_PRODUCT_VERSION;
 							WizardFlow = SetupWizard.WizardFlow.UnableToInstall;

@@ -27,7 +27,7 @@ namespace Install.Bootstrapper.Properties
         internal const string SetupWizardViewModel_MessageCaption_ProductNotInstalled = "[FullProductName] is not installed.";
         internal const string SetupWizardViewModel_MessageCaption_AnotherVersionDetected = "Another version is installed";
         internal const string SetupWizardViewModel_Message_AnotherEditionInstalled = "Another edition of [FullProductName] is installed on this computer.";
-        internal const string SetupWizardViewModel_Message_IncomaptiblePlatformInstalled = "[FullProductName] for another platform is installed on this computer.";
+        internal const string SetupWizardViewModel_Message_IncompatiblePlatformInstalled = "[FullProductName] for another platform is installed on this computer.";
         internal const string SetupWizardViewModel_Message_NewerVersionInstalled = "A newer version of [FullProductName] is installed on this computer.";
         internal const string SetupWizardViewModel_Message_AnotherVersionInstalled = "This version of [FullProductName] is already installed on this computer.";
         internal const string SetupWizardViewModel_RebootRequiredToProceed_MessageText = "Restart the computer to complete the setup.";
