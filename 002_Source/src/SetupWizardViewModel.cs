@@ -1276,7 +1276,7 @@ namespace Install.Bootstrapper
 					else
 					{
 						ErrorCaption = Resources.SetupWizardViewModel_MessageCaption_InstallationCannotContinue;
-						ErrorMessage = GetMessage((int)e.Status);
+						ErrorMessage = GetMessage(e.Status);
 						ErrorHeader = Resources.SetupWizardViewModel_Message_InstallationFailed.ToUi();
 						WizardFlow = SetupWizard.WizardFlow.UnableToInstall;
 					}
@@ -1289,8 +1289,7 @@ namespace Install.Bootstrapper
 
 		string GetMessage(int hResult)
 		{
-			var exception = Marshal.GetExceptionForHR(hResult);
-			return exception.Message;
+			return Marshal.GetExceptionForHR(hResult).Message;
 		}
 
 		void UpdateComponents()
