@@ -1007,7 +1007,7 @@ namespace Install.Bootstrapper
 
 		private void OnRestartRequired(object sender, RestartRequiredEventArgs e)
 		{
-			var dr = DialogUtils.ShowMessageBox(
+			var result = DialogUtils.ShowMessageBox(
 				Caption,
 				Resources.SetupWizardViewModel_OnRestartRequired_MessageHeader,
 				Resources.SetupWizardViewModel_OnRestartRequired_MessageText,
@@ -1016,7 +1016,7 @@ namespace Install.Bootstrapper
 				MessageBoxDefaultButton.Button1, null, GarvanexMessageBoxViewModel.MessageBoxMode.YesNo,
 				new Dictionary<DialogResult, string> { { DialogResult.Yes, Resources.SetupWizardViewModel_OnRestartRequired_RebootNow }, { DialogResult.No, Resources.SetupWizardViewModel_OnRestartRequired_Manually_reboot_later } }
 			);
-			e.Restart = dr == DialogResult.Yes;
+			e.Restart = result == DialogResult.Yes;
 		}
 
 		private void OnExecuteFilesInUse(object sender, ExecuteFilesInUseEventArgs e)
