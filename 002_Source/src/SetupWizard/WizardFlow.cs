@@ -26,7 +26,7 @@ namespace Install.Bootstrapper.SetupWizard
         UpgradeWelcome,
         LicenseAgreement,
         ExistingLicenseDetected,
-        ExistingConfigurationaDetected,
+        ExistingConfigurationDetected,
         DestinationFolder,
         ComponentSelection,
         CheckPorts,
@@ -48,7 +48,7 @@ namespace Install.Bootstrapper.SetupWizard
         Uninstall = UninstallOptions,
         UninstallProgress = Uninstalling,
         ExistingLicense = ExistingLicenseDetected,
-        ExistingConfiguration = ExistingConfigurationaDetected,
+        ExistingConfiguration = ExistingConfigurationDetected,
         Successful = ExistingDataCompleted,
         Unattended = AnotherVersionDetected
     }
