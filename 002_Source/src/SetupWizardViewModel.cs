@@ -584,7 +584,7 @@ namespace Install.Bootstrapper
 
 					if (ExistingData != null && ExistingData.Configuration != null && ExistingData.Configuration.IsDetected)
 					{
-						_steps.Add(new SetupWizardStep(SetupWizardStepViewKind.ExistingConfigurationDetected)
+						_steps.Add(new SetupWizardStep(SetupWizardStepViewKind.ExistingConfigurationaDetected)
 						{
 							CanExecuteNextStepDelegate = () => !IsBusy,
 							CanExecutePreviousStepDelegate = () => !IsBusy,
@@ -660,7 +660,7 @@ namespace Install.Bootstrapper
 					});
 					if (ExistingData != null && ExistingData.Configuration != null && ExistingData.Configuration.IsDetected && CrossOEMUpgradeAllowed)
 					{
-						_steps.Add(new SetupWizardStep(SetupWizardStepViewKind.ExistingConfigurationDetected)
+						_steps.Add(new SetupWizardStep(SetupWizardStepViewKind.ExistingConfigurationaDetected)
 						{
 							CanExecuteNextStepDelegate = () => !IsBusy,
 							CanExecutePreviousStepDelegate = () => !IsBusy,

@@ -143,7 +143,7 @@ namespace Install.Bootstrapper.SetupWizard
                     Check("ignore", "Ignore the existing license", () => vm.IgnoreExistingLicense, x => vm.IgnoreExistingLicense = x,
                         () => vm.UseExistingLicenseCommand.CanExecute(true));
                     break;
-                case SetupWizardStepViewKind.ExistingConfigurationDetected:
+                case SetupWizardStepViewKind.ExistingConfigurationaDetected:
                     _title.Text = (vm.StepCaption ?? "").ToUi();
                     Box(vm.ExistingConfigurationInformation, 120);
                     Check("ignore", "Ignore the existing configuration", () => vm.IgnoreExistingConfiguration, x => vm.IgnoreExistingConfiguration = x,

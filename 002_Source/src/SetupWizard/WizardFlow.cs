@@ -26,7 +26,7 @@ namespace Install.Bootstrapper.SetupWizard
         UpgradeWelcome,
         LicenseAgreement,
         ExistingLicenseDetected,
-        ExistingConfigurationDetected,
+        ExistingConfigurationaDetected,
         DestinationFolder,
         ComponentSelection,
         CheckPorts,
@@ -48,7 +48,7 @@ namespace Install.Bootstrapper.SetupWizard
         Uninstall = UninstallOptions,
         UninstallProgress = Uninstalling,
         ExistingLicense = ExistingLicenseDetected,
-        ExistingConfiguration = ExistingConfigurationDetected,
+        ExistingConfiguration = ExistingConfigurationaDetected,
         Successful = ExistingDataCompleted,
         Unattended = AnotherVersionDetected
     }
