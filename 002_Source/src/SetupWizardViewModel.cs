@@ -282,7 +282,7 @@ namespace Install.Bootstrapper
 		[NotifyPropertyChanged(false)]
 		public int ProgressPercentage { get; private set; }
 		[NotifyPropertyChanged(false)]
-		public int OverallProgressPercenatage { get; private set; }
+		public int OverallProgressPercentage { get; private set; }
 
 		public bool IsLicenseAgreementAccepted
 		{
@@ -794,17 +794,17 @@ namespace Install.Bootstrapper
 
 		protected virtual string GetTargetFolder()
 		{
-			string platformPF = null;
+			string targetFolder = null;
 			if (_bootstrapper.Engine.StringVariables.Contains("TARGETFOLDER"))
 			{
-				platformPF = _bootstrapper.Engine.StringVariables["TARGETFOLDER"];
-				platformPF = _bootstrapper.Engine.FormatString(platformPF);
+				targetFolder = _bootstrapper.Engine.StringVariables["TARGETFOLDER"];
+				targetFolder = _bootstrapper.Engine.FormatString(targetFolder);
 			}
-			if (string.IsNullOrWhiteSpace(platformPF))
+			if (string.IsNullOrWhiteSpace(targetFolder))
 			{
 				return Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
 			}
-			return platformPF;
+			return targetFolder;
 		}
 
 		protected virtual string GetInstallFolder()
@@ -911,8 +911,8 @@ namespace Install.Bootstrapper
 		/// </summary>
 		protected virtual int GetInstallLocale()
 		{
-			var flags = (GetPlatform() == Platform.x86 ? RegistryView.Registry32 : (GetPlatform() == Platform.x64 ? RegistryView.Registry64 : RegistryView.Default));
-			var installLocale = Misc.GetRegistryValue(RegistryHive.LocalMachine, @"SOFTWARE\CYTETIX\LuxRiot\Locale", "Install", flags, 0);
+			var registryView = (GetPlatform() == Platform.x86 ? RegistryView.Registry32 : (GetPlatform() == Platform.x64 ? RegistryView.Registry64 : RegistryView.Default));
+			var installLocale = Misc.GetRegistryValue(RegistryHive.LocalMachine, @"SOFTWARE\CYTETIX\LuxRiot\Locale", "Install", registryView, 0);
 			if (installLocale == 0)
 			{
 				installLocale = _bootstrapper.Engine.NumericVariables.Contains("INSTALLLOCALE") ?
@@ -932,8 +932,8 @@ namespace Install.Bootstrapper
 		/// </summary>
 		protected virtual int GetProductLocale()
 		{
-			var flags = (GetPlatform() == Platform.x86 ? RegistryView.Registry32 : (GetPlatform() == Platform.x64 ? RegistryView.Registry64 : RegistryView.Default));
-			var productLocale = Misc.GetRegistryValue(RegistryHive.LocalMachine, @"SOFTWARE\CYTETIX\LuxRiot\Locale", "Default", flags, 0);
+			var registryView = (GetPlatform() == Platform.x86 ? RegistryView.Registry32 : (GetPlatform() == Platform.x64 ? RegistryView.Registry64 : RegistryView.Default));
+			var productLocale = Misc.GetRegistryValue(RegistryHive.LocalMachine, @"SOFTWARE\CYTETIX\LuxRiot\Locale", "Default", registryView, 0);
 			if (productLocale == 0)
 			{
 				productLocale = _bootstrapper.Engine.NumericVariables.Contains("LOCALE") ?
@@ -1007,7 +1007,7 @@ namespace Install.Bootstrapper
 
 		private void OnRestartRequired(object sender, RestartRequiredEventArgs e)
 		{
-			var dr = DialogUtils.ShowMessageBox(
+			var result = DialogUtils.ShowMessageBox(
 				Caption,
 				Resources.SetupWizardViewModel_OnRestartRequired_MessageHeader,
 				Resources.SetupWizardViewModel_OnRestartRequired_MessageText,
@@ -1016,7 +1016,7 @@ namespace Install.Bootstrapper
 				MessageBoxDefaultButton.Button1, null, GarvanexMessageBoxViewModel.MessageBoxMode.YesNo,
 				new Dictionary<DialogResult, string> { { DialogResult.Yes, Resources.SetupWizardViewModel_OnRestartRequired_RebootNow }, { DialogResult.No, Resources.SetupWizardViewModel_OnRestartRequired_Manually_reboot_later } }
 			);
-			e.Restart = dr == DialogResult.Yes;
+			e.Restart = result == DialogResult.Yes;
 		}
 
 		private void OnExecuteFilesInUse(object sender, ExecuteFilesInUseEventArgs e)
@@ -1132,9 +1132,9 @@ namespace Install.Bootstrapper
 		void OnInstallProgress(object sender, InstallProgressEventArgs e)
 		{
 			ProgressPercentage = (e.ProgressPercentage >= 0 && e.ProgressPercentage <= 100) ? e.ProgressPercentage : 0;
-			OverallProgressPercenatage = (e.OverallProgressPercentage >= 0 && e.OverallProgressPercentage <= 100) ? e.OverallProgressPercentage : 0;
+			OverallProgressPercentage = (e.OverallProgressPercentage >= 0 && e.OverallProgressPercentage <= 100) ? e.OverallProgressPercentage : 0;
 			UpdateState();
-			_bootstrapper.NotifyProgress(OverallProgressPercenatage);
+			_bootstrapper.NotifyProgress(OverallProgressPercentage);
 		}
 
 		void OnPhaseBegin(object sender, PhaseBeginEventArgs e)
@@ -1217,7 +1217,7 @@ namespace Install.Bootstrapper
 						else if (InstalledPackageInfo.Platform != PackageInfo.Platform)
 						{
 							ErrorCaption = Resources.SetupWizardViewModel_MessageCaption_AnotherVersionDetected;
-							ErrorMessage = (Resources.SetupWizardViewModel_Message_IncomaptiblePlatformInstalled.ToUi());
+							ErrorMessage = (Resources.SetupWizardViewModel_Message_IncompatiblePlatformInstalled.ToUi());
 							ErrorHeader = Resources.SetupWizardViewModel_Message_WelcomeToWizard.ToUi();
 							Status = MsiExitCode.ERROR_PRODUCT_VERSION;
 							WizardFlow = SetupWizard.WizardFlow.UnableToInstall;
@@ -1276,7 +1276,7 @@ namespace Install.Bootstrapper
 					else
 					{
 						ErrorCaption = Resources.SetupWizardViewModel_MessageCaption_InstallationCannotContinue;
-						ErrorMessage = GetMessage((int)e.Status);
+						ErrorMessage = GetMessage(e.Status);
 						ErrorHeader = Resources.SetupWizardViewModel_Message_InstallationFailed.ToUi();
 						WizardFlow = SetupWizard.WizardFlow.UnableToInstall;
 					}
@@ -1289,8 +1289,7 @@ namespace Install.Bootstrapper
 
 		string GetMessage(int hResult)
 		{
-			var exception = Marshal.GetExceptionForHR(hResult);
-			return exception.Message;
+			return Marshal.GetExceptionForHR(hResult).Message;
 		}
 
 		void UpdateComponents()

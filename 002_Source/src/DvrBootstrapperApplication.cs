@@ -154,9 +154,9 @@ namespace Install.Bootstrapper
             _cancelRequested = true;
         }
 
-        public void Log(string text, LogLevel logLevel = LogLevel.Standard, [System.Runtime.CompilerServices.CallerMemberName] string callerMermberName = null)
+        public void Log(string text, LogLevel logLevel = LogLevel.Standard, [System.Runtime.CompilerServices.CallerMemberName] string callerMemberName = null)
         {
-            string message = (callerMermberName == null) ? text : string.Format("{0}: {1}", callerMermberName, text);
+            string message = (callerMemberName == null) ? text : string.Format("{0}: {1}", callerMemberName, text);
             Engine.Log(logLevel, message);
         }
 
@@ -274,10 +274,10 @@ namespace Install.Bootstrapper
                 }
                 else
                 {
-                    BootstrapperSynchronousManager sbm = new BootstrapperSynchronousManager(this);
+                    BootstrapperSynchronousManager synchronousManager = new BootstrapperSynchronousManager(this);
                     await Task.Run(() =>
                     {
-                        sbm.Detect();
+                        synchronousManager.Detect();
                     });
                     // ********
                     // FORCE UNINSTALL
@@ -290,13 +290,13 @@ namespace Install.Bootstrapper
                         _viewModel.FlushValues();
                         await Task.Run(() =>
                         {
-                            sbm.Plan(Command.Action);
+                            synchronousManager.Plan(Command.Action);
                         });
-                        if (sbm.Status == UiGlobals.HR_SOK)
+                        if (synchronousManager.Status == UiGlobals.HR_SOK)
                         {
                             await Task.Run(() =>
                             {
-                                sbm.Apply();
+                                synchronousManager.Apply();
                             });
                         }
                     }
@@ -307,13 +307,13 @@ namespace Install.Bootstrapper
                             _viewModel.FlushValues();
                             await Task.Run(() =>
                             {
-                                sbm.Plan(Command.Action);
+                                synchronousManager.Plan(Command.Action);
                             });
-                            if (sbm.Status == UiGlobals.HR_SOK)
+                            if (synchronousManager.Status == UiGlobals.HR_SOK)
                             {
                                 await Task.Run(() =>
                                 {
-                                    sbm.Apply();
+                                    synchronousManager.Apply();
                                 });
                             }
                         }
@@ -394,18 +394,18 @@ namespace Install.Bootstrapper
             }
         }
 
-        public IList<ITest> RunTests(Type testLisType)
+        public IList<ITest> RunTests(Type testListType)
         {
             List<ITest> results = new List<ITest>();
             try
             {
                 IList<ITest> tests = null;
-                if (testLisType != null)
+                if (testListType != null)
                 {
-                    ITestList ti = Activator.CreateInstance(testLisType) as ITestList;
-                    if (ti != null)
+                    ITestList testList = Activator.CreateInstance(testListType) as ITestList;
+                    if (testList != null)
                     {
-                        tests = ti.Tests;
+                        tests = testList.Tests;
                     }
                 }
                 if (tests != null)
@@ -428,7 +428,7 @@ namespace Install.Bootstrapper
             catch (Exception e)
             {
                 Log(
-                    string.Format("Error loading tests {0}:  {1} {2} {3}", testLisType, e.HResult, e.Message, e.StackTrace), LogLevel.Error, "RunTests");
+                    string.Format("Error loading tests {0}:  {1} {2} {3}", testListType, e.HResult, e.Message, e.StackTrace), LogLevel.Error, "RunTests");
             }
             return results;
         }
@@ -856,8 +856,7 @@ namespace Install.Bootstrapper
         private Dictionary<string, object> ParseArgs()
         {
             var result = new Dictionary<string, object>();
-            Command command = Command;
-            string[] args = command.GetCommandLineArgs();
+            string[] args = Command.GetCommandLineArgs();
             foreach (string arg in args)
             {
                 string variable;
