@@ -113,7 +113,7 @@ namespace DbProvider
                 // array of expression items being processed as OR chain
                 // Example 1: var pq = pq.Where(x=>new {x.Name, x.Value}.In(new {"aa", "xx", "cc"}, StringComparer.OrdinalIgnoreCase)),
                 // Example 2: var pq = pq.Where(x=>new {x.N, val(x.Record)}.In(new int[,] { {1, 13}, {32, 33}, {19, 20} }, _cultinfo));
-                case 1: // ListInitExpression case
+                case ListExpr: // ListInitExpression case
                     foreach (var item in initializers)
                     {
                         if (item.Arguments.Count != levels)
@@ -126,13 +126,13 @@ namespace DbProvider
 
                 // Examples: var pq = pq.Where(x=>new {x.Name, x.Value}.On(new {"aa", "bb"})), var pq = pq.Where(x=>new {x.N, x.Values}.On(new {40, "aa"})),
                 // var pq = pq.Where(x=>new {x.N, val(x.Record)}.On(new {40, 9}))
-                case 2: // NewExpression case
+                case NewExpr: // NewExpression case
                     var args = ((expr.Body as NewExpression)?.Arguments);
                     ProcessExpr(args, proc);
                     break;
 
                 // BinaryExpression case: var pq = pq.Where(x=>(x.Name == "aa"))
-                case 3:
+                case BinExpr:
                 var be = MaybeUnwrapConvert(expr.Body) as BinaryExpression;
                 if (be != null && _opcodes.ContainsKey(be.NodeType))
                     proc.SetOp(_opcodes[be.NodeType]);
@@ -222,7 +222,7 @@ namespace DbProvider
 
                 levels = n;
                 initializers = lie.Initializers;
-                eptype = 1;
+                eptype = ListExpr;
             }
             else
             {
@@ -234,7 +234,7 @@ namespace DbProvider
 
                     levels = 1;
                     initializers = null;
-                    eptype = 2;
+                    eptype = NewExpr;
                 }
                 else
                 {
@@ -242,7 +242,7 @@ namespace DbProvider
                     {
                         levels = 1;
                         initializers = null;
-                        eptype = 3;
+                        eptype = BinExpr;
                     }
                     else
                         throw new InvalidOperationException("Malformed or unsupported expression");
