@@ -63,22 +63,21 @@ namespace DbProvider
 
             // this LINQ-generated expression further contains property/method implementation details
 
-            MemberExpression expr2;
-            if ((expr2 = e as MemberExpression) == null)
+            MemberExpression member;
+            if ((member = e as MemberExpression) == null)
                 return;
 
-            if ((prop = expr2.Member as PropertyInfo) == null)
+            if ((prop = member.Member as PropertyInfo) == null)
                 return;
 
             // must be anchored to the parameter (or to the table itself, as in KeyExpression: () => XxxId)
-            if (!(expr2.Expression is ParameterExpression) && !(expr2.Expression is ConstantExpression))
+            if (!(member.Expression is ParameterExpression) && !(member.Expression is ConstantExpression))
                 return;
 
             // property marked with DbColumnAttribute
             var t = typeof (DatabaseTable);
-            var bt2 = prop.DeclaringType?.BaseType;
-            var bt3 = prop.DeclaringType?.BaseType;
-            if (!(bt2?.IsSubclassOf(t) == true || bt3?.Name == "DatabaseTable`1")
+            var base_type = prop.DeclaringType?.BaseType;
+            if (!(base_type?.IsSubclassOf(t) == true || base_type?.Name == "DatabaseTable`1")
                 && !prop.HasAttr<DbColumnAttribute>())
                 return;
                 
