@@ -449,8 +449,7 @@ namespace DbProvider
                 return colname;
 
             // or custom type?
-            dynamic dump = p.BindParameter(col_or_val);
-            return (string)dump;
+            return p.BindParameter(col_or_val);
         }
     }
 }
