@@ -187,8 +187,7 @@ namespace DbProvider
 
         private static long GetOffset(long page)
         {
-            var o = (page - 1) * _per_page;
-            return o;
+            return (page - 1) * _per_page;
         }
 
         public List<T> SelectResolvedSubset_V2<T>(long page, PSql<T> p) where T : DatabaseTable<T>

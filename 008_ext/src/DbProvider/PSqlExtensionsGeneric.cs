@@ -167,8 +167,7 @@ namespace DbProvider
 
         static int GetOffset(int page)
         {
-            var offset = (page - 1) * _per_page;
-            return offset;
+            return (page - 1) * _per_page;
         }
 
         public static PSql Page(this PSql p, int page)
