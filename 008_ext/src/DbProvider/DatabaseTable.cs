@@ -41,7 +41,7 @@ namespace DbProvider
 
     abstract public class DatabaseTable<T> : DatabaseTable where T : DatabaseTable<T>
     {
-        static readonly ReadOnlyCollection<DbColumn> _cached_columns = new ReadOnlyCollection<DbColumn>(GetColumnsImpl2());
+        static readonly ReadOnlyCollection<DbColumn> _cached_columns = new ReadOnlyCollection<DbColumn>(LoadColumns());
 
         protected DatabaseTable() { }
 
@@ -118,7 +118,7 @@ namespace DbProvider
             return init.Where(c => !c.DbAttr.Deprecated).ToArray();
         }
 
-        static List<DbColumn> GetColumnsImpl2()
+        static List<DbColumn> LoadColumns()
         {
             return typeof(T).GetProperties(BindingFlags.Instance | BindingFlags.Public)
                 .Where(AttrExtensions.HasDbColumnAttr).Select(prop => new DbColumn(prop)).ToList();
