@@ -187,7 +187,7 @@ namespace DbProvider
                 return rdr.GetValue(pos) is string text ? Guid.Parse(text) : rdr.GetValue(pos) is byte[] guid ? new Guid(guid) : rdr.GetGuid(pos); // SQLite keeps a Guid as text, MariaDB as BINARY(16)
 
             if (type == typeof(Single))
-                return (Single)rdr.GetFloat(pos);
+                return rdr.GetFloat(pos);
 
             if (type == typeof(Double))
                 return rdr.GetDouble(pos);
