@@ -190,7 +190,7 @@ namespace DbProvider
             return (page - 1) * _per_page;
         }
 
-        public List<T> SelectResolvedSubset_V2<T>(long page, PSql<T> p) where T : DatabaseTable<T>
+        public List<T> SelectResolvedSubsetOrdered<T>(long page, PSql<T> p) where T : DatabaseTable<T>
         {
             log.Info(LF.Func_(null, null, page, p));
 
@@ -207,7 +207,7 @@ namespace DbProvider
             return re;
         }
 
-        public List<T> SelectResolvedSubset_V3<T>(long page, PSql<T> p) where T : DatabaseTable
+        public List<T> SelectResolvedSubset<T>(long page, PSql<T> p) where T : DatabaseTable
         {
             log.Info(LF.Func_(null, null, page, p));
 
