@@ -99,22 +99,22 @@ namespace DbProvider
         {
             if (value is Guid guid && psql.Connection?.Config?.Driver == "mariadb-odbc") // a BINARY(16) column there
                 return new OdbcParameter("?", OdbcType.Binary) { Value = guid.ToByteArray() };
-            return new OdbcParameter("?", value) { OdbcType = DecectOdbcType(value) };
+            return new OdbcParameter("?", value) { OdbcType = DetectOdbcType(value) };
         }
 
-        private OdbcType DecectOdbcType(object smth)
+        private OdbcType DetectOdbcType(object value)
         {
-            if (smth is int || smth is uint)
+            if (value is int || value is uint)
                 return OdbcType.Int;
-            if (smth is long || smth is ulong)
+            if (value is long || value is ulong)
                 return OdbcType.BigInt;
-            if (smth is float)
+            if (value is float)
                 return OdbcType.Real;
-            if (smth is double)
+            if (value is double)
                 return OdbcType.Double;
-            if (smth is string)
+            if (value is string)
                 return OdbcType.Text;
-            if (smth is Guid)
+            if (value is Guid)
                 return OdbcType.UniqueIdentifier;
             throw new InvalidOperationException("unsupported odbc type");
         }

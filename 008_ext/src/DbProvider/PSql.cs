@@ -133,58 +133,58 @@ namespace DbProvider
             return parameter.ParameterName;
         }
 
-        private DbType DecectDbType(dynamic smth)
+        private DbType DetectDbType(dynamic value)
         {
-            if (smth is int)
+            if (value is int)
             {
                 return DbType.Int32;
             }
-            if (smth is uint)
+            if (value is uint)
             {
                 return DbType.UInt32;
             }
-            if (smth is long)
+            if (value is long)
             {
                 return DbType.Int64;
             }
-            if (smth is ulong)
+            if (value is ulong)
             {
                 return DbType.UInt64;
             }
-            if (smth is float)
+            if (value is float)
             {
                 return DbType.Single;
             }
-            if (smth is double)
+            if (value is double)
             {
                 return DbType.Double;
             }
-            if (smth is string)
+            if (value is string)
             {
                 return DbType.String;
             }
             throw new InvalidOperationException("unsupoprted odbc type");
         }
 
-        private OdbcType DecectOdbcType(dynamic smth)
+        private OdbcType DetectOdbcType(dynamic value)
         {
-            if ((smth is int) || (smth is uint))
+            if ((value is int) || (value is uint))
             {
                 return OdbcType.Int;
             }
-            if ((smth is long) || (smth is ulong))
+            if ((value is long) || (value is ulong))
             {
                 return OdbcType.BigInt;
             }
-            if (smth is float)
+            if (value is float)
             {
                 return OdbcType.Real;
             }
-            if (smth is double)
+            if (value is double)
             {
                 return OdbcType.Double;
             }
-            if (smth is string)
+            if (value is string)
             {
                 return OdbcType.Text;
             }
