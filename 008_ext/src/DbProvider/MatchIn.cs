@@ -7,7 +7,7 @@ namespace DbProvider
     {
         public MatchIn() { Init(); }
         public MatchIn(string op) { Init(op); }
-        void Init(string op = E.In) { _op = op; }
+        void Init(string op = SqlOp.In) { _op = op; }
         protected override void AddImpl(dynamic o, Atom atom)
         {
             var list = _side == Side.Left ? _left : _right;

@@ -1,5 +1,5 @@
 namespace DbProvider {
-    public class E : Ralsavel.Internal.LibCommon.EnumInitializer
+    public class SqlOp : Ralsavel.Internal.LibCommon.EnumInitializer
     {
         public delegate void NullFunctionPointerNoOneUses();
         public const string Neq    = "<>";
