@@ -102,7 +102,7 @@ namespace DbProvider
         public List<TResult> ReadAnyAs<TResult>()
             where TResult : DatabaseTable
         {
-            return ((PSql)this).To<TResult>().ReadAny();
+            return this.To<TResult>().ReadAny();
         }
 
         public List<T> ReadAny()
@@ -135,13 +135,11 @@ namespace DbProvider
 
             LockConnection(() =>
             {
-                var f = action;
-
                 using (var r = Command.ExecuteReader())
                 {
                     if (r.Read())
                     {
-                        re = f(r);
+                        re = action(r);
                     }
                     else
                     {
