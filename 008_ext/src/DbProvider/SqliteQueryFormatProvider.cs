@@ -24,16 +24,16 @@ namespace DbProvider
             return " " + string.Join("\n,", columns.Select(ci =>
                                                                {
                                                                    bool has_key_attr = ci.PropInfo.HasKeyAttr();
-                                                                   string KEY_COLUMNS = has_key_attr
+                                                                   string key_constraint = has_key_attr
                                                                                             ? " PRIMARY KEY"
                                                                                             : "";
                                                                    if (has_key_attr &&
                                                                        (ci.PropInfo.PropertyType == typeof (int) ||
                                                                         ci.PropInfo.PropertyType == typeof (int?)))
                                                                    {
-                                                                       KEY_COLUMNS += " AUTOINCREMENT";
+                                                                       key_constraint += " AUTOINCREMENT";
                                                                    }
-                                                                   return _g.W("{0,-48}{1}{2}", "\"" + ci.Config.Name + "\"", ci.ColumnAccessLiteral(this), KEY_COLUMNS);
+                                                                   return _g.W("{0,-48}{1}{2}", "\"" + ci.Config.Name + "\"", ci.ColumnAccessLiteral(this), key_constraint);
                                                                }));
         }
 
