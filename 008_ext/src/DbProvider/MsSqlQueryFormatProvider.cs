@@ -9,18 +9,18 @@ namespace DbProvider
     {
         public override string ColumnCreatePartialText(DbColumn[] columns)
         {
-            var sb = new List<string>();
+            var column_defs = new List<string>();
             foreach (var it in columns)
             {
                 string cons = it.ColumnConstraintLiteral(this);
 
-                sb.Add(_g.W("{0,-48} {1}", "\"" + it.Config.Name + "\"", cons));
+                column_defs.Add(_g.W("{0,-48} {1}", "\"" + it.Config.Name + "\"", cons));
             }
             return
                 " " +
                 string.Join(
                     "\n,",
-                    sb
+                    column_defs
                 );
         }
 
