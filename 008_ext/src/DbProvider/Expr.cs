@@ -279,15 +279,15 @@ namespace DbProvider
         /// </summary>
         private static DbColumnConfig CheckAnonExpr(Expression expr)
         {
-            MemberExpression me2;
-            if ((me2 = expr as MemberExpression) == null)
+            MemberExpression column_member;
+            if ((column_member = expr as MemberExpression) == null)
                 return null;
 
-            MemberExpression me1;
-            if ((me1 = me2.Expression as MemberExpression) == null)
+            MemberExpression table_member;
+            if ((table_member = column_member.Expression as MemberExpression) == null)
                 return null;
 
-            return new DbColumnConfig {Table = me1.Member.Name, Name = me2.Member.Name};
+            return new DbColumnConfig {Table = table_member.Member.Name, Name = column_member.Member.Name};
         }
 
         // in order to proceed compilation of expressions above
