@@ -404,12 +404,12 @@ namespace DbProvider
             _op = op;
         }
 
-        protected virtual string Format(object[] left, object[] right, bool brcs = false)
+        protected virtual string Format(object[] left, object[] right, bool parens = false)
         {
             var ls = _g.J(left, ", ");
             var rs = _g.J(right, ", ");
-            var l = brcs ? "(" : "";
-            var r = brcs ? ")" : "";
+            var l = parens ? "(" : "";
+            var r = parens ? ")" : "";
             return _g.W("{3}{0}{4} {1} {3}{2}{4}", ls, _op, rs, l, r);
         }
 
