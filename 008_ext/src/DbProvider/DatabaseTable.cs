@@ -113,9 +113,9 @@ namespace DbProvider
 
         public static DbColumn[] GetColumns(bool skip_key = false)
         {
-            var init = (skip_key ? _cached_columns.Where(c => !c.Config.Key) : _cached_columns);
+            var columns = (skip_key ? _cached_columns.Where(c => !c.Config.Key) : _cached_columns);
 
-            return init.Where(c => !c.DbAttr.Deprecated).ToArray();
+            return columns.Where(c => !c.DbAttr.Deprecated).ToArray();
         }
 
         static List<DbColumn> LoadColumns()
