@@ -36,12 +36,12 @@ namespace DbProvider
         }
     }
 
-    public class CV : ExprProcessor
+    public class ColumnsAndValues : ExprProcessor
     {
         public List<DbColumnConfig> Columns { get; set; }
         public List<object> Values{ get; set; }
 
-        public CV()
+        public ColumnsAndValues()
         {
             Columns = new List<DbColumnConfig>();
             Values = new List<object>();
