@@ -1,7 +1,6 @@
 using System;
 using System.Data;
 using System.Linq.Expressions;
-using Expr = DbProvider.Expr;
 using Ralsavel.Internal.LibCommon;
 
 namespace DbProvider
