@@ -76,9 +76,7 @@ namespace DbProvider
                 if (expr == null || (PropInfo.DeclaringType != null && PropInfo.DeclaringType.Name != $"{nameof(DatabaseTable)}`1"))
                     throw new InvalidOperationException("Property does not have [DbColumn] attribute");
 
-                var lambda = Expression.Lambda(expr);
-                var f = lambda.Compile();
-                Config.Name = (string)f.DynamicInvoke();
+                Config.Name = (string)Expression.Lambda(expr).Compile().DynamicInvoke();
             }
             else
             {
