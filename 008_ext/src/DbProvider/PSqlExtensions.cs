@@ -50,14 +50,14 @@ namespace DbProvider
             return p;
         }
 
-        public static PSql<V> T<V>(this PSql p, String txt) 
+        public static PSql<V> Text<V>(this PSql p, String txt) 
             where V : DatabaseTable
         {
             p.Pieces.Add(DbExtensions.SQ(txt));
             return p.To<V>();
         }
 
-        public static PSql<V> T<V>(this PSql<V> p, String txt)
+        public static PSql<V> Text<V>(this PSql<V> p, String txt)
             where V : DatabaseTable
         {
             p.Pieces.Add(txt);
