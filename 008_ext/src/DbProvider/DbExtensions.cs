@@ -36,7 +36,7 @@ namespace DbProvider
         }
 
         /// <summary>
-        /// Signle quotes to double quotes (SQL pitfall workaround)
+        /// Single quotes to double quotes (SQL pitfall workaround)
         /// </summary>
         public static string SQ(this string src)
         {
