@@ -63,22 +63,21 @@ namespace DbProvider
 
             // this LINQ-generated expression further contains property/method implementation details
 
-            MemberExpression expr2;
-            if ((expr2 = e as MemberExpression) == null)
+            MemberExpression member;
+            if ((member = e as MemberExpression) == null)
                 return;
 
-            if ((prop = expr2.Member as PropertyInfo) == null)
+            if ((prop = member.Member as PropertyInfo) == null)
                 return;
 
             // must be anchored to the parameter (or to the table itself, as in KeyExpression: () => XxxId)
-            if (!(expr2.Expression is ParameterExpression) && !(expr2.Expression is ConstantExpression))
+            if (!(member.Expression is ParameterExpression) && !(member.Expression is ConstantExpression))
                 return;
 
             // property marked with DbColumnAttribute
             var t = typeof (DatabaseTable);
-            var bt2 = prop.DeclaringType?.BaseType;
-            var bt3 = prop.DeclaringType?.BaseType;
-            if (!(bt2?.IsSubclassOf(t) == true || bt3?.Name == "DatabaseTable`1")
+            var base_type = prop.DeclaringType?.BaseType;
+            if (!(base_type?.IsSubclassOf(t) == true || base_type?.Name == "DatabaseTable`1")
                 && !prop.HasAttr<DbColumnAttribute>())
                 return;
                 
@@ -113,7 +112,7 @@ namespace DbProvider
                 // array of expression items being processed as OR chain
                 // Example 1: var pq = pq.Where(x=>new {x.Name, x.Value}.In(new {"aa", "xx", "cc"}, StringComparer.OrdinalIgnoreCase)),
                 // Example 2: var pq = pq.Where(x=>new {x.N, val(x.Record)}.In(new int[,] { {1, 13}, {32, 33}, {19, 20} }, _cultinfo));
-                case 1: // ListInitExpression case
+                case ListExpr: // ListInitExpression case
                     foreach (var item in initializers)
                     {
                         if (item.Arguments.Count != levels)
@@ -126,13 +125,13 @@ namespace DbProvider
 
                 // Examples: var pq = pq.Where(x=>new {x.Name, x.Value}.On(new {"aa", "bb"})), var pq = pq.Where(x=>new {x.N, x.Values}.On(new {40, "aa"})),
                 // var pq = pq.Where(x=>new {x.N, val(x.Record)}.On(new {40, 9}))
-                case 2: // NewExpression case
+                case NewExpr: // NewExpression case
                     var args = ((expr.Body as NewExpression)?.Arguments);
                     ProcessExpr(args, proc);
                     break;
 
                 // BinaryExpression case: var pq = pq.Where(x=>(x.Name == "aa"))
-                case 3:
+                case BinExpr:
                 var be = MaybeUnwrapConvert(expr.Body) as BinaryExpression;
                 if (be != null && _opcodes.ContainsKey(be.NodeType))
                     proc.SetOp(_opcodes[be.NodeType]);
@@ -222,7 +221,7 @@ namespace DbProvider
 
                 levels = n;
                 initializers = lie.Initializers;
-                eptype = 1;
+                eptype = ListExpr;
             }
             else
             {
@@ -234,7 +233,7 @@ namespace DbProvider
 
                     levels = 1;
                     initializers = null;
-                    eptype = 2;
+                    eptype = NewExpr;
                 }
                 else
                 {
@@ -242,7 +241,7 @@ namespace DbProvider
                     {
                         levels = 1;
                         initializers = null;
-                        eptype = 3;
+                        eptype = BinExpr;
                     }
                     else
                         throw new InvalidOperationException("Malformed or unsupported expression");
@@ -280,15 +279,15 @@ namespace DbProvider
         /// </summary>
         private static DbColumnConfig CheckAnonExpr(Expression expr)
         {
-            MemberExpression me2;
-            if ((me2 = expr as MemberExpression) == null)
+            MemberExpression column_member;
+            if ((column_member = expr as MemberExpression) == null)
                 return null;
 
-            MemberExpression me1;
-            if ((me1 = me2.Expression as MemberExpression) == null)
+            MemberExpression table_member;
+            if ((table_member = column_member.Expression as MemberExpression) == null)
                 return null;
 
-            return new DbColumnConfig {Table = me1.Member.Name, Name = me2.Member.Name};
+            return new DbColumnConfig {Table = table_member.Member.Name, Name = column_member.Member.Name};
         }
 
         // in order to proceed compilation of expressions above
@@ -405,12 +404,12 @@ namespace DbProvider
             _op = op;
         }
 
-        protected virtual string Format(object[] left, object[] right, bool brcs = false)
+        protected virtual string Format(object[] left, object[] right, bool parens = false)
         {
             var ls = _g.J(left, ", ");
             var rs = _g.J(right, ", ");
-            var l = brcs ? "(" : "";
-            var r = brcs ? ")" : "";
+            var l = parens ? "(" : "";
+            var r = parens ? ")" : "";
             return _g.W("{3}{0}{4} {1} {3}{2}{4}", ls, _op, rs, l, r);
         }
 
@@ -450,8 +449,7 @@ namespace DbProvider
                 return colname;
 
             // or custom type?
-            dynamic dump = p.BindParameter(col_or_val);
-            return (string)dump;
+            return p.BindParameter(col_or_val);
         }
     }
 }

@@ -41,7 +41,7 @@ namespace DbProvider
 
     abstract public class DatabaseTable<T> : DatabaseTable where T : DatabaseTable<T>
     {
-        static readonly ReadOnlyCollection<DbColumn> _cached_columns = new ReadOnlyCollection<DbColumn>(GetColumnsImpl2());
+        static readonly ReadOnlyCollection<DbColumn> _cached_columns = new ReadOnlyCollection<DbColumn>(LoadColumns());
 
         protected DatabaseTable() { }
 
@@ -113,12 +113,12 @@ namespace DbProvider
 
         public static DbColumn[] GetColumns(bool skip_key = false)
         {
-            var init = (skip_key ? _cached_columns.Where(c => !c.Config.Key) : _cached_columns);
+            var columns = (skip_key ? _cached_columns.Where(c => !c.Config.Key) : _cached_columns);
 
-            return init.Where(c => !c.DbAttr.Deprecated).ToArray();
+            return columns.Where(c => !c.DbAttr.Deprecated).ToArray();
         }
 
-        static List<DbColumn> GetColumnsImpl2()
+        static List<DbColumn> LoadColumns()
         {
             return typeof(T).GetProperties(BindingFlags.Instance | BindingFlags.Public)
                 .Where(AttrExtensions.HasDbColumnAttr).Select(prop => new DbColumn(prop)).ToList();
@@ -187,7 +187,7 @@ namespace DbProvider
                 return rdr.GetValue(pos) is string text ? Guid.Parse(text) : rdr.GetValue(pos) is byte[] guid ? new Guid(guid) : rdr.GetGuid(pos); // SQLite keeps a Guid as text, MariaDB as BINARY(16)
 
             if (type == typeof(Single))
-                return (Single)rdr.GetFloat(pos);
+                return rdr.GetFloat(pos);
 
             if (type == typeof(Double))
                 return rdr.GetDouble(pos);
