@@ -388,7 +388,7 @@ namespace LPRService
                 tag_dbc.QueryEx(psql =>
                 {
                     var dbver = DB.ServiceConfigQuery.GetDatabaseVersion(psql);
-                    if (TestImpl.RecognitionDatabaseHelpers.MaxVersion < dbver)
+                    if (DbUpgrades.RecognitionDatabaseHelpers.MaxVersion < dbver)
                     {
                         throw new InvalidOperationException();
                     }

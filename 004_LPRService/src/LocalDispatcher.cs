@@ -55,9 +55,9 @@ public class LocalDispatcher : DatabaseDispatcher
         var cfg = Static<AppConfig>.V();
         CommonUpgradePattern upgrades = null;
         if (cf.Name == cfg.GetDbConfig().Name)
-            upgrades = new TestImpl.RecognitionDbUpgrades();
+            upgrades = new LPRService.DbUpgrades.RecognitionDbUpgrades();
         else if (cf.Name == cfg.GetTagDbConfig().Name || cf.Name == cfg.GetTagCacheConfig().Name)
-            upgrades = new TestImpl.TagsDbUpgrades();
+            upgrades = new LPRService.DbUpgrades.TagsDbUpgrades();
 
         if (upgrades == null)
             return;

@@ -2,7 +2,7 @@ using DbProvider;
 using LPRService.Models;
 using Database = LPRService.Database;
 
-namespace TestImpl
+namespace LPRService.DbUpgrades
 {
 	static partial class RecognitionDatabaseHelpers
 	{

@@ -4,7 +4,7 @@ using NLog;
 using Database = LPRService.Database;
 using Ralsavel.Internal.LibCommon;
 
-namespace TestImpl
+namespace LPRService.DbUpgrades
 {
 	static partial class RecognitionDatabaseHelpers
 	{
@@ -18,7 +18,7 @@ namespace TestImpl
 
 		static void Upgrade_V8( UpgradeContext up_ctx )
 		{
-		    var cfg = Static<LPRService.AppConfig>.V( );
+		    var cfg = Static<AppConfig>.V( );
 		    var disp = Static<LocalDispatcher>.V( );
 
 		    var items =

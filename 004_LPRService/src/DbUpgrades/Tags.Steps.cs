@@ -1,7 +1,7 @@
 using DbProvider;
 using Database = LPRService.Database;
 
-namespace TestImpl
+namespace LPRService.DbUpgrades
 {
 	static partial class TagsDatabaseHelpers
 	{

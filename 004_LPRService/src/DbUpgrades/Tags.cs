@@ -3,7 +3,7 @@ using DbProvider;
 using NLog;
 using Database = LPRService.Database;
 
-namespace TestImpl
+namespace LPRService.DbUpgrades
 {
 	static partial class TagsDatabaseHelpers
 	{
