@@ -21,10 +21,10 @@ namespace LPRService
     namespace Interfaces
     {
         [ServiceContract]
-        public interface IWhatever
+        public interface ITagImport
         {
             [OperationContract]
-            void WaitForTask(List<TagConfig> tags);
+            void HandOverTags(List<TagConfig> tags);
         }
 
         public interface ILPRService

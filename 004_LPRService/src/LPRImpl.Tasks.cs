@@ -29,7 +29,7 @@ namespace LPRService
                 try
                 {
                     UpdateInstanceConfig();
-                    // LPRImport hands the external tags over IPC (WaitForTask)
+                    // LPRImport hands the external tags over IPC (HandOverTags)
                     if (Static<AppConfig>.V().TagImportConfigured)
                     {
                         EngineStart(null);

@@ -26,7 +26,7 @@ namespace LPRService
 {
 #region Service class
     [ServiceBehavior(InstanceContextMode=InstanceContextMode.Single, ConcurrencyMode=ConcurrencyMode.Multiple)]
-    partial class LPRImpl: ILPRImpl, IWhatever, IDisposable
+    partial class LPRImpl: ILPRImpl, ITagImport, IDisposable
     {
         int _cheap_counter;
         string _old_sha;
@@ -74,7 +74,7 @@ namespace LPRService
             }
 
             log.Info($"Starting IPC on port {i}");
-            _svh = Ralsavel.Internal.LibCommon.IPC_ServicePointT<IWhatever, LPRImpl>.Create(new Ralsavel.Internal.LibCommon.IPC_Config
+            _svh = Ralsavel.Internal.LibCommon.IPC_ServicePointT<ITagImport, LPRImpl>.Create(new Ralsavel.Internal.LibCommon.IPC_Config
             {
                 Host = "127.0.0.1",
                 Port = i,
@@ -175,7 +175,7 @@ namespace LPRService
             return xor.Aggregate("", (current, b) => current + $"{b:x2}");
         }
 
-        public void WaitForTask(List<DB.TagConfig> tags)
+        public void HandOverTags(List<DB.TagConfig> tags)
         {
             lock (_sync)
             {

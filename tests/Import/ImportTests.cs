@@ -21,11 +21,11 @@ namespace Program.Tests.Import
 {
     /// <summary>An IPC endpoint that keeps what LPRImport hands over.</summary>
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
-    public class ImportSink : IWhatever
+    public class ImportSink : ITagImport
     {
         public readonly List<List<TagConfig>> Received = new List<List<TagConfig>>();
 
-        public void WaitForTask(List<TagConfig> tags)
+        public void HandOverTags(List<TagConfig> tags)
         {
             lock (Received)
                 Received.Add(tags);
@@ -97,7 +97,7 @@ namespace Program.Tests.Import
             var listeners = IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners();
             var port = (ushort)Enumerable.Range(40032, 969).First(p => listeners.All(l => l.Port != p));
             var sink = new ImportSink();
-            var host = IPC_ServicePointT<IWhatever, ImportSink>.Create(new IPC_Config { Port = port, ServicePath = "/lpr2_import" }, sink);
+            var host = IPC_ServicePointT<ITagImport, ImportSink>.Create(new IPC_Config { Port = port, ServicePath = "/lpr2_import" }, sink);
             try
             {
                 Settings("SELECT plate, tag FROM tags");

@@ -75,9 +75,9 @@ namespace LPRImport
             if (import_failed)
                 Environment.Exit(1);
 
-            using (var ipc = new IPC_Client<LPRService.Interfaces.IWhatever>(service_port, "/lpr2_import"))
+            using (var ipc = new IPC_Client<LPRService.Interfaces.ITagImport>(service_port, "/lpr2_import"))
             {
-                ipc.ExecuteCommand(i => i.WaitForTask(imported));
+                ipc.ExecuteCommand(i => i.HandOverTags(imported));
             }
 
             Environment.Exit(import_failed ? 1 : 0);
