@@ -32,7 +32,7 @@ namespace LPRService
                     // LPRImport hands the external tags over IPC (HandOverTags)
                     if (Static<AppConfig>.V().TagImportConfigured)
                     {
-                        EngineStart(null);
+                        StartLPRImport(null);
                         if (_ewh.WaitOne(TimeSpan.FromMinutes(1)))
                         {
                             List<DB.TagConfig> tags;

@@ -332,7 +332,7 @@ namespace LPRService
             }
         }
 
-        private void EngineStart(object unused)
+        private void StartLPRImport(object unused)
         {
             var start_info = new ProcessStartInfo
             {
