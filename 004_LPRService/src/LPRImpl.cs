@@ -356,11 +356,11 @@ namespace LPRService
             log.Trace(LF.Func);
         }
 
-        private void HandlePlateTrigger(IntPtr engine, string smth)
+        private void HandlePlateTrigger(IntPtr engine, string json_text)
         {
             log.Trace(LF.Func);
 
-            var plate = Newtonsoft.Json.JsonConvert.DeserializeObject<DB.InteropPlate>(smth);
+            var plate = Newtonsoft.Json.JsonConvert.DeserializeObject<DB.InteropPlate>(json_text);
 
             var text = plate.Text??"";
             var norm_text = plate.NormText ?? "";
@@ -383,9 +383,9 @@ namespace LPRService
             eetc.Tags = DB.TagConfig.UseExternalOrCacheConnection(tag_dbc => tag_dbc.QueryEx(psql =>
                 psql.Select<DB.TagConfig>().Where(t => t.NormPlate == norm_plate).ReadAny())).Select(t => t.Tag).ToList();
 
-            dispatcher.Dispatch(cf.GetDbConfig(), tag_dbc =>
+            dispatcher.Dispatch(cf.GetDbConfig(), dbc =>
             {
-                tag_dbc.QueryEx(psql =>
+                dbc.QueryEx(psql =>
                 {
                     var dbver = DB.ServiceConfigQuery.GetDatabaseVersion(psql);
                     if (DbUpgrades.RecognitionDatabaseHelpers.MaxVersion < dbver)
