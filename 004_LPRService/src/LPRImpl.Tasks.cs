@@ -33,7 +33,7 @@ namespace LPRService
                     if (Static<AppConfig>.V().TagImportConfigured)
                     {
                         StartLPRImport(null);
-                        if (_ewh.WaitOne(TimeSpan.FromMinutes(1)))
+                        if (_tags_handed_over.WaitOne(TimeSpan.FromMinutes(1)))
                         {
                             List<DB.TagConfig> tags;
                             lock (_sync)
@@ -78,7 +78,7 @@ namespace LPRService
             foreach (var monitor in GetMonitors().Where(m => !m.Connected))
                 monitor.Connect();
 
-            if (++_cheap_counter % IMPORT_EVERY_TICKS == 0)
+            if (++_reconnect_ticks % IMPORT_EVERY_TICKS == 0)
                 ImportOrUpdateTags();
         }
 

@@ -28,13 +28,13 @@ namespace LPRService
     [ServiceBehavior(InstanceContextMode=InstanceContextMode.Single, ConcurrencyMode=ConcurrencyMode.Multiple)]
     partial class LPRImpl: ILPRImpl, ITagImport, IDisposable
     {
-        int _cheap_counter;
+        int _reconnect_ticks;
         string _old_sha;
         private readonly ILPRService _svc;
         private static readonly Logger log =
             LogManager.GetCurrentClassLogger();
         private readonly List<ServerMonitor> _monitors = new List<ServerMonitor>();
-        private AutoResetEvent _ewh = new AutoResetEvent(false);
+        private AutoResetEvent _tags_handed_over = new AutoResetEvent(false);
         private Timer _timer;
         private List<DB.TagConfig> _imported_tags = new List<DB.TagConfig>();
         private readonly ArchiveFolderTree _tree;
@@ -182,7 +182,7 @@ namespace LPRService
                 _imported_tags = tags;
             }
 
-            _ewh.Set();
+            _tags_handed_over.Set();
         }
 
         public void UpdateInstanceConfig()
