@@ -221,8 +221,7 @@ namespace LPRService
 
             public static string Sha256Text(byte[] data)
             {
-                var retval = String.Empty;
-                return Sha256Bytes(data).Aggregate(retval, (current, b) => current + $"{b:x2}");
+                return Sha256Bytes(data).Aggregate(String.Empty, (current, b) => current + $"{b:x2}");
             }
 
             public static string Sha256Text(string input)
@@ -242,8 +241,7 @@ namespace LPRService
 
                 var unused_servers = new List<ServerMonitor>();
 
-                int j1 = _monitors.Count;
-                for (int i = 0; i < j1; i++)
+                for (int i = 0; i < _monitors.Count; i++)
                 {
                     var monitor = _monitors[i];
 
@@ -268,8 +266,7 @@ namespace LPRService
                     _monitors.Remove(monitor);
                 }
 
-                int j2 = configured_servers.Count;
-                for (int i = 0; i < j2; i++)
+                for (int i = 0; i < configured_servers.Count; i++)
                 {
                     var configured_server = configured_servers[i];
                     var monitor = _monitors.SingleOrDefault(m =>
