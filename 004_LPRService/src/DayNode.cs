@@ -51,7 +51,7 @@ namespace LPRService
 		{
 			if (parent == null)
 				throw new ArgumentNullException("parent");
-			if (day < 1 || day > MaxAllowedDay(parent.Month, parent.ParentYear.Year))
+			if (day < MinAllowedDay || day > MaxAllowedDay(parent.Month, parent.ParentYear.Year))
 				throw new ArgumentOutOfRangeException("day");
 
 			_exceptionLog = exceptionLog;

@@ -21,7 +21,7 @@ namespace LPRService
 		{
 			if (parent == null)
 				throw new ArgumentNullException("parent");
-			if (hour < 0 || hour > 23)
+			if (hour < MinAllowedHour || hour > MaxAllowedHour)
 				throw new ArgumentOutOfRangeException("hour");
 
 			_exceptionLog = exceptionLog;

@@ -46,7 +46,7 @@ namespace LPRService
 		{
 			_exceptionLog = exceptionLog;
 			if (parent == null) throw new ArgumentNullException("parent");
-			if (month < 1 || month > 12) throw new ArgumentOutOfRangeException("month");
+			if (month < MinAllowedMonth || month > MaxAllowedMonth) throw new ArgumentOutOfRangeException("month");
 
 			ParentYear = parent;
 			Month = month;

@@ -45,7 +45,7 @@ namespace LPRService
 		public YearNode(ArchiveFolderTreeImpl parent, int year, IExceptionLog exceptionLog)
 		{
 			if (parent == null) throw new ArgumentNullException("parent");
-			if (year < 2009 || year > 2099) throw new ArgumentOutOfRangeException("year");
+			if (year < MinAllowedYear || year > MaxAllowedYear) throw new ArgumentOutOfRangeException("year");
 
 			ParentRoot = parent;
 			Year = year;
