@@ -60,13 +60,13 @@ namespace LPRService
 
             log.Info($"Starting http service on 0.0.0.0:{port}");
 
-            var close = _server.OpenAsync();
+            var open = _server.OpenAsync();
             try
             {
-                Task.WaitAll(close);
+                Task.WaitAll(open);
 
-            if (close.IsFaulted)    
-                throw new System.Exception("Connection failure", close.Exception);
+            if (open.IsFaulted)    
+                throw new System.Exception("Connection failure", open.Exception);
                 break;
             }
             catch (System.AggregateException e) when (attempt < 5 && e.InnerException is System.NullReferenceException)
