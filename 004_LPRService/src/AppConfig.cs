@@ -21,7 +21,7 @@ namespace LPRService
     {
         private ILPRServiceImpl _service_impl = null;
         private LicenseInfo _li = null;
-        private Timer _t = null;
+        private Timer _save_timer = null;
         private bool? _save_only = null;
         private string _engine_version = null;
 
@@ -783,7 +783,7 @@ namespace LPRService
             }
         }
 
-        public void RsetReloadState(ServerConfig sc)
+        public void ResetReloadState(ServerConfig sc)
         {
             log.Trace(Func);
 
@@ -854,13 +854,13 @@ namespace LPRService
             {
                 _save_only = _save_only ?? false; // a change saved here reloads too; a DelayedSave after it keeps that
 
-                if (_t != null)
+                if (_save_timer != null)
                 {
-                    _t.Change(250, Timeout.Infinite);
+                    _save_timer.Change(250, Timeout.Infinite);
                     return;
                 }
 
-                _t = new Timer(arg =>
+                _save_timer = new Timer(arg =>
                 {
                     InvokeConfigWriter();
 

@@ -255,7 +255,7 @@ namespace LPRService
 
                     else if (configured_servers.Any(cs => cs.Uid == sv_cf.Uid && cs.Reload))
                     {
-                        cf.RsetReloadState(sv_cf);
+                        cf.ResetReloadState(sv_cf);
                         unused_servers.Add(monitor);
                     }
                 }
