@@ -1010,7 +1010,7 @@ namespace LPRService
                 _simple_cf.TagsImportDatabasePassword =
                     _crypto.MaybeDecryptBase64(encrypted_cf.TagsImportDatabasePassword, new SimpleConfig().TagsImportDatabasePassword);
 
-                Server.PrepareLoggingConfiguration(LogLevel);
+                Logging.PrepareLoggingConfiguration(LogLevel);
             }
         }
 

@@ -74,7 +74,7 @@ namespace LPRService
             var cf = Static<AppConfig>.V();
             cf.Load();
             cf.SetSvcImpl(this);
-            Server.PrepareLoggingConfiguration(cf.LogLevel);
+            Logging.PrepareLoggingConfiguration(cf.LogLevel);
             log.Info($"{ProductInfo.ProductName} starting");
             cf.ImmediateSave();
             _http_user = cf.HttpUser;

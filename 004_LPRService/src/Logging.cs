@@ -8,7 +8,7 @@ namespace LPRService
     /// <summary>
     /// Logging of the service: a daily file under ProductInfo.VendorDataPath\logs (which the Log page reads) and the console.
     /// </summary>
-    public static class Server
+    public static class Logging
     {
         public static void PrepareLoggingConfiguration(LogLevel level)
         {
