@@ -301,7 +301,7 @@ namespace LPRService.Interop
 
 		public void DecodeTestSample(uint channel_id, ref ulong w, ref ulong h)
 		{
-			UInt64 len = 0; ;
+			UInt64 len = 0;
 			IntPtr monitor = EnsureCppMonitor();
 			DecodeTestSample_(monitor, channel_id, IntPtr.Zero, ref len, ref w, ref h);
 		}
@@ -358,7 +358,7 @@ namespace LPRService.Interop
 		{
 			_handlers_channels.Use(eg =>
 			{
-				log.Info((LF.Fmt)LF.Func_(_cf.Status));
+				log.Info(LF.Func_(_cf.Status));
 				foreach (var handler in eg)
 					handler(this, _channels.ToList());
 			});
@@ -371,8 +371,8 @@ namespace LPRService.Interop
 			string msg;
 			lock (_sync)
 			{
-				var db_cf = Static<AppConfig>.V();
-				_cf = db_cf.UpdateServerStatus(new ServerConfig
+				var app_cf = Static<AppConfig>.V();
+				_cf = app_cf.UpdateServerStatus(new ServerConfig
 				{
 					Uid = _cf.Uid,
 					Connected = false,
@@ -384,7 +384,7 @@ namespace LPRService.Interop
 				_last_connection_error = value;
 
 				_channels.Clear();
-				msg = (string)(LF.Fmt)LF.Func_(_cf.Status, null, monitor, value);
+				msg = (string)LF.Func_(_cf.Status, null, monitor, value);
 			}
 			log.Info(msg);
 		}
