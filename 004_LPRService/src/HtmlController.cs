@@ -465,7 +465,7 @@ namespace LPRService
 
                     ip.References = dbc.QueryEx(cmd => {
                         var select = cmd.Select<RefInteropPlate>();
-                        string sql = $"SELECT * FROM `{ApplicationStorage.REFERENCES_TABLE_NAME}` WHERE `PlateId` = {select.BindParameter(guid)} ORDER BY Id ASC";
+                        string sql = $"SELECT * FROM `{ApplicationStorage.REFERENCES_VIEW_NAME}` WHERE `PlateId` = {select.BindParameter(guid)} ORDER BY Id ASC";
                         cmd.CommandText = sql;
 
                         return select.ReadAny();

@@ -37,7 +37,7 @@ namespace Program.Tests.Service
             Assert.Equal(8, dispatcher.Dispatch(_f.Config.GetDbConfig(), dbc => dbc.QueryEx(ServiceConfigQuery.GetDatabaseVersion)));
             Assert.Equal(3, dispatcher.Dispatch(_f.Config.GetTagDbConfig(), dbc => dbc.QueryEx(ServiceConfigQuery.GetTagsDatabaseVersion)));
             Assert.True(File.Exists(Path.Combine(_f.Folder, "recognition.db")));
-            foreach (var table in new[] { "TagConfig", "InteropPlate", "RefInteropPlate", "Plate", ApplicationStorage.RESULTS_VIEW_NAME, ApplicationStorage.REFERENCES_TABLE_NAME })
+            foreach (var table in new[] { "TagConfig", "InteropPlate", "RefInteropPlate", "Plate", ApplicationStorage.RESULTS_VIEW_NAME, ApplicationStorage.REFERENCES_VIEW_NAME })
                 Assert.Equal(0, Scalar(_f.Config.GetDbConfig(), $"SELECT COUNT(*) FROM {table}"));
             foreach (var table in new[] { "TagConfig", "InstanceConfig" })
                 Assert.Equal(0, Scalar(_f.Config.GetTagDbConfig(), $"SELECT COUNT(*) FROM {table}"));

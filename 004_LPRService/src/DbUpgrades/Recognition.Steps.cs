@@ -27,7 +27,7 @@ namespace LPRService.DbUpgrades
 
 		static void Upgrade_V7( UpgradeContext up_ctx )
 		{
-			Execute( up_ctx, $"CREATE VIEW {ApplicationStorage.REFERENCES_TABLE_NAME} AS SELECT r.*, " +
+			Execute( up_ctx, $"CREATE VIEW {ApplicationStorage.REFERENCES_VIEW_NAME} AS SELECT r.*, " +
 				"r.InteropPlate_PlateGroupUid AS PlateId, r.RefInteropPlateId AS Id FROM RefInteropPlate r" );
 		}
 

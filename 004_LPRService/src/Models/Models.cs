@@ -40,7 +40,7 @@ namespace LPRService.Models
     public static class ApplicationStorage
     {
         public const string RESULTS_VIEW_NAME = "PlateResults";
-        public const string REFERENCES_TABLE_NAME = "PlateReferences";
+        public const string REFERENCES_VIEW_NAME = "PlateReferences";
     }
 
     public static class Util
