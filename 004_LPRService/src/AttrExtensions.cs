@@ -40,7 +40,7 @@ namespace LPRService
 			return HasAttr<KeyAttribute>(prop);
 		}
 
-		public static bool HasPgColumnAttr(PropertyInfo prop)
+		public static bool HasDbColumnAttr(PropertyInfo prop)
 		{
 			return HasAttr<DbColumnAttribute>(prop);
 		}
