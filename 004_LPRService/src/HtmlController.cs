@@ -281,7 +281,6 @@ namespace LPRService
         [HttpGet]
         public HttpResponseMessage Maintenance()
         {
-            var s = Static<AppConfig>.V();
             var info = _svc_impl.GetInitState();
             return CreateHtmlResponse(new[] { info });
         }

@@ -6,7 +6,6 @@ namespace LPRService
     using Database;
     using Interfaces;
     using Interop;
-    using System.ServiceModel;
 
     public interface IFrameArchiveManager
     {
