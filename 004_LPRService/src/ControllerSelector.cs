@@ -37,16 +37,16 @@ namespace LPRService
 
                 c = base.SelectController(request);
 
-                var wish_controller = "Html";
+                var html_controller = "Html";
                 var override_inplace = false;
 
                 if (!string.IsNullOrWhiteSpace(_svc.GetInitState()))
                 {
-                    if ((((string)r["controller"] != wish_controller &&
+                    if ((((string)r["controller"] != html_controller &&
                          (string)r["action"]     != "Settings")      |
                         override_inplace))
                     {
-                        r["controller"] = wish_controller;
+                        r["controller"] = html_controller;
                         r["action"]     = "Maintenance";
                     }
 
@@ -55,10 +55,10 @@ namespace LPRService
 
                 if (override_inplace)
                 {
-                    if ((((string)r["controller"] != wish_controller &&
+                    if ((((string)r["controller"] != html_controller &&
                          (string)r["action"] != "PushTags")) )
                     {
-                        r["controller"] = wish_controller;
+                        r["controller"] = html_controller;
                         r["action"]     = "Tags";
                     }
                 }
