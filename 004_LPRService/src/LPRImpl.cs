@@ -401,9 +401,9 @@ namespace LPRService
                 });
             });
 
-            var tags_str = (eetc.Tags ?? new string[] { }).ToArray();
-            var str_tags_str = tags_str.Length > 0 ? string.Join(", ",tags_str) : "";
-            log.Debug(LF.Func_($"Channel: {plate.ChannelId}, plate: {text}, tags: {str_tags_str}"));
+            var tags = (eetc.Tags ?? new string[] { }).ToArray();
+            var tags_text = tags.Length > 0 ? string.Join(", ",tags) : "";
+            log.Debug(LF.Func_($"Channel: {plate.ChannelId}, plate: {text}, tags: {tags_text}"));
 
             dispatcher.Dispatch(cf.GetDbConfig(), conn =>
             {
@@ -425,7 +425,7 @@ namespace LPRService
                         Thumbnail = plate.Thumbnail,
                         RefSerial = 0,
                         PlateGroupUid = plate.PlateGroupUid,
-                        TagsString = JoinAndAddTags(tags_str),
+                        TagsString = JoinAndAddTags(tags),
                         ServiceId = plate.ServiceId,
                         LicenceId = cf.LicenseId,
                     };
