@@ -102,7 +102,7 @@ namespace LPRService
         /// Useful with non-authorization controller method entry point
         /// </summary>
         /// <returns>true if '#setup.xml' suffix is part of request from client</returns>
-        /// <seealso cref="_AuthorizeAttribute"/>
+        /// <seealso cref="System.Web.Http.AuthorizeAttribute"/>
         protected bool IsSetup()
         {
             if (!this.RequestContext.RouteData.Values.ContainsKey("SomeCustomInfo"))
@@ -199,7 +199,7 @@ namespace LPRService
         /// <param name="template">Type used for iniitalisation inputd for render. Make possible to user @inherits from razor code</param>
         /// <param name="fn_create_model"></param>
         /// <returns>HttpResponseMessage</returns>
-        /// <seealso cref="Views.CompileAllTemplatesInNamespaceAtStartup()"/>
+        /// <seealso cref="Views.Compiled"/>
         protected HttpResponseMessage CreateHtmlResponse<T>(string template, Func<T> fn_create_model)
         {
             var razor_svc = _svc_impl.GetRazorService().GetInterface();
@@ -218,7 +218,7 @@ namespace LPRService
         /// <param name="template">Type used for iniitalisation inputd for render. Make possible to user @inherits from razor code</param>
         /// <param name="model">T model. Instance will be warped into ViewModel</param>
         /// <returns>HttpResponseMessage</returns>
-        /// <seealso cref="Views.CompileAllTemplatesInNamespaceAtStartup()"/>
+        /// <seealso cref="Views.Compiled"/>
         protected HttpResponseMessage CreateHtmlResponse<T>(string template, T model)
         {
             var view_model = CreateViewModel<T>(model);
