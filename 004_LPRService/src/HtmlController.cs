@@ -273,9 +273,9 @@ namespace LPRService
             cf.AvailableServers = new ServerConfig[] { server_cf };
             cf.ShowFrameMode = app_cf.LicenseInfo.IsUnlim;
 
-            var mvm = CreateViewModel(cf);
-            mvm.Layout = "LPRService.Views.Layout_Alt.cshtml";
-            return CreateHtmlResponse(CreateHtmlResponse(Views.EditChannelForm.Name, mvm).Content.ReadAsStringAsync().Result, MimeType.Html);
+            var view_model = CreateViewModel(cf);
+            view_model.Layout = "LPRService.Views.Layout_Alt.cshtml";
+            return CreateHtmlResponse(CreateHtmlResponse(Views.EditChannelForm.Name, view_model).Content.ReadAsStringAsync().Result, MimeType.Html);
         }
 
         [HttpGet]
@@ -302,7 +302,7 @@ namespace LPRService
         {
             var app_cf = Static<AppConfig>.V();
             var local_dispatcher = Static<LocalDispatcher>.V();
-            var qry = TagConfig.UseExternalOrCacheConnection(dbc => dbc.QueryEx(cmd => cmd.Select<TagConfig>().ReadAny()));
+            var tags = TagConfig.UseExternalOrCacheConnection(dbc => dbc.QueryEx(cmd => cmd.Select<TagConfig>().ReadAny()));
 
             var addtn_columns = new[] { "Comment1", "Comment2" };
             if (app_cf.AdditionalTagColumns != null
@@ -314,7 +314,7 @@ namespace LPRService
                 dbc => dbc.QueryEx(cmd => cmd.Select<InstanceConfig>().ReadAny().Any(x => x.ImportActive != 0)));
 
             var tv_data = new TagsViewData {
-                Tags = qry,
+                Tags = tags,
                 ColumnNames = addtn_columns,
                 Readonly = app_cf.TagImportConfigured || imports_readonly
             };

@@ -302,10 +302,10 @@ namespace LPRService
                 if (json_text == null)
                     return;
 
-                var tmp_search_config = Newtonsoft.Json.JsonConvert.DeserializeObject<SearchConfig>(json_text);
-                Plate = tmp_search_config.Plate??new string[] { };
-                Camera = tmp_search_config.Camera ?? new uint[] {};
-                Tag = tmp_search_config.Tag ?? new string[] { };
+                var parsed = Newtonsoft.Json.JsonConvert.DeserializeObject<SearchConfig>(json_text);
+                Plate = parsed.Plate??new string[] { };
+                Camera = parsed.Camera ?? new uint[] {};
+                Tag = parsed.Tag ?? new string[] { };
             }
 
             public string[] Plate { get; set; }
