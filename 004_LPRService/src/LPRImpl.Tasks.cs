@@ -29,11 +29,11 @@ namespace LPRService
                 try
                 {
                     UpdateInstanceConfig();
-                    // LPRImport hands the external tags over IPC (WaitForTask)
+                    // LPRImport hands the external tags over IPC (HandOverTags)
                     if (Static<AppConfig>.V().TagImportConfigured)
                     {
-                        EngineStart(null);
-                        if (_ewh.WaitOne(TimeSpan.FromMinutes(1)))
+                        StartLPRImport(null);
+                        if (_tags_handed_over.WaitOne(TimeSpan.FromMinutes(1)))
                         {
                             List<DB.TagConfig> tags;
                             lock (_sync)
@@ -78,7 +78,7 @@ namespace LPRService
             foreach (var monitor in GetMonitors().Where(m => !m.Connected))
                 monitor.Connect();
 
-            if (++_cheap_counter % IMPORT_EVERY_TICKS == 0)
+            if (++_reconnect_ticks % IMPORT_EVERY_TICKS == 0)
                 ImportOrUpdateTags();
         }
 

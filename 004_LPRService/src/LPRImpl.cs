@@ -26,15 +26,15 @@ namespace LPRService
 {
 #region Service class
     [ServiceBehavior(InstanceContextMode=InstanceContextMode.Single, ConcurrencyMode=ConcurrencyMode.Multiple)]
-    partial class LPRImpl: ILPRImpl, IWhatever, IDisposable
+    partial class LPRImpl: ILPRImpl, ITagImport, IDisposable
     {
-        int _cheap_counter;
+        int _reconnect_ticks;
         string _old_sha;
         private readonly ILPRService _svc;
         private static readonly Logger log =
             LogManager.GetCurrentClassLogger();
         private readonly List<ServerMonitor> _monitors = new List<ServerMonitor>();
-        private AutoResetEvent _ewh = new AutoResetEvent(false);
+        private AutoResetEvent _tags_handed_over = new AutoResetEvent(false);
         private Timer _timer;
         private List<DB.TagConfig> _imported_tags = new List<DB.TagConfig>();
         private readonly ArchiveFolderTree _tree;
@@ -74,7 +74,7 @@ namespace LPRService
             }
 
             log.Info($"Starting IPC on port {i}");
-            _svh = Ralsavel.Internal.LibCommon.IPC_ServicePointT<IWhatever, LPRImpl>.Create(new Ralsavel.Internal.LibCommon.IPC_Config
+            _svh = Ralsavel.Internal.LibCommon.IPC_ServicePointT<ITagImport, LPRImpl>.Create(new Ralsavel.Internal.LibCommon.IPC_Config
             {
                 Host = "127.0.0.1",
                 Port = i,
@@ -175,14 +175,14 @@ namespace LPRService
             return xor.Aggregate("", (current, b) => current + $"{b:x2}");
         }
 
-        public void WaitForTask(List<DB.TagConfig> tags)
+        public void HandOverTags(List<DB.TagConfig> tags)
         {
             lock (_sync)
             {
                 _imported_tags = tags;
             }
 
-            _ewh.Set();
+            _tags_handed_over.Set();
         }
 
         public void UpdateInstanceConfig()
@@ -221,8 +221,7 @@ namespace LPRService
 
             public static string Sha256Text(byte[] data)
             {
-                var retval = String.Empty;
-                return Sha256Bytes(data).Aggregate(retval, (current, b) => current + $"{b:x2}");
+                return Sha256Bytes(data).Aggregate(String.Empty, (current, b) => current + $"{b:x2}");
             }
 
             public static string Sha256Text(string input)
@@ -242,8 +241,7 @@ namespace LPRService
 
                 var unused_servers = new List<ServerMonitor>();
 
-                int j1 = _monitors.Count;
-                for (int i = 0; i < j1; i++)
+                for (int i = 0; i < _monitors.Count; i++)
                 {
                     var monitor = _monitors[i];
 
@@ -257,7 +255,7 @@ namespace LPRService
 
                     else if (configured_servers.Any(cs => cs.Uid == sv_cf.Uid && cs.Reload))
                     {
-                        cf.RsetReloadState(sv_cf);
+                        cf.ResetReloadState(sv_cf);
                         unused_servers.Add(monitor);
                     }
                 }
@@ -268,8 +266,7 @@ namespace LPRService
                     _monitors.Remove(monitor);
                 }
 
-                int j2 = configured_servers.Count;
-                for (int i = 0; i < j2; i++)
+                for (int i = 0; i < configured_servers.Count; i++)
                 {
                     var configured_server = configured_servers[i];
                     var monitor = _monitors.SingleOrDefault(m =>
@@ -305,10 +302,10 @@ namespace LPRService
                 if (json_text == null)
                     return;
 
-                var tmp_search_config = Newtonsoft.Json.JsonConvert.DeserializeObject<SearchConfig>(json_text);
-                Plate = tmp_search_config.Plate??new string[] { };
-                Camera = tmp_search_config.Camera ?? new uint[] {};
-                Tag = tmp_search_config.Tag ?? new string[] { };
+                var parsed = Newtonsoft.Json.JsonConvert.DeserializeObject<SearchConfig>(json_text);
+                Plate = parsed.Plate??new string[] { };
+                Camera = parsed.Camera ?? new uint[] {};
+                Tag = parsed.Tag ?? new string[] { };
             }
 
             public string[] Plate { get; set; }
@@ -332,7 +329,7 @@ namespace LPRService
             }
         }
 
-        private void EngineStart(object unused)
+        private void StartLPRImport(object unused)
         {
             var start_info = new ProcessStartInfo
             {
@@ -356,11 +353,11 @@ namespace LPRService
             log.Trace(LF.Func);
         }
 
-        private void HandlePlateTrigger(IntPtr engine, string smth)
+        private void HandlePlateTrigger(IntPtr engine, string json_text)
         {
             log.Trace(LF.Func);
 
-            var plate = Newtonsoft.Json.JsonConvert.DeserializeObject<DB.InteropPlate>(smth);
+            var plate = Newtonsoft.Json.JsonConvert.DeserializeObject<DB.InteropPlate>(json_text);
 
             var text = plate.Text??"";
             var norm_text = plate.NormText ?? "";
@@ -383,12 +380,12 @@ namespace LPRService
             eetc.Tags = DB.TagConfig.UseExternalOrCacheConnection(tag_dbc => tag_dbc.QueryEx(psql =>
                 psql.Select<DB.TagConfig>().Where(t => t.NormPlate == norm_plate).ReadAny())).Select(t => t.Tag).ToList();
 
-            dispatcher.Dispatch(cf.GetDbConfig(), tag_dbc =>
+            dispatcher.Dispatch(cf.GetDbConfig(), dbc =>
             {
-                tag_dbc.QueryEx(psql =>
+                dbc.QueryEx(psql =>
                 {
                     var dbver = DB.ServiceConfigQuery.GetDatabaseVersion(psql);
-                    if (TestImpl.RecognitionDatabaseHelpers.MaxVersion < dbver)
+                    if (DbUpgrades.RecognitionDatabaseHelpers.MaxVersion < dbver)
                     {
                         throw new InvalidOperationException();
                     }
@@ -404,9 +401,9 @@ namespace LPRService
                 });
             });
 
-            var tags_str = (eetc.Tags ?? new string[] { }).ToArray();
-            var str_tags_str = tags_str.Length > 0 ? string.Join(", ",tags_str) : "";
-            log.Debug(LF.Func_($"Channel: {plate.ChannelId}, plate: {text}, tags: {str_tags_str}"));
+            var tags = (eetc.Tags ?? new string[] { }).ToArray();
+            var tags_text = tags.Length > 0 ? string.Join(", ",tags) : "";
+            log.Debug(LF.Func_($"Channel: {plate.ChannelId}, plate: {text}, tags: {tags_text}"));
 
             dispatcher.Dispatch(cf.GetDbConfig(), conn =>
             {
@@ -428,7 +425,7 @@ namespace LPRService
                         Thumbnail = plate.Thumbnail,
                         RefSerial = 0,
                         PlateGroupUid = plate.PlateGroupUid,
-                        TagsString = JoinAndAddTags(tags_str),
+                        TagsString = JoinAndAddTags(tags),
                         ServiceId = plate.ServiceId,
                         LicenceId = cf.LicenseId,
                     };

@@ -6,7 +6,6 @@ namespace LPRService
     using Database;
     using Interfaces;
     using Interop;
-    using System.ServiceModel;
 
     public interface IFrameArchiveManager
     {
@@ -21,10 +20,10 @@ namespace LPRService
     namespace Interfaces
     {
         [ServiceContract]
-        public interface IWhatever
+        public interface ITagImport
         {
             [OperationContract]
-            void WaitForTask(List<TagConfig> tags);
+            void HandOverTags(List<TagConfig> tags);
         }
 
         public interface ILPRService
