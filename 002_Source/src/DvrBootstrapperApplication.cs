@@ -75,7 +75,7 @@ namespace Install.Bootstrapper
             ExecuteProgress += Bootstrapper_ExecuteProgress;
             ExecuteComplete += Bootstrapper_ExecuteComplete;
             ExecutePackageBegin += Bootstrapper_ExecutePackageBegin;
-            ExecuteComplete += Bootstrapper_ExecuteComplete;
+            ExecutePackageComplete += Bootstrapper_ExecutePackageComplete;
             CacheAcquireProgress += Bootstrapper_CacheAcquireProgress;
             CacheAcquireBegin += Bootstrapper_CacheAcquireBegin;
             CacheAcquireComplete += Bootstrapper_CacheAcquireComplete;
@@ -344,9 +344,9 @@ namespace Install.Bootstrapper
                 }
                 return result;
             }
-            catch (Exception)
+            catch (Exception e)
             {
-
+                Log(e.ToString(), LogLevel.Error);
                 return 1627;
             }
         }
@@ -627,6 +627,11 @@ namespace Install.Bootstrapper
         {
             Log(string.Format("PackageId={0} ShouldExecute={1}", e.PackageId, e.ShouldExecute), LogLevel.Standard, "Bootstrapper_ExecutePackageBegin");
             if (_cancelRequested) { e.Result = Result.Cancel; }
+        }
+
+        private void Bootstrapper_ExecutePackageComplete(object sender, ExecutePackageCompleteEventArgs e)
+        {
+            Log(string.Format("PackageId={0} Status={1} Restart={2}", e.PackageId, e.Status, e.Restart), LogLevel.Standard, "Bootstrapper_ExecutePackageComplete");
         }
 
         private void Bootstrapper_ExecuteComplete(object sender, ExecuteCompleteEventArgs e)

@@ -1090,10 +1090,9 @@ namespace Install.Bootstrapper
 			if (package != null)
 			{
 				DialogUtils.ShowError(
-					string.Format(
 						string.Join(Environment.NewLine + Environment.NewLine,
 							package.Features.Where(x => x.PlannedState == FeatureState.Local && x.Tests.Any(t => !t.Passed)).Select(f =>
-								 string.Join(Environment.NewLine + Environment.NewLine, f.Tests.Where(x => !x.Passed).Select(x => x.Message)))).ToUi()),
+								 string.Join(Environment.NewLine + Environment.NewLine, f.Tests.Where(x => !x.Passed).Select(x => x.Message)))).ToUi(),
 						Resources.SetupWizardViewModel_Error_Header, Resources.SetupWizardViewModel_Error_Caption);
 			}
 		}

@@ -59,6 +59,8 @@ namespace Program.Tests.Installer
 			{
 				Assert.Equal(0, bundle.ExitCode);
 				Assert.Contains("Bootstrapper_ApplyComplete: Status=0", bundle.LogText);
+				Assert.Contains("Bootstrapper_ExecutePackageComplete: PackageId=", bundle.LogText);
+				Assert.Single(bundle.LogText.Split('\n'), l => l.Contains("Bootstrapper_ExecuteComplete:"));
 				Assert.Equal(new[] { "LPRService=Local", "LPRImport=Local" }, File.ReadAllLines(bundle.State));
 			}
 			File.Delete(Path.Combine(_folder, "bundle.state"));

@@ -8,7 +8,7 @@ namespace Install.Bootstrapper.Properties
     internal static class Resources
     {
         /// <summary>The dialog icon: a blank placeholder.</summary>
-        internal static Icon install_256x256 => Icon.FromHandle(new Bitmap(32, 32).GetHicon());
+        internal static Icon install_256x256 { get; } = Icon.FromHandle(new Bitmap(32, 32).GetHicon());
 
         internal const string SetupWizardViewModel_Caption = "[FullProductName] Setup";
         internal const string SetupWizardViewModel_MessageCaption_InstallationCannotContinue = "Installation cannot continue";
