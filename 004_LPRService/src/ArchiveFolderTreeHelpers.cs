@@ -27,7 +27,7 @@ namespace LPRService
 
 		private static readonly IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
 
-		[DllImport("kernel32.dll", CharSet = CharSet.Auto)]
+		[DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
 		private static extern IntPtr FindFirstFile(string lpFileName, out WIN32_FIND_DATA lpFindFileData);
 		[DllImport("kernel32.dll", CharSet = CharSet.Auto)]
 		private static extern bool FindNextFile(IntPtr hFindFile, out WIN32_FIND_DATA lpFindFileData);

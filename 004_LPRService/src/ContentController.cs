@@ -41,7 +41,7 @@ namespace LPRService
             else
 			{
 				var response = new HttpResponseMessage() {Content = new StreamContent(stream)};
-				response.Content.Headers.ContentType = new MediaTypeHeaderValue(isjs ? "text/plain" : "text/css");
+				response.Content.Headers.ContentType = new MediaTypeHeaderValue(isjs ? "application/javascript" : "text/css");
 				return response;
 			}
 		}

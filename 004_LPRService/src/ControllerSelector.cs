@@ -74,7 +74,7 @@ namespace LPRService
                     var resourcePath =
                         $"LPRService.Content{request.RequestUri.AbsolutePath.Replace("/", ".")}";
 
-                    if (Assembly.GetExecutingAssembly().GetManifestResourceStream(resourcePath) != null)
+                    if (Assembly.GetExecutingAssembly().GetManifestResourceInfo(resourcePath) != null)
                     {
                         r["controller"] = "Content";
                         r["action"]     = "Get";

@@ -210,6 +210,12 @@ namespace Program.Tests.Pipeline
             var page = _f.Text(_f.Get("/html/Channels"));
             Assert.Contains($"<td>1</td><td>Cam 1</td><td>{uid}</td><td>active</td>", page);
             Assert.Contains($"<td>2</td><td>Cam 2</td><td>{uid}</td><td>inactive</td>", page);
+
+            // a disconnection clears the monitor's channels, not the list a caller already holds
+            var held = m.GetChannels();
+            Fire(m, 4, "5");
+            Assert.Equal(2, held.Count);
+            Assert.Empty(m.GetChannels());
         }
 
         // the recognition database on SQLite (the fixture's) and on the test MariaDB, where Guid columns are BINARY(16); its own

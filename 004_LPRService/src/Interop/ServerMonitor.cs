@@ -286,7 +286,7 @@ namespace LPRService.Interop
 
 		public ReadOnlyCollection<SimpleChannel> GetChannels()
 		{
-			return new ReadOnlyCollection<SimpleChannel>(_channels);
+			lock (_sync) return new ReadOnlyCollection<SimpleChannel>(_channels.ToList());
 		}
 
 		public void UpdateConfiguration(ServerConfig cf)
@@ -360,7 +360,7 @@ namespace LPRService.Interop
 			{
 				log.Info(LF.Func_(_cf.Status));
 				foreach (var handler in eg)
-					handler(this, _channels.ToList());
+					handler(this, GetChannels().ToList());
 			});
 		}
 		#endregion
