@@ -9,6 +9,7 @@ namespace Program.Tests.Db
     public class TypedQueryTests
     {
         static List<int> Known(List<DbtPlate> rows) => rows.Select(x => x.Known).ToList();
+        static string Seventh() => "P7";
 
         [Fact]
         public void TypedQueriesOnSqlite()
@@ -25,6 +26,12 @@ namespace Program.Tests.Db
                             p.Insert(new DbtPlate { DbtPlateId = 99, Text = "P" + i, Known = i, Time2 = i * 10000000000L, Time = i / 4.0, Tag = i % 2 == 0 ? "even" : null }).ExecNonQuery();
                         p.Insert(new DbtPlate { DbtPlateId = 100, Text = "K", Known = 100 }, true).ExecNonQuery();
                     });
+
+                    var disposed = 0;
+                    dbc.Query(cmd => ((System.ComponentModel.Component)cmd).Disposed += (s, e) => disposed++);
+                    Assert.Equal(1, disposed);
+                    // a query started from a command-less piece (as Sub builds) leaves that piece behind
+                    Assert.DoesNotContain("(", new PSql(null, null) { Pieces = { "(" } }.Select<DbtPlate>().CommandText);
 
                     var all = dbc.SelectAll<DbtPlate>();
                     Assert.Equal(Enumerable.Range(1, 25).Concat(new[] { 100 }), all.Select(x => x.DbtPlateId));
@@ -69,6 +76,7 @@ namespace Program.Tests.Db
                         Assert.Equal(new[] { 3, 4 }, Known(p.Select<DbtPlate>().InnerJoin<DbtTag, DbtPlate>((t, x) => t.Plate == x.Text)
                             .Where((t, x) => t.Tag == "vip").Or((t, x) => x.Tag == "even").To<DbtPlate>().ReadAny()));
                         Assert.Equal(new[] { 7 }, Known(p.Select<DbtPlate>().Where(x => x.Text.lower() == "p7").ReadAny()));
+                        Assert.Equal(new[] { 7 }, Known(p.Select<DbtPlate>().Where(x => x.Text == Seventh()).ReadAny()));
                         Assert.Equal(new[] { 22, 24 }, Known(p.Select<DbtPlate>().Where(x => x.Tag.upper() == "EVEN").AndWhere(x => x.Known > 20).ReadAny()));
                     });
 

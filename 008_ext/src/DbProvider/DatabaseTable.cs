@@ -203,6 +203,7 @@ namespace DbProvider
                     // Can't convert infinite timestamp values to DateTime
                     if (ex.Message == "Can't convert infinite timestamp values to DateTime")
                         return is_nullable ? default(DateTime?) : DateTime.MinValue.ToUniversalTime();
+                    throw;
                 }
             }
 

@@ -98,7 +98,7 @@ namespace DbProvider
 
         public TimeSpan QueryEx(IDbTransaction txn, Action<PSql> func)
         {
-            var cmd = GetConfiguredCommand(txn);
+            using var cmd = GetConfiguredCommand(txn);
 
             var d = Duration(() => { func(new PSql(this, cmd)); });
             AccountQuery(cmd, d);
@@ -112,7 +112,7 @@ namespace DbProvider
 
         public T QueryEx<T>(IDbTransaction txn, Func<PSql, T> func)
         {
-            var cmd = GetConfiguredCommand(txn);
+            using var cmd = GetConfiguredCommand(txn);
 
             T re = default(T);
             var d = Duration(() => { re = func(new PSql(this, cmd)); });
@@ -127,7 +127,7 @@ namespace DbProvider
 
         public TimeSpan Query(IDbTransaction txn, Action<IDbCommand> func)
         {
-            var cmd = GetPlainCommand();
+            using var cmd = GetPlainCommand();
             if (txn != null)
                 cmd.Transaction = txn;
 
@@ -143,7 +143,7 @@ namespace DbProvider
 
         public T Query<T>(IDbTransaction txn, Func<IDbCommand, T> func)
         {
-            var cmd = GetPlainCommand();
+            using var cmd = GetPlainCommand();
             if (txn != null)
                 cmd.Transaction = txn;
 
@@ -292,7 +292,7 @@ namespace DbProvider
             var re = dbc.Query(cmd =>
                      {
                          p.SetCommand(cmd);
-                         return p.OrderByDesc().Limit(perpage).Offset(page).ReadAny();
+                         return p.OrderByDesc().Limit(perpage).Offset((page - 1) * perpage).ReadAny();
                      });
             return re;
         }

@@ -48,7 +48,7 @@ namespace DbProvider
             // special case: methods as pseudo columns: val(), inc(), ...
             var cast = string.Empty;
             var mce = e as MethodCallExpression;
-            if (mce != null && mce.Method.IsStatic)
+            if (mce != null && mce.Method.IsStatic && mce.Arguments.Count > 0)
             {
                 if (mce.Method.Name == "text")
                     cast = "::text";

@@ -73,10 +73,13 @@ namespace DbProvider
         {
             _dbc = p._dbc;
             Command = p.Command;
-            if ((Command != null) & (clear))
+            if (clear)
             {
-                Command.CommandText = "";
-                Command.Parameters.Clear();
+                if (Command != null)
+                {
+                    Command.CommandText = "";
+                    Command.Parameters.Clear();
+                }
                 Pieces = new List<string>();
                 Parameters = new List<IDbDataParameter>();
             }
