@@ -38,7 +38,7 @@ namespace DbProvider
             Connection = CreateConnection(cf);
             Connection.Open();
             if (cf?.Driver == "mariadb-odbc")
-                GetConfiguredCommand(null); // the session's ANSI_QUOTES, for the plain commands (CREATE TABLE...) too
+                GetConfiguredCommand(null).Dispose(); // the session's ANSI_QUOTES, for the plain commands (CREATE TABLE...) too
         }
 
         public void Dispose()
