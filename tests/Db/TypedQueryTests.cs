@@ -30,7 +30,7 @@ namespace Program.Tests.Db
                     var disposed = 0;
                     dbc.Query(cmd => ((System.ComponentModel.Component)cmd).Disposed += (s, e) => disposed++);
                     Assert.Equal(1, disposed);
-                    // a query started from a command-less piece (as Sub builds) leaves that piece behind
+                    // a query started from a command-less piece (as Sub builds) does not carry that piece over
                     Assert.DoesNotContain("(", new PSql(null, null) { Pieces = { "(" } }.Select<DbtPlate>().CommandText);
 
                     var all = dbc.SelectAll<DbtPlate>();
